@@ -96,7 +96,7 @@ public sealed partial class MainForm : Form
             ApplyLocalSmartMonitorSchemeToFunctionGrid(1, records, lotteryCode, beforeArr, afterArr);
             _smartMonitorLastSyncKey = syncKey;
             _smartMonitorExternalApplied = false;
-            SetDynamicStatusText("本地推演", isLoading: false);
+            SetDynamicStatusText("本地推演", busy: false);
             UpdateSmartMonitorPanel();
             return records != null && records.Count > 0;
         }
@@ -119,7 +119,7 @@ public sealed partial class MainForm : Form
 
         _smartMonitorLastSyncKey = syncKey;
         _smartMonitorExternalApplied = true;
-        SetDynamicStatusText("读取完成", isLoading: false);
+        SetDynamicStatusText("读取完成", busy: false);
         if (_positionSection?.SmartMonitorStatusLabel != null)
         {
             string issueText = (_listDisplayRecords != null && _listDisplayRecords.Count > 0)
@@ -229,7 +229,7 @@ public sealed partial class MainForm : Form
     {
         StatsAnalysis.GetDynamicNumberWindowByOrder(tierIndex, schemeOrder, beforeArr, afterArr,
             out int before, out int after);
-        int[] full = StatsAnalysis.CalcNumberDynamicSequence(centerBall, before, after, showDebug: true, lotteryCode);
+        int[] full = StatsAnalysis.CalcNumberDynamicSequence(centerBall, before, after, loop: true, lotteryCode);
         int stamped = before + 1 + after;
         int startIndex = Math.Max(0, 10 - stamped);
         var sb = new StringBuilder();
@@ -266,7 +266,7 @@ public sealed partial class MainForm : Form
 
             StatsAnalysis.GetDynamicNumberWindowByOrder(tierIndex, schemeOrder, beforeArr, afterArr,
                 out int before, out int after);
-            int[] full = StatsAnalysis.CalcNumberDynamicSequence(center, before, after, showDebug: true, lotteryCode);
+            int[] full = StatsAnalysis.CalcNumberDynamicSequence(center, before, after, loop: true, lotteryCode);
             if (row.Grid == null || row.RowIndex < 0 || row.RowIndex >= row.Grid.Rows.Count)
                 continue;
 

@@ -97,7 +97,7 @@ namespace LotteryMonitor
             btnRead.Click += (s, ev) =>
             {
                 _smartMonitorLastSyncKey = "";
-                if (SyncSmartMonitorFromExternalWindow(forceRefresh: true))
+                if (SyncSmartMonitorFromExternalWindow(force: true))
                     RefreshOutputQueryPageIfVisible();
             };
             group.Controls.Add(btnRead);
@@ -390,7 +390,7 @@ namespace LotteryMonitor
                     Tag = GetSmartNumberDeductionTabLabel(ti)
                 };
                 tabBtn.FlatAppearance.BorderSize = 1;
-                tabBtn.Click += (s, ev) => SelectSmartNumberDeductionTab(section, tabIndex, syncPositionPanel: true);
+                tabBtn.Click += (s, ev) => SelectSmartNumberDeductionTab(section, tabIndex, userInitiated: true);
                 tabBtn.MouseEnter += (s, ev) =>
                 {
                     if (GetSmartNumberDeductionTabIndex() != tabIndex)

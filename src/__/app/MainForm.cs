@@ -421,7 +421,7 @@ namespace LotteryMonitor
                     if (!string.IsNullOrWhiteSpace(savedAiKey))
                     {
                         BeginSmartAiApiKeyValidation(
-                            _positionSection, savedAiKey, persist: false);
+                            _positionSection, savedAiKey, startPredictAfterSuccess: false);
                     }
                     else
                     {

@@ -7,8 +7,6 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Microsoft.Win32;  
-using LotteryMonitor.Platform;  
-using LotteryMonitor.Platform.W7Bet;  
   
 namespace LotteryMonitor  
 {  
@@ -57,7 +55,7 @@ namespace LotteryMonitor
                         resolvedBefore,
                         resolvedAfter,
                         eval,
-                        allowLeadingZero: true,
+                        loop: true,
                         lotteryCode: lotteryCode);
                 }
 
