@@ -1,13 +1,45 @@
+using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace LotteryMonitor
 {
+    /// <summary>settings.json 的 "profiles" 数组中的一个玩法：名称、彩种代码、开奖站点域名、刷新秒数。</summary>
     internal sealed class ProfileConfig
     {
         public string Name;
         public string LotteryCode;
         public string Domain;
         public int RefreshSeconds;
-        public static List<ProfileConfig> LoadAll(string settingsJson) { return new List<ProfileConfig>(); }
+
+        public static List<ProfileConfig> LoadAll(string settingsJson)
+        {
+            var list = new List<ProfileConfig>();
+            if (string.IsNullOrEmpty(settingsJson)) return list;
+            Match key = Regex.Match(settingsJson, "\"profiles\"\\s*:\\s*\\[");
+            if (!key.Success) return list;
+            int open = key.Index + key.Length - 1;
+            int close = JsonHelper.FindMatchingBracket(settingsJson, open);
+            if (close < 0) return list;
+            int pos = open + 1;
+            while (true)
+            {
+                int start = settingsJson.IndexOf('{', pos);
+                if (start < 0 || start > close) break;
+                int end = JsonHelper.FindMatchingBrace(settingsJson, start);
+                if (end < 0) break;
+                pos = end + 1;
+                string obj = settingsJson.Substring(start, end - start + 1);
+                var p = new ProfileConfig
+                {
+                    Name = JsonHelper.GetString(obj, "name", "").Trim(),
+                    LotteryCode = JsonHelper.GetString(obj, "lottery_code", "").Trim(),
+                    Domain = JsonHelper.GetString(obj, "domain", null),
+                    RefreshSeconds = JsonHelper.GetInt(obj, "refresh_seconds", 0)
+                };
+                if (p.Name.Length > 0 && p.LotteryCode.Length > 0) list.Add(p);
+            }
+            return list;
+        }
     }
 }
