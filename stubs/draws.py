@@ -1,5 +1,11 @@
 """Stand-in for the draw site (profile "domain", default 91600.vip) and the api68 backup draw API.
 
+  GET /v5/lottery/history?code=PK10JSC&size=N   the site (SiteLotteryFetcher): JSON
+      {"code":0,"lottery":"PK10JSC","list":[{"issue":"…","opentime":"yyyy-MM-dd HH:mm:ss","opencode":"3,10,1,…"}]}
+  GET /api68?lotCode=PK10JSC&rows=N             the api68 backup (OpenLotteryFetcher, profile "open_api_url"):
+      plain text, one draw a line, newest first: issue|yyyy-MM-dd HH:mm:ss|03,10,01,…
+  Without size/rows: the current session's draws. An unknown lottery code gets an empty list / empty text.
+
 Draws follow the rules the program knows: PK10JSC and LUCKYSB draw a permutation of 1-10 over ten positions
 every 75 s, SSCJSC draws five digits 0-9 every 60 s. The day's session starts at 07:00 local time (closed
 06:00-07:00, as DaySession says); draw numbers are the session date and the draw's sequence number of that
@@ -8,6 +14,8 @@ is the same across restarts. Only draws whose time has come are served.
 """
 import datetime
 import hashlib
+
+import server
 
 INTERVAL = {"PK10JSC": 75, "LUCKYSB": 75, "SSCJSC": 60}
 SESSION_START_HOUR = 7
@@ -57,5 +65,26 @@ def history(code, count=None, now=None):
         start -= datetime.timedelta(days=1)
 
 
+TIME_FORMAT = "%Y-%m-%d %H:%M:%S"
+
+
+def _count(text):
+    try:
+        return max(1, min(5000, int(text)))
+    except ValueError:
+        return None
+
+
 def handle(req):
+    if req.path == "/v5/lottery/history":
+        code = req.arg("code").upper()
+        rows = history(code, _count(req.arg("size"))) if code in INTERVAL else []
+        return server.reply_json({"code": 0, "lottery": code, "list": [
+            {"issue": d["draw"], "opentime": d["time"].strftime(TIME_FORMAT), "opencode": ",".join(map(str, d["numbers"]))}
+            for d in rows]})
+    if req.path.rstrip("/") == "/api68":
+        code = req.arg("lotCode").upper()
+        rows = history(code, _count(req.arg("rows"))) if code in INTERVAL else []
+        return server.reply_text("".join("%s|%s|%s\n" % (d["draw"], d["time"].strftime(TIME_FORMAT), ",".join("%02d" % n for n in d["numbers"]))
+                                         for d in rows))
     return None
