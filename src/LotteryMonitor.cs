@@ -253,6 +253,7 @@ namespace LotteryMonitor {
             s.SmartAiDoubaoLiteEp = JsonHelper.GetString(json, "smart_ai_doubao_lite_ep", "");
             s.SmartAiDoubaoProEp = JsonHelper.GetString(json, "smart_ai_doubao_pro_ep", "");
             s.SmartAiQueryMode = SmartAiClient.NormalizeQueryMode(JsonHelper.GetString(json, "smart_ai_query_mode", "position"));
+            SmartAiClient.ApiUrl = JsonHelper.GetString(json, "smart_ai_api_url", "");
             s.UpdateShareUrl = JsonHelper.GetString(json, "update_share_url", "https://share.example/updates");
             s.UpdatePassword = JsonHelper.GetString(json, "update_password", "");
             s.UsageTelemetryEnabled = JsonHelper.GetBool(json, "usage_telemetry_enabled", true);

@@ -53,6 +53,8 @@ namespace LotteryMonitor
         };
 
         public static string CaptureDiversifySalt = "";
+        /// <summary>settings.json 的 smart_ai_api_url：非空时所有服务商都发往此地址。</summary>
+        public static string ApiUrl = "";
 
         static readonly int[] TemplateNumberOrder = new int[] { 6, 3, 1, 4, 5, 7, 9, 2, 8, 10 };
 
@@ -194,6 +196,7 @@ namespace LotteryMonitor
         }
         public static string ResolveApiUrl(string provider)
         {
+            if (!string.IsNullOrWhiteSpace(ApiUrl)) return ApiUrl.Trim();
             string p = NormalizeProvider(provider);
             if (p == ProviderDoubao) return DoubaoApiUrl;
             if (p == ProviderZhipu) return ZhipuApiUrl;
