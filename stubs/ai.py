@@ -102,9 +102,10 @@ def answer_rank(prompt):
             score[ball(centers[p])] += 100.0
         codes = ranked(score, "rank%d" % p)[:8]
         predictions.append({"pos": p, "codes": "".join(str(b % 10) for b in codes)})
-    hot = max(range(1, 11), key=lambda b: sum(d.count(b) for d in draws[:3]))
+    first = [d[0] for d in draws if d]
+    hot = max(range(1, 11), key=lambda b: (first.count(b), -first.index(b) if b in first else -99))
     body = {"reason": "按近%d期走势微调各位置8码" % len(draws),
-            "feedback": "近3期号码%d出现最多，各位置保留中心号并按近期频次替换边缘号" % hot,
+            "feedback": "第1名近%d期%d号最热，各位置保留中心号并按近期频次替换边缘号" % (len(draws), hot),
             "predictions": predictions}
     return json.dumps(body, ensure_ascii=False, separators=(",", ":"))
 

@@ -40,7 +40,7 @@ namespace LotteryMonitor
             };
             _aiCaptureOnlyPasteBtn = new Button { Text = "粘贴", Size = new Size(StatsSmartAiPasteBtnWidth, 24), Location = new Point(278, 2), Font = this.Font };
             _aiCaptureOnlyPasteBtn.Click += delegate { PasteAiCaptureOnlyApiKey(); };
-            _aiCaptureOnlyKeyVerifiedLabel = new Label { Text = "密钥已验证", AutoSize = true, Location = new Point(344, 7), Font = this.Font, ForeColor = Color.FromArgb(0, 120, 60), Visible = false };
+            _aiCaptureOnlyKeyVerifiedLabel = new Label { Text = "已验证", AutoSize = true, Location = new Point(344, 7), Font = this.Font, ForeColor = Color.FromArgb(0, 120, 60), Visible = false };
 
             _aiCaptureOnlyLatestDrawPanel = new Panel { Location = new Point(0, 1), Size = new Size(338, 26), BackColor = Color.FromArgb(232, 242, 255), Cursor = Cursors.Hand, Visible = false };
             _aiCaptureOnlyLatestDrawNumberLabel = new Label { AutoSize = false, Location = new Point(2, 5), Size = new Size(108, 18), Font = this.Font, ForeColor = Color.FromArgb(0, 70, 160), Text = "" };
@@ -60,16 +60,16 @@ namespace LotteryMonitor
             _aiCaptureOnlyLatestDrawPanel.Controls.Add(_aiCaptureOnlyLatestDrawNumberLabel);
             _aiCaptureOnlyLatestDrawPanel.Controls.Add(_aiCaptureOnlyLatestDrawBallsPanel);
 
-            _aiCaptureOnlyIssueLabel = new Label { Text = "期数", AutoSize = true, Location = new Point(420, 7), Font = this.Font };
-            _aiCaptureOnlyIssueBox = new TextBox { Location = new Point(452, 3), Width = 44, Font = this.Font, BorderStyle = BorderStyle.FixedSingle, TextAlign = HorizontalAlignment.Center };
+            _aiCaptureOnlyIssueLabel = new Label { Text = "期数", AutoSize = true, Location = new Point(394, 7), Font = this.Font };
+            _aiCaptureOnlyIssueBox = new TextBox { Location = new Point(426, 3), Width = 40, Font = this.Font, BorderStyle = BorderStyle.FixedSingle, TextAlign = HorizontalAlignment.Center };
             _aiCaptureOnlyIssueBox.TextChanged += delegate
             {
                 if (_appSettings != null)
                     _appSettings.AiCaptureIssue = string.IsNullOrWhiteSpace(_aiCaptureOnlyIssueBox.Text) ? "40" : _aiCaptureOnlyIssueBox.Text.Trim();
                 SyncAiCaptureOnlyPeriodHint();
             };
-            _aiCaptureOnlyModelLabel = new Label { Text = "模型", AutoSize = true, Location = new Point(506, 7), Font = this.Font };
-            _aiCaptureOnlyModelCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(538, 2), Size = new Size(140, 24), Font = this.Font };
+            _aiCaptureOnlyModelLabel = new Label { Text = "模型", AutoSize = true, Location = new Point(474, 7), Font = this.Font };
+            _aiCaptureOnlyModelCombo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(506, 2), Size = new Size(136, 24), Font = this.Font };
             _aiCaptureOnlyModelCombo.Items.AddRange(SmartAiClient.CaptureOnlyModelLabels);
             _aiCaptureOnlyModelCombo.SelectedIndexChanged += delegate
             {
@@ -79,7 +79,7 @@ namespace LotteryMonitor
                 _appSettings.SmartAiProvider = SmartAiClient.CaptureOnlyModelProviders[idx];
                 _appSettings.SmartAiModel = SmartAiClient.CaptureOnlyModelIds[idx];
             };
-            _aiCaptureOnlyStartStopBtn = new Button { Text = "开始", Size = new Size(60, 24), Location = new Point(686, 2), Font = this.Font, FlatStyle = FlatStyle.Flat, ForeColor = Color.White };
+            _aiCaptureOnlyStartStopBtn = new Button { Text = "开始", Size = new Size(60, 24), Location = new Point(650, 2), Font = this.Font, FlatStyle = FlatStyle.Flat, ForeColor = Color.White };
             _aiCaptureOnlyStartStopBtn.FlatAppearance.BorderSize = 0;
             _aiCaptureOnlyStartStopBtn.Click += delegate
             {
@@ -88,7 +88,7 @@ namespace LotteryMonitor
                 else
                     StartAiCaptureOnlyPredict();
             };
-            _aiCaptureOnlySharedCodesLabel = new Label { AutoSize = true, Location = new Point(754, 7), Font = this.Font, ForeColor = Color.FromArgb(80, 85, 95) };
+            _aiCaptureOnlySharedCodesLabel = new Label { AutoSize = true, Location = new Point(716, 7), Font = this.Font, ForeColor = Color.FromArgb(80, 85, 95) };
 
             _aiCaptureOnlyInputPanel.Controls.Add(_aiCaptureOnlyKeyLabel);
             _aiCaptureOnlyInputPanel.Controls.Add(_aiCaptureOnlyKeyBox);
@@ -198,7 +198,7 @@ namespace LotteryMonitor
                 if (TryGetAiCaptureOnlyPredictBalls(pos, out List<int> balls) && balls != null && balls.Count > 0)
                     ready++;
             }
-            _aiCaptureOnlySharedCodesLabel.Text = (ready >= 10 ? "已出齐 10/10" : "推演中 " + ready + "/10") + " · " + hint;
+            _aiCaptureOnlySharedCodesLabel.Text = "AI " + ready + "/10" + " · " + hint;
         }
 
         private void SyncAiCaptureOnlyPeriodHint()
