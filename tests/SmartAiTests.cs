@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace LotteryMonitor.Tests
+{
+    /// <summary>Smart AI against the chat-completion stand-in (stubs/ai.py): the client, tab 9, the 动态捕捉 AI rank and the client-B capture bar.</summary>
+    public class SmartAiTests : IClassFixture<StubServer>
+    {
+        private const string Key = "sk-hmjc-test-0001";
+        private readonly StubServer _stub;
+
+        public SmartAiTests(StubServer stub) { _stub = stub; }
+
+        /// <summary>60 PK10 draws, newest first; ball 7 sits at position 3 in every other draw.</summary>
+        private static List<DrawRecord> History()
+        {
+            var list = new List<DrawRecord>();
+            DateTime now = DateTime.Now;
+            for (int i = 0; i < 60; i++)
+            {
+                var balls = Enumerable.Range(0, 10).Select(k => (i * 3 + k * 7) % 10 + 1).ToList();
+                if (i % 2 == 0) { int at = balls.IndexOf(7); balls[at] = balls[2]; balls[2] = 7; }
+                DateTime t = now.AddSeconds(-75 * i);
+                var r = new DrawRecord { DrawNumber = now.ToString("yyyyMMdd") + (900 - i).ToString("0000"), TimeText = t.ToString("HH:mm:ss"), DrawTimeLocal = t, DrawTimeMs = (long)(t.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalMilliseconds };
+                r.Numbers.AddRange(balls.Select(b => b.ToString()));
+                list.Add(r);
+            }
+            return list;
+        }
+
+        private void LoadStubSettings()
+        {
+            string root = TestRoot.Create(_stub.Port);
+            AppSettings.Load(File.ReadAllText(Path.Combine(root, "config", "config", "settings.json"), Encoding.UTF8));
+        }
+
+        private static int Ball(string cell) { return int.Parse(cell.Split('\r', '\n')[0]); }
+
+        [Fact]
+        public void ClientValidatesKeysAndPredictsFromTheHistoryThroughTheConfiguredUrl()
+        {
+            AppSettings.Load("{}");
+            Assert.Equal("https://open.bigmodel.cn/api/paas/v4/chat/completions", SmartAiClient.ResolveApiUrl("智谱"));
+            LoadStubSettings();
+            Assert.Equal("http://127.0.0.1:" + _stub.Port + "/v1/chat/completions", SmartAiClient.ResolveApiUrl("智谱"));
+
+            Assert.True(SmartAiClient.ValidateApiKey(Key, "deepseek", "deepseek-v4-flash").Ok);
+            SmartAiValidateResult bad = SmartAiClient.ValidateApiKey("sk-unknown", "deepseek", "deepseek-v4-flash");
+            Assert.False(bad.Ok);
+            Assert.Contains("invalid api key", bad.Error);
+
+            List<DrawRecord> history = History();
+            SmartAiPredictResult p = SmartAiClient.Predict(Key, "deepseek", "deepseek-v4-flash", 3, 40, history, "PK10JSC");
+            Assert.True(p.Ok, p.Error);
+            Assert.False(p.LocalFallback);
+            Assert.Equal(7, Ball(p.GridCells[0]));
+            Assert.Equal(10, p.GridCells.Select(Ball).Distinct().Count());
+
+            SmartAiPredictResult n = SmartAiClient.PredictNumber(Key, "deepseek", "deepseek-v4-flash", 7, 40, history, "PK10JSC", SmartAiClient.NumberStrategySimultaneous);
+            Assert.True(n.Ok, n.Error);
+            Assert.Equal(10, n.GridCells.Select(Ball).Distinct().Count());
+
+            SmartAiPredictResult refused = SmartAiClient.Predict("sk-unknown", "deepseek", "deepseek-v4-flash", 3, 40, history, "PK10JSC");
+            Assert.False(refused.Ok);
+            Assert.Contains("invalid api key", refused.Error);
+        }
+
+        [Fact]
+        public void StartOnTabNineFillsRowsBehindTheGate()
+        {
+            using (MainForm form = OpenForm("smart_ai_api_key", "\"" + Key + "\""))
+            {
+                var section = (StatsSectionUi)Get(form, "_positionSection");
+                Call(form, "ApplyFunctionQueryTabIndex", section, 9);
+                Call(form, "StartSmartAiPredict");
+                Pump(() => Status(form).StartsWith("智能AI下期号码推演完成"), "status: " + Status(form));
+
+                var cache = (Dictionary<string, SmartAiPredictResult>)Get(form, "_smartAiCache");
+                var records = (List<DrawRecord>)Call(form, "GetStatsQueryRecords");
+                foreach (StatsRowUi row in BottomRows(section))
+                {
+                    var args = new object[] { row, "PK10JSC", records, null };
+                    Assert.True((bool)Call(form, "TryGetSmartAiRowCacheKey", args));
+                    SmartAiPredictResult cached = cache[(string)args[3]];
+                    Assert.True(cached.Ok && !cached.LocalFallback, cached.Error);
+                    Assert.Equal("--", row.Grid.Rows[row.RowIndex].Cells[0].Value);
+                    Call(form, "RefreshSmartAiRowsForCacheKey", (string)args[3]);
+                    Assert.Equal(cached.GridCells[0], row.Grid.Rows[row.RowIndex].Cells[0].Value);
+                }
+            }
+        }
+
+        [Fact]
+        public void AiRankOnDynamicTabWritesEachPositionsCodes()
+        {
+            using (MainForm form = OpenForm("smart_ai_api_key", "\"" + Key + "\""))
+            {
+                var section = (StatsSectionUi)Get(form, "_positionSection");
+                Call(form, "ApplyFunctionQueryTabIndex", section, 13);
+                section.DynamicAiControlAllBox.Checked = true; // AI每期微调8码: the codes go into the rows
+                Pump(() => !(bool)Get(form, "_dynamicAiRanking"), "rank busy");
+                Set(form, "_dynamicLastAiRankResult", null);
+                Call(form, "StartDynamicAiSchemeRank", false, false);
+                Pump(() => Get(form, "_dynamicLastAiRankResult") != null, "no rank result");
+
+                var result = (SmartAiDynamicRankResult)Get(form, "_dynamicLastAiRankResult");
+                Assert.True(result.UsedAi, result.Error);
+                Assert.Equal(10, result.PositionCodes.Count);
+                var applied = (Dictionary<int, string>)Get(form, "_dynamicAiPositionCodes");
+                foreach (StatsRowUi row in BottomRows(section))
+                {
+                    string codes = result.PositionCodes[row.RowIndex + 1];
+                    Assert.Equal(8, codes.Distinct().Count());
+                    Assert.Equal(codes, applied[row.RowIndex + 1]);
+                    Assert.Equal(codes, row.HiddenNumbersBox.Text);
+                }
+                // on screen the 10th row's position box reads "0"; its codes are those of 第10名
+                var tenth = new StatsRowUi { Mode = StatsRowMode.Function, RowIndex = 9, PositionBox = new TextBox { Text = "0" } };
+                Assert.Equal(10, (int)Call(form, "ResolveDynamicRowPosition", tenth, "PK10JSC"));
+            }
+        }
+
+        [Fact]
+        public void CaptureOnlyBarStartsARoundWhoseCodesShowInThePositionPanel()
+        {
+            using (MainForm form = OpenForm("ui_dynamic_capture_only", "true"))
+            {
+                var start = (Button)Get(form, "_aiCaptureOnlyStartStopBtn");
+                Click(start);
+                Assert.Equal("请先填写并验证AI密钥", Status(form));
+
+                Call(form, "BeginAiCaptureOnlyKeyValidation", "sk-unknown");
+                Pump(() => Status(form).StartsWith("AI密钥验证失败"), "status: " + Status(form));
+                Call(form, "BeginAiCaptureOnlyKeyValidation", Key);
+                Pump(() => (bool)Get(form, "_smartAiKeyVerified"), "key not verified");
+                Assert.Equal(Key, ((TextBox)Get(form, "_aiCaptureOnlyKeyBox")).Text);
+
+                Click(start);
+                Assert.Equal("停止", start.Text);
+                var balls = new List<int>[10];
+                Pump(() => Enumerable.Range(1, 10).All(p =>
+                {
+                    var args = new object[] { p, null };
+                    bool ok = (bool)Call(form, "TryGetAiCaptureOnlyPredictBalls", args);
+                    balls[p - 1] = (List<int>)args[1];
+                    return ok;
+                }), "round not finished");
+
+                // rows are refreshed through the licence gate; reach them from behind it, as UpdateStatsRow does when allowed
+                var section = (StatsSectionUi)Get(form, "_positionSection");
+                var records = (List<DrawRecord>)Call(form, "GetStatsQueryRecords");
+                foreach (StatsRowUi row in BottomRows(section))
+                    Call(form, "UpdateSmartNumberStatsRow", row, row.Grid, records, "PK10JSC");
+                var labels = (Label[])Get(form, "_aiCaptureOnlyPosValueLabels");
+                for (int i = 0; i < 10; i++)
+                    Assert.Equal(string.Concat(balls[i].Take(8).Select(b => b % 10)), labels[i].Text);
+
+                Click(start);
+                Assert.Equal("开始", start.Text);
+            }
+        }
+
+        /// <summary>MainForm on a fresh app root (settings pointed at the stand-in, 60 draws in data/PK10JSC.db), loaded without being shown.</summary>
+        private MainForm OpenForm(params string[] settings)
+        {
+            string root = TestRoot.CreateAppRoot(_stub.Port, settings);
+            Directory.CreateDirectory(AppDataStore.GetDataDirectory(root));
+            File.WriteAllText(AppDataStore.DrawDbPath(root, "PK10JSC"),
+                RecordParser.BuildDbJson(new ProfileConfig { Name = "极速赛车", LotteryCode = "PK10JSC" }, History(), false), new UTF8Encoding(false));
+            var form = new MainForm();
+            IntPtr handle = form.Handle;
+            Call(form, "OnLoad", EventArgs.Empty);
+            return form;
+        }
+
+        private static IEnumerable<StatsRowUi> BottomRows(StatsSectionUi section)
+        {
+            return section.Rows.Where(r => r.Mode == StatsRowMode.Function && r.Grid == section.SecondGrid).OrderBy(r => r.RowIndex).ToList();
+        }
+
+        private static string Status(MainForm form)
+        {
+            object label = Get(form, "_statusLabel");
+            return (string)label.GetType().GetProperty("Text").GetValue(label) ?? "";
+        }
+
+        private static void Click(Control c)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
+        }
+
+        private static void Pump(Func<bool> done, string what)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done())
+            {
+                if (sw.ElapsedMilliseconds > 30000) Assert.Fail("timed out: " + what);
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        private static object Call(object target, string name, params object[] args)
+        {
+            MethodInfo m = null;
+            for (Type t = target.GetType(); m == null && t != null; t = t.BaseType)
+                m = t.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
+                    .FirstOrDefault(x => x.Name == name && x.GetParameters().Length == args.Length);
+            return m.Invoke(target, args);
+        }
+
+        private static FieldInfo Field(object target, string name)
+        {
+            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+        }
+
+        private static object Get(object target, string name) { return Field(target, name).GetValue(target); }
+
+        private static void Set(object target, string name, object value) { Field(target, name).SetValue(target, value); }
+    }
+}
