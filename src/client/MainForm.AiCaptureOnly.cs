@@ -102,7 +102,6 @@ namespace LotteryMonitor
             _aiCaptureOnlyInputPanel.Controls.Add(_aiCaptureOnlyStartStopBtn);
             _aiCaptureOnlyInputPanel.Controls.Add(_aiCaptureOnlySharedCodesLabel);
             _statsScroll.Controls.Add(_aiCaptureOnlyInputPanel);
-            SyncAiCaptureOnlyInputBarFromSettings();
             SyncAiCaptureOnlyStartStopButton();
         }
 
