@@ -275,7 +275,7 @@ namespace LotteryMonitor
             }
             if (row.PositionBox != null && row.PositionBox.Visible)
             {
-                return ReadIssueText(row.PositionBox, row.RowIndex + 1, 1, StatsAnalysis.MaxPosition(lotteryCode));
+                return ResolvePositionFromDisplayBox(row.PositionBox, row.RowIndex, StatsAnalysis.MaxPosition(lotteryCode));
             }
             return row.RowIndex + 1;
         }
