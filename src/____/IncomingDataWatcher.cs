@@ -22,6 +22,7 @@ namespace LotteryMonitor
         private Timer _timer;
         private int _scanning;
         private volatile bool _pendingUpload;
+        private string _repeatText;
 
         public IncomingDataWatcher(string rootDir, Action onDataImported, Action<string> onStatus)
         {
@@ -72,6 +73,10 @@ namespace LotteryMonitor
             if (Interlocked.Exchange(ref _scanning, 1) == 1) return;
             try
             {
+                // 导入后立即触发的同步会改写同一状态栏，下一轮再报一次，让用户看得到
+                string repeat = _repeatText;
+                _repeatText = null;
+                if (repeat != null && _pendingUpload) Report(repeat);
                 string dir = ImportDir(_rootDir);
                 if (!Directory.Exists(dir)) return;
                 int taken = 0;
@@ -109,6 +114,7 @@ namespace LotteryMonitor
                     if (failed.Count > 0)
                         text += (text.Length > 0 ? "；" : "导入：") + "无法识别 " + string.Join("、", failed.ToArray()) + "（已移至 import\\failed）";
                     Report(text);
+                    if (taken > 0) _repeatText = text;
                 }
             }
             catch
