@@ -176,7 +176,7 @@ namespace LotteryMonitor
             }
             catch
             {
-                try { File.Delete(file); } catch { }
+                // 移不走的文件下一轮会再处理一次：合并与追加都不会重复写入
             }
         }
 
