@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 
 namespace LotteryMonitor
@@ -39,11 +40,7 @@ namespace LotteryMonitor
         private static readonly Color StatsFunctionQueryTabSaveBackColor = Color.FromArgb(20, 140, 100);
         private static readonly Color StatsFunctionQueryTabSaveHoverBackColor = Color.FromArgb(12, 118, 84);
 
-        private static readonly string[] SmartNumberDeductionTabKeys = new[]
-        {
-            "位置查询", "位置动态", "基线对照", "自动切换", "动态捕捉", "近期号码", "位置次数", "AI数据", "连号查询", "号码模式",
-            "方1", "方2", "方3", "方4", "方5", "方6", "方7", "方8"
-        };
+        private static readonly string[] SmartNumberDeductionTabKeys = SmartNumberDeductionStats.SchemeNames;
         private static readonly string[] SmartNumberDeductionTabLabels = SmartNumberDeductionTabKeys;
         private static readonly int[] SmartNumberDeductionTabWidths = new[] { 80, 80, 80, 80, 80, 80, 80, 80, 80, 80, 100, 100, 100, 100, 100, 100, 100, 100 };
         private static readonly Color[] SmartNumberPositionSchemeColors = new[]
@@ -95,7 +92,26 @@ namespace LotteryMonitor
             foreach (StatsRowUi r in section.Rows) if (IsActivePositionMappedBottomRow(r, section)) n++;
             return n;
         }
-        private string[] ResolvePositionQueryDisplay(List<DrawRecord> records, int position, string lotteryCode, int comboIndex) { return new string[10]; }
-        private static bool IsStableClientExecutable(string path) { return false; }
+        /// <summary>位置类查询的 10 格：号码查询（下方行为查询号码）按跟随/同现统计；位置动态按次数与遗漏加权；其余按位置热号。</summary>
+        private string[] ResolvePositionQueryDisplay(List<DrawRecord> records, int position, string lotteryCode, int comboIndex)
+        {
+            if (comboIndex == 0)
+                return CalcNumberQueryDisplay(records, position, lotteryCode, GetNumberQuerySimultaneousModeForQueryNum(position, lotteryCode));
+            if (comboIndex == 7)
+                return StatsAnalysis.CalcPositionHybridDisplay(records, position, lotteryCode);
+            return StatsAnalysis.CalcPositionHotDisplay(records, position, lotteryCode);
+        }
+
+        /// <summary>多开可用的客户端 exe：存在、非空，且不是 TryCleanupJunkClientExecutables 清理的 ._* / *cache* 残留。</summary>
+        private static bool IsStableClientExecutable(string path)
+        {
+            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return false;
+            string name = Path.GetFileName(path);
+            if (!name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
+                || name.StartsWith("._", StringComparison.Ordinal)
+                || name.IndexOf("cache", StringComparison.OrdinalIgnoreCase) >= 0)
+                return false;
+            try { return new FileInfo(path).Length > 0; } catch { return false; }
+        }
     }
 }

@@ -398,17 +398,17 @@ namespace LotteryMonitor
             {
                 _profileCombo.Items.Add(p.Name);
             }
+            if (_leftPanel != null && _listToggleBtn != null)
+            {
+                _leftPanel.Visible = _appSettings.ShowDrawListOnStartup;
+                _listToggleBtn.Text = _appSettings.ShowDrawListOnStartup ? "隐藏" : "显示";
+            }
             int selIdx = _profiles.FindIndex(delegate(ProfileConfig p) { return p.Name == _appSettings.SelectedProfile; });
             _usageSkipProfileTelemetry = true;
             _profileCombo.SelectedIndex = selIdx >= 0 ? selIdx : (_profiles.Count > 0 ? 0 : -1);
             _usageSkipProfileTelemetry = false;
             _autoRefreshBox.Checked = _appSettings.AutoRefresh;
             SyncSmartNumberCodeCountBox();
-            if (_leftPanel != null && _listToggleBtn != null)
-            {
-                _leftPanel.Visible = _appSettings.ShowDrawListOnStartup;
-                _listToggleBtn.Text = _appSettings.ShowDrawListOnStartup ? "隐藏" : "显示";
-            }
             ApplyAutoRefresh();
             ApplyFunctionQueryTabVisibilityAll();
             ApplyPersistedWindowLayout();
