@@ -22,12 +22,14 @@ namespace LotteryMonitor.Tests
 
         public BetEngineRun()
         {
-            Root = TestRoot.CreateAppRoot(Stub.Port, "skip_cloud_login", "true", "auto_refresh", "false");
+            // the draw sources point at a closed port, so that the engine sees only this test's draws
+            Root = TestRoot.CreateAppRoot(Stub.Port, "auto_refresh", "false", "domain", "\"127.0.0.1:1\"", "open_api_url", "\"http://127.0.0.1:1/api68\"");
             Draws = BetRecordTests.MakeDraws(3);
             using (var form = new MainForm())
             {
-                form.Show();
-                Application.DoEvents();
+                FormDriver.Show(form, null);
+                // on 位置次数查询 the 10th row shows its position as "0"
+                FormDriver.All(form).OfType<Button>().Single(b => b.Text == "位置次数查询").PerformClick();
                 var rows = (IEnumerable<StatsRowUi>)Call(form, "EnumerateDynamicFunctionRows");
                 StatsRowUi tenth = rows.First(r => r.RowIndex == 9);
                 Position10Box = tenth.PositionBox.Visible ? tenth.PositionBox.Text : "";

@@ -28,8 +28,8 @@ namespace LotteryMonitor.Tests
             string newest = WriteLocalDraws(root);
             using (MainForm form = new MainForm())
             {
-                Show(form, null);
-                var visible = All(form).Where(c => c.Visible).ToList();
+                FormDriver.Show(form, null);
+                var visible = FormDriver.All(form).Where(c => c.Visible).ToList();
                 foreach (string text in new[] { "刷新", "设置", "输出", "规则" })
                     Assert.Contains(visible, c => c is Button && c.Text == text);
                 Assert.Contains(visible, c => c is Button && (c.Text == "显示" || c.Text == "隐藏"));
@@ -39,7 +39,7 @@ namespace LotteryMonitor.Tests
                     Assert.Contains(visible, c => c is Button && c.Text == name);
 
                 ListView list = visible.OfType<ListView>().Single(l => l.Columns.Cast<ColumnHeader>().Any(h => h.Text == "赛道"));
-                Assert.True(PumpUntil(() => list.Items.Cast<ListViewItem>().Any(i => i.Text == newest)), "draw list lacks " + newest);
+                Assert.True(FormDriver.PumpUntil(() => list.Items.Cast<ListViewItem>().Any(i => i.Text == newest)), "draw list lacks " + newest);
 
                 form.Close();
             }
@@ -53,21 +53,21 @@ namespace LotteryMonitor.Tests
             string root = TestRoot.CreateAppRoot(_stub.Port, "auto_refresh", "false");
             using (MainForm form = new MainForm())
             {
-                Show(form, delegate(Form dlg)
+                FormDriver.Show(form, delegate(Form dlg)
                 {
                     if (dlg.Text != "设置" || !dlg.Visible) return;
                     dlg.Controls.OfType<TextBox>().Single(t => t.UseSystemPasswordChar).Text = "pw-7";
                     dlg.Controls.OfType<NumericUpDown>().Single().Value = 90;
-                    All(dlg).OfType<CheckBox>().Single(c => c.Text == "智能监控").Checked = false;
+                    FormDriver.All(dlg).OfType<CheckBox>().Single(c => c.Text == "智能监控").Checked = false;
                     dlg.Controls.OfType<Button>().Single(b => b.Text == "确定").PerformClick();
                 });
-                All(form).OfType<Button>().Single(b => b.Text == "设置").PerformClick();
+                FormDriver.All(form).OfType<Button>().Single(b => b.Text == "设置").PerformClick();
 
                 string json = File.ReadAllText(Path.Combine(root, "config", "config", "settings.json"), Encoding.UTF8);
                 Assert.Contains("\"admin_password\": \"pw-7\"", json);
                 Assert.Matches("\"name\": \"极速赛车\"[^}]*\"refresh_seconds\": 90", json);
                 Assert.Contains("\"function_query_tab_visible\": [true, true, true, true, true, true, true, true, true, true, true, true, true, true, false, true]", json);
-                Assert.DoesNotContain(All(form), c => c.Visible && c is Button && c.Text == "智能监控");
+                Assert.DoesNotContain(FormDriver.All(form), c => c.Visible && c is Button && c.Text == "智能监控");
                 form.Close();
             }
         }
@@ -88,47 +88,6 @@ namespace LotteryMonitor.Tests
             File.WriteAllText(Path.Combine(root, "data", "PK10JSC.db"),
                 RecordParser.BuildDbJson(new ProfileConfig { Name = "极速赛车", LotteryCode = "PK10JSC" }, draws, false), Encoding.UTF8);
             return draws[0].DrawNumber;
-        }
-
-        /// <summary>Shows the form (settings with auto_refresh off, so that only the start-up sync runs); a timer on the UI thread cancels every cloud login prompt and hands any other dialog to <paramref name="onDialog"/>.</summary>
-        private static void Show(MainForm form, Action<Form> onDialog)
-        {
-            var timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += delegate
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
-                {
-                    if (f is LoginForm) f.DialogResult = DialogResult.Cancel;
-                    else if (f != form && f.Modal && onDialog != null) onDialog(f);
-                }
-            };
-            form.FormClosed += delegate { timer.Dispose(); };
-            timer.Start();
-            form.Show();
-            // The start-up draw sync ends with a status that says how it went; closing before it ends would leave its worker posting to a closed form.
-            ToolStripItem status = form.Controls.OfType<StatusStrip>().Single().Items[0];
-            Assert.True(PumpUntil(() => status.Text.Contains("同步") && !status.Text.Contains("正在同步")), status.Text);
-        }
-
-        private static bool PumpUntil(Func<bool> done)
-        {
-            DateTime until = DateTime.Now.AddSeconds(30);
-            while (!done())
-            {
-                if (DateTime.Now > until) return false;
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-            return true;
-        }
-
-        private static IEnumerable<Control> All(Control parent)
-        {
-            foreach (Control c in parent.Controls)
-            {
-                yield return c;
-                foreach (Control d in All(c)) yield return d;
-            }
         }
     }
 }

@@ -302,13 +302,13 @@ namespace LotteryMonitor
             {
                 int min = StatsAnalysis.MinBallNumber(lotteryCode);
                 int max = StatsAnalysis.MaxBallNumber(lotteryCode);
-                int ballNum = ReadIssueText(row.PositionBox, n, min, max);
+                int ballNum = min == 0 ? ReadIssueText(row.PositionBox, n, min, max) : ResolvePositionFromDisplayBox(row.PositionBox, row.RowIndex, max);
                 display = ResolveNumberCountAggregateDisplay(ballNum, lotteryCode);
             }
             else if (IsPositionCountQueryComboIndex(tabIndex))
             {
                 int maxPos = StatsAnalysis.MaxPosition(lotteryCode);
-                int pos = ReadIssueText(row.PositionBox, n, 1, maxPos);
+                int pos = ResolvePositionFromDisplayBox(row.PositionBox, row.RowIndex, maxPos);
                 display = ResolvePositionCountAggregateDisplay(pos, lotteryCode);
             }
             else
