@@ -108,6 +108,11 @@ namespace LotteryMonitor.Tests
                     Assert.Equal("3", hide[i].Text);
                     Assert.Equal(3, numbers[i].Text.Length);
                 }
+                // the 10th row shows its position as "0" and counts position 10
+                StatsRowUi tenth = OutputWindowDriver.BottomRow(main, 9);
+                Assert.Equal("0", tenth.PositionBox.Text);
+                var position10 = (string[])OutputWindowDriver.Call(main, "ResolvePositionCountAggregateDisplay", 10, "PK10JSC");
+                Assert.Equal(position10, Enumerable.Range(0, 10).Select(c => (string)tenth.Grid.Rows[9].Cells[c].Value));
             }
             finally
             {
