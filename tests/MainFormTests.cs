@@ -72,6 +72,22 @@ namespace LotteryMonitor.Tests
             }
         }
 
+        [Fact]
+        public void RestartOnTheDynamicTabKeepsTheSavedKeyAndOptions()
+        {
+            string root = TestRoot.CreateAppRoot(_stub.Port, "auto_refresh", "false", "smart_ai_api_key", "\"sk-saved\"", "dynamic_continue_on_hit", "false");
+            string config = Path.Combine(root, "config", "config");
+            File.WriteAllText(Path.Combine(config, "stats_inputs.json"), "{\"profiles\":{\"极速赛车\":{\"fields\":{\"__combo_index__\":\"13\"}}}}", Encoding.UTF8);
+            using (MainForm form = new MainForm())
+            {
+                FormDriver.Show(form, null);
+                form.Close();
+            }
+            string json = File.ReadAllText(Path.Combine(config, "settings.json"), Encoding.UTF8);
+            Assert.Contains("\"smart_ai_api_key\": \"sk-saved\"", json);
+            Assert.Contains("\"dynamic_continue_on_hit\": false", json);
+        }
+
         /// <summary>Writes data/PK10JSC.db as the program writes it; returns the newest draw number (its time lies in the current 07:00 session).</summary>
         private static string WriteLocalDraws(string root)
         {

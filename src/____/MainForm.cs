@@ -17,7 +17,7 @@ namespace LotteryMonitor
     {
         private void SaveSettings()
         {
-            if (!File.Exists(_settingsPath) || _appSettings == null) return;
+            if (!File.Exists(_settingsPath) || _appSettings == null || !_statsInputsReady) return;
             CaptureDynamicRulePanelToSettings(_positionSection);
             var selected = CurrentProfile();
             if (selected != null) _appSettings.SelectedProfile = selected.Name;
