@@ -14,22 +14,11 @@ namespace LotteryMonitor
     /// <summary>全屏置顶的半透明遮罩（十字光标）：框出鼠标下的顶层窗口，左键选取，Esc 或右键取消。仅 Windows（user32）。</summary>
     internal sealed class WindowPickOverlay : Form
     {
-        private delegate bool EnumWindowsProc(IntPtr hWnd, IntPtr lParam);
-
         [StructLayout(LayoutKind.Sequential)]
         private struct Rect { public int Left, Top, Right, Bottom; }
 
         [DllImport("user32.dll")]
         internal static extern bool IsWindow(IntPtr hWnd);
-
-        [DllImport("user32.dll")]
-        private static extern bool EnumWindows(EnumWindowsProc lpEnumFunc, IntPtr lParam);
-
-        [DllImport("user32.dll")]
-        private static extern bool IsWindowVisible(IntPtr hWnd);
-
-        [DllImport("user32.dll")]
-        private static extern bool IsIconic(IntPtr hWnd);
 
         [DllImport("user32.dll")]
         private static extern bool GetWindowRect(IntPtr hWnd, out Rect rect);
@@ -113,9 +102,9 @@ namespace LotteryMonitor
             IntPtr self = Handle, found = IntPtr.Zero;
             try
             {
-                EnumWindows((hwnd, lParam) =>
+                Win32Native.EnumWindows((hwnd, lParam) =>
                 {
-                    if (hwnd == self || hwnd == _ownerHandle || !IsWindowVisible(hwnd) || IsIconic(hwnd)) return true;
+                    if (hwnd == self || hwnd == _ownerHandle || !Win32Native.IsWindowVisible(hwnd) || Win32Native.IsIconic(hwnd)) return true;
                     int cloaked;
                     if (DwmGetWindowAttribute(hwnd, 14, out cloaked, 4) == 0 && cloaked != 0) return true; // DWMWA_CLOAKED
                     Rect r;
