@@ -92,10 +92,7 @@ class Handler(BaseHTTPRequestHandler):
 def load_modules():
     import importlib
     for name in ("draws", "backend", "ai", "update"):
-        try:
-            MODULES.append(importlib.import_module(name))
-        except ImportError:
-            pass
+        MODULES.append(importlib.import_module(name))
 
 
 def main():
