@@ -22,8 +22,10 @@ namespace LotteryMonitor.Tests
 
         public BetEngineRun()
         {
-            // the draw sources point at a closed port, so that the engine sees only this test's draws
-            Root = TestRoot.CreateAppRoot(Stub.Port, "auto_refresh", "false", "domain", "\"127.0.0.1:1\"", "open_api_url", "\"http://127.0.0.1:1/api68\"");
+            // the draw sources point at a closed port, so that the engine sees only this test's draws; without the
+            // list-sticky pick (a background worker) the codes each draw is judged against don't depend on timing
+            Root = TestRoot.CreateAppRoot(Stub.Port, "domain", "\"127.0.0.1:1\"", "open_api_url", "\"http://127.0.0.1:1/api68\"",
+                "dynamic_list_scheme_stick_enabled", "false");
             Draws = BetRecordTests.MakeDraws(3);
             using (var form = new MainForm())
             {

@@ -57,7 +57,7 @@ namespace LotteryMonitor.Tests
                     DrawNumber = m.Groups[1].Value,
                     Numbers = m.Groups[2].Value.Split(',').ToList()
                 }).ToList();
-            string root = TestRoot.CreateAppRoot(_stub.Port, "auto_refresh", "false");
+            string root = TestRoot.CreateAppRoot(_stub.Port);
             new DrawRecordDatabase(root).MergeAndSave(new ProfileConfig { LotteryCode = "PK10JSC" }, draws.Skip(1));
             using (var form = new MainForm())
             {
@@ -72,7 +72,7 @@ namespace LotteryMonitor.Tests
         [Fact]
         public void SiteDownFallsBackToTheApi68Source()
         {
-            string root = TestRoot.CreateAppRoot(_stub.Port, "auto_refresh", "false", "domain", "\"127.0.0.1:1\"");
+            string root = TestRoot.CreateAppRoot(_stub.Port, "domain", "\"127.0.0.1:1\"");
             using (var form = new MainForm())
             {
                 string status = ForcedRefresh(form);
@@ -109,7 +109,7 @@ namespace LotteryMonitor.Tests
                     }
                     catch (Exception) { }
                 }) { IsBackground = true }.Start();
-                TestRoot.CreateAppRoot(port, "auto_refresh", "false");
+                TestRoot.CreateAppRoot(port);
                 using (var form = new MainForm())
                 {
                     Assert.Contains("429", ForcedRefresh(form));

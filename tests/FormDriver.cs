@@ -28,6 +28,20 @@ namespace LotteryMonitor.Tests
             // The start-up draw sync ends with a status that says how it went; closing before it ends would leave its worker posting to a closed form.
             ToolStripItem status = form.Controls.OfType<StatusStrip>().Single().Items[0];
             Assert.True(PumpUntil(() => status.Text.Contains("同步") && !status.Text.Contains("正在同步")), status.Text);
+            WaitIdle(form);
+        }
+
+        /// <summary>Pumps until no draw fetch of the form has been running for half a second.</summary>
+        public static void WaitIdle(MainForm form)
+        {
+            System.Reflection.FieldInfo busy = typeof(MainForm).GetField("_busy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            DateTime quietSince = DateTime.Now, until = DateTime.Now.AddSeconds(30);
+            while (DateTime.Now - quietSince < TimeSpan.FromMilliseconds(500) && DateTime.Now < until)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+                if ((bool)busy.GetValue(form)) quietSince = DateTime.Now;
+            }
         }
 
         public static bool PumpUntil(Func<bool> done)

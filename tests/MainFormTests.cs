@@ -24,7 +24,7 @@ namespace LotteryMonitor.Tests
         [Fact]
         public void StartsWithToolbarTabsAndTheLocalDrawsAndSavesOnClose()
         {
-            string root = TestRoot.CreateAppRoot(_stub.Port, "auto_refresh", "false");
+            string root = TestRoot.CreateAppRoot(_stub.Port);
             string newest = WriteLocalDraws(root);
             using (MainForm form = new MainForm())
             {
@@ -50,7 +50,7 @@ namespace LotteryMonitor.Tests
         [Fact]
         public void SettingsDialogOkWritesSettingsJsonAndHidesTheTab()
         {
-            string root = TestRoot.CreateAppRoot(_stub.Port, "auto_refresh", "false");
+            string root = TestRoot.CreateAppRoot(_stub.Port);
             using (MainForm form = new MainForm())
             {
                 FormDriver.Show(form, delegate(Form dlg)
@@ -75,7 +75,7 @@ namespace LotteryMonitor.Tests
         [Fact]
         public void RestartOnTheDynamicTabKeepsTheSavedKeyAndOptions()
         {
-            string root = TestRoot.CreateAppRoot(_stub.Port, "auto_refresh", "false", "smart_ai_api_key", "\"sk-saved\"", "dynamic_continue_on_hit", "false");
+            string root = TestRoot.CreateAppRoot(_stub.Port, "smart_ai_api_key", "\"sk-saved\"", "dynamic_continue_on_hit", "false");
             string config = Path.Combine(root, "config", "config");
             File.WriteAllText(Path.Combine(config, "stats_inputs.json"), "{\"profiles\":{\"极速赛车\":{\"fields\":{\"__combo_index__\":\"13\"}}}}", Encoding.UTF8);
             using (MainForm form = new MainForm())

@@ -343,7 +343,8 @@ namespace LotteryMonitor
             if (_cloudSyncStatusLabel == null || _cloudSyncStatusLabel.IsDisposed) return;
             if (InvokeRequired)
             {
-                BeginInvoke((Action<CloudSyncState, string>)OnCloudSyncStatusChanged, state, text);
+                try { BeginInvoke((Action<CloudSyncState, string>)OnCloudSyncStatusChanged, state, text); }
+                catch (InvalidOperationException) { }
                 return;
             }
             _cloudSyncStatusLabel.Text = text ?? "";

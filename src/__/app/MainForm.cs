@@ -708,6 +708,7 @@ namespace LotteryMonitor
                     List<DrawRecord> finalRecords = merged;
                     string finalError = remoteError;
                     bool finalSynced = syncedFromSite;
+                    if (IsDisposed) return;
                     BeginInvoke(new Action(delegate
                     {
                         _remoteRefreshPending = false;
