@@ -43,7 +43,7 @@ namespace LotteryMonitor.Tests
                 typeof(MainForm).GetField("_dynamicSharedLastProcessedDraw", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, Draws[1].DrawNumber);
                 Call(form, "AdvanceDynamicSharedSchemeState", Draws, Code);
                 LinesAfterReprocess = File.ReadAllLines(path, Encoding.UTF8);
-                form.Close();
+                FormDriver.Close(form);
             }
         }
 
@@ -198,7 +198,8 @@ namespace LotteryMonitor.Tests
                 watcher.Start();
                 watcher.Start();
                 DateTime until = DateTime.Now.AddSeconds(20);
-                while (Directory.GetFiles(import).Length > 0 && DateTime.Now < until) Thread.Sleep(100);
+                // the scan reports after it has moved the files
+                while ((Directory.GetFiles(import).Length > 0 || texts.Count == 0) && DateTime.Now < until) Thread.Sleep(100);
 
                 Assert.Equal(draws.Select(d => d.DrawNumber), new DrawRecordDatabase(root).Load("PK10JSC").Select(d => d.DrawNumber));
                 Assert.True(store.HasDraw("PK10JSC", draws[0].DrawNumber));

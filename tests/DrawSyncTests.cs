@@ -66,6 +66,7 @@ namespace LotteryMonitor.Tests
                 var records = new DrawRecordDatabase(root).Load("PK10JSC");
                 Assert.Equal(draws[0].Numbers, records.Single(r => r.DrawNumber == draws[0].DrawNumber).Numbers);
                 Assert.True(records.Count > 100, "full mode fetches the session so far");
+                FormDriver.Close(form);
             }
         }
 
@@ -80,6 +81,7 @@ namespace LotteryMonitor.Tests
                 var records = new DrawRecordDatabase(root).Load("PK10JSC");
                 Assert.NotEmpty(records);
                 Assert.All(records, r => Assert.Equal("1,2,3,4,5,6,7,8,9,10", string.Join(",", r.Numbers.Select(int.Parse).OrderBy(n => n))));
+                FormDriver.Close(form);
             }
         }
 
@@ -118,6 +120,7 @@ namespace LotteryMonitor.Tests
                     Assert.True(wait.Success, Status(form));
                     Assert.InRange(int.Parse(wait.Groups[1].Value), 61, 120);
                     Assert.Equal(2, hits);
+                    FormDriver.Close(form);
                 }
             }
         }

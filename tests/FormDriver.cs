@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LotteryMonitor.Tests
 {
-    /// <summary>Drives a shown MainForm from a test: answers the cloud login prompt with 取消 as a user would and pumps the UI thread.</summary>
+    /// <summary>Drives a MainForm from a test: answers the cloud login prompt with 取消 as a user would, pumps the UI thread and closes the form.</summary>
     internal static class FormDriver
     {
         /// <summary>Shows the form (settings with auto_refresh off, so that only the start-up sync runs); a timer on the UI thread cancels every cloud login prompt and hands any other dialog to <paramref name="onDialog"/>.</summary>
@@ -28,19 +28,41 @@ namespace LotteryMonitor.Tests
             // The start-up draw sync ends with a status that says how it went; closing before it ends would leave its worker posting to a closed form.
             ToolStripItem status = form.Controls.OfType<StatusStrip>().Single().Items[0];
             Assert.True(PumpUntil(() => status.Text.Contains("同步") && !status.Text.Contains("正在同步")), status.Text);
-            WaitIdle(form);
+            Settle();
         }
 
-        /// <summary>Pumps until no draw fetch of the form has been running for half a second.</summary>
-        public static void WaitIdle(MainForm form)
+        /// <summary>Closes the form as the program does (FormClosing saves and stops the cloud sync), then ends what only the end of the
+        /// process ends: its WinForms timers (licence check, heartbeat, AI deadline, …) and the import folder watcher. Before and after,
+        /// waits until the workers it started (draw fetch, list-sticky pick, AI requests, …) have ended and their results have reached
+        /// the UI thread: every MainForm has the test assembly folder as root dir, so a late result would write into the next test's root.</summary>
+        public static void Close(MainForm form)
         {
-            System.Reflection.FieldInfo busy = typeof(MainForm).GetField("_busy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            DateTime quietSince = DateTime.Now, until = DateTime.Now.AddSeconds(30);
-            while (DateTime.Now - quietSince < TimeSpan.FromMilliseconds(500) && DateTime.Now < until)
+            Settle();
+            form.Close();
+            foreach (System.Reflection.FieldInfo field in typeof(MainForm).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
             {
+                object value = field.GetValue(form);
+                if (value is System.Windows.Forms.Timer) ((System.Windows.Forms.Timer)value).Dispose();
+                if (value is IncomingDataWatcher) ((IncomingDataWatcher)value).Stop();
+            }
+            form.Dispose();
+            Settle();
+        }
+
+        /// <summary>Pumps the UI thread until no thread-pool worker has been busy for 200 ms, so that every worker has ended and its result
+        /// has reached the UI thread (fails after 30 s).</summary>
+        public static void Settle()
+        {
+            DateTime quietSince = DateTime.Now, until = DateTime.Now.AddSeconds(30);
+            while (DateTime.Now - quietSince < TimeSpan.FromMilliseconds(200))
+            {
+                Assert.True(DateTime.Now < until, "thread-pool workers still busy after 30 s");
                 Application.DoEvents();
                 Thread.Sleep(20);
-                if ((bool)busy.GetValue(form)) quietSince = DateTime.Now;
+                int available, io, max;
+                ThreadPool.GetAvailableThreads(out available, out io);
+                ThreadPool.GetMaxThreads(out max, out io);
+                if (available < max) quietSince = DateTime.Now;
             }
         }
 

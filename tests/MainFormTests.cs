@@ -41,7 +41,7 @@ namespace LotteryMonitor.Tests
                 ListView list = visible.OfType<ListView>().Single(l => l.Columns.Cast<ColumnHeader>().Any(h => h.Text == "赛道"));
                 Assert.True(FormDriver.PumpUntil(() => list.Items.Cast<ListViewItem>().Any(i => i.Text == newest)), "draw list lacks " + newest);
 
-                form.Close();
+                FormDriver.Close(form);
             }
             Assert.True(File.Exists(Path.Combine(root, "config", "config", "stats_inputs.json")));
             Assert.Contains("\"window_geometry\"", File.ReadAllText(Path.Combine(root, "config", "config", "settings.json"), Encoding.UTF8));
@@ -68,7 +68,7 @@ namespace LotteryMonitor.Tests
                 Assert.Matches("\"name\": \"极速赛车\"[^}]*\"refresh_seconds\": 90", json);
                 Assert.Contains("\"function_query_tab_visible\": [true, true, true, true, true, true, true, true, true, true, true, true, true, true, false, true]", json);
                 Assert.DoesNotContain(FormDriver.All(form), c => c.Visible && c is Button && c.Text == "智能监控");
-                form.Close();
+                FormDriver.Close(form);
             }
         }
 
@@ -81,7 +81,7 @@ namespace LotteryMonitor.Tests
             using (MainForm form = new MainForm())
             {
                 FormDriver.Show(form, null);
-                form.Close();
+                FormDriver.Close(form);
             }
             string json = File.ReadAllText(Path.Combine(config, "settings.json"), Encoding.UTF8);
             Assert.Contains("\"smart_ai_api_key\": \"sk-saved\"", json);

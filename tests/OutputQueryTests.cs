@@ -20,6 +20,7 @@ namespace LotteryMonitor.Tests
             Assert.NotEqual(IntPtr.Zero, main.Handle);
             Call(main, "OnLoad", EventArgs.Empty);
             Call(main, "RefreshData", false);
+            FormDriver.Settle();
             return main;
         }
 
@@ -117,7 +118,7 @@ namespace LotteryMonitor.Tests
             finally
             {
                 if (forms != null) foreach (OutputQueryForm f in forms) f?.Dispose();
-                main.Dispose();
+                FormDriver.Close(main);
             }
         }
 

@@ -95,6 +95,7 @@ namespace LotteryMonitor.Tests
                     Call(form, "RefreshSmartAiRowsForCacheKey", (string)args[3]);
                     Assert.Equal(cached.GridCells[0], row.Grid.Rows[row.RowIndex].Cells[0].Value);
                 }
+                FormDriver.Close(form);
             }
         }
 
@@ -106,7 +107,7 @@ namespace LotteryMonitor.Tests
                 var section = (StatsSectionUi)Get(form, "_positionSection");
                 Call(form, "ApplyFunctionQueryTabIndex", section, 13);
                 section.DynamicAiControlAllBox.Checked = true; // AI每期微调8码: the codes go into the rows
-                Pump(() => !(bool)Get(form, "_dynamicAiRanking"), "rank busy");
+                FormDriver.Settle(); // the rank the box starts
                 Set(form, "_dynamicLastAiRankResult", null);
                 Call(form, "StartDynamicAiSchemeRank", false, false);
                 Pump(() => Get(form, "_dynamicLastAiRankResult") != null, "no rank result");
@@ -125,6 +126,7 @@ namespace LotteryMonitor.Tests
                 // on screen the 10th row's position box reads "0"; its codes are those of 第10名
                 var tenth = new StatsRowUi { Mode = StatsRowMode.Function, RowIndex = 9, PositionBox = new TextBox { Text = "0" } };
                 Assert.Equal(10, (int)Call(form, "ResolveDynamicRowPosition", tenth, "PK10JSC"));
+                FormDriver.Close(form);
             }
         }
 
@@ -165,10 +167,11 @@ namespace LotteryMonitor.Tests
 
                 Click(start);
                 Assert.Equal("开始", start.Text);
+                FormDriver.Close(form);
             }
         }
 
-        /// <summary>MainForm on a fresh app root (settings pointed at the stand-in, 60 draws in data/PK10JSC.db), loaded without being shown.</summary>
+        /// <summary>MainForm on a fresh app root (settings pointed at the stand-in, 60 draws in data/PK10JSC.db), loaded without being shown; close it with FormDriver.Close.</summary>
         private MainForm OpenForm(params string[] settings)
         {
             string root = TestRoot.CreateAppRoot(_stub.Port, settings);
@@ -178,6 +181,8 @@ namespace LotteryMonitor.Tests
             var form = new MainForm();
             IntPtr handle = form.Handle;
             Call(form, "OnLoad", EventArgs.Empty);
+            // the load starts workers (list-sticky pick, …) whose late results would refresh the rows through the licence gate
+            FormDriver.Settle();
             return form;
         }
 

@@ -101,6 +101,7 @@ namespace LotteryMonitor.Tests
                 StatsRowUi r4 = OutputWindowDriver.BottomRow(main, 3);
                 Assert.Equal("45678901", r4.HiddenNumbersBox.Text);
                 Assert.Equal(1, r4.DynamicMissStreak);
+                FormDriver.Close(main);
             }
         }
     }
