@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -145,6 +146,28 @@ namespace LotteryMonitor
                 else if (c == close && --depth == 0) return i;
             }
             return -1;
+        }
+
+        /// <summary>"key": [ {…}, {…} ] 中每个对象的原文（全文第一次出现的该键）；没有时返回空列表。</summary>
+        public static List<string> GetObjectsInArray(string json, string key)
+        {
+            var objects = new List<string>();
+            if (string.IsNullOrEmpty(json)) return objects;
+            Match m = Regex.Match(json, "\"" + Regex.Escape(key) + "\"\\s*:\\s*\\[");
+            if (!m.Success) return objects;
+            int close = FindMatchingBracket(json, m.Index + m.Length - 1);
+            if (close < 0) return objects;
+            int pos = m.Index + m.Length;
+            while (true)
+            {
+                int start = json.IndexOf('{', pos);
+                if (start < 0 || start > close) break;
+                int end = FindMatchingBrace(json, start);
+                if (end < 0) break;
+                objects.Add(json.Substring(start, end - start + 1));
+                pos = end + 1;
+            }
+            return objects;
         }
 
         public static void UpsertStringField(ref string json, string key, string value, string insertAfterKey)

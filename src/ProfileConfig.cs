@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text.RegularExpressions;
 
 namespace LotteryMonitor
 {
@@ -16,21 +15,8 @@ namespace LotteryMonitor
         public static List<ProfileConfig> LoadAll(string settingsJson)
         {
             var list = new List<ProfileConfig>();
-            if (string.IsNullOrEmpty(settingsJson)) return list;
-            Match key = Regex.Match(settingsJson, "\"profiles\"\\s*:\\s*\\[");
-            if (!key.Success) return list;
-            int open = key.Index + key.Length - 1;
-            int close = JsonHelper.FindMatchingBracket(settingsJson, open);
-            if (close < 0) return list;
-            int pos = open + 1;
-            while (true)
+            foreach (string obj in JsonHelper.GetObjectsInArray(settingsJson, "profiles"))
             {
-                int start = settingsJson.IndexOf('{', pos);
-                if (start < 0 || start > close) break;
-                int end = JsonHelper.FindMatchingBrace(settingsJson, start);
-                if (end < 0) break;
-                pos = end + 1;
-                string obj = settingsJson.Substring(start, end - start + 1);
                 var p = new ProfileConfig
                 {
                     Name = JsonHelper.GetString(obj, "name", "").Trim(),

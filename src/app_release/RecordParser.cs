@@ -18,22 +18,10 @@ namespace LotteryMonitor
             var list = new List<DrawRecord>();
             try
             {
-                if (string.IsNullOrWhiteSpace(json)) return list;
-                Match key = Regex.Match(json, "\"records\"\\s*:\\s*\\[");
-                if (!key.Success) return list;
-                int open = key.Index + key.Length - 1;
-                int close = JsonHelper.FindMatchingBracket(json, open);
-                if (close < 0) return list;
                 var seen = new HashSet<string>();
-                int pos = open + 1;
-                while (true)
+                foreach (string obj in JsonHelper.GetObjectsInArray(json, "records"))
                 {
-                    int start = json.IndexOf('{', pos);
-                    if (start < 0 || start > close) break;
-                    int end = JsonHelper.FindMatchingBrace(json, start);
-                    if (end < 0) break;
-                    pos = end + 1;
-                    DrawRecord r = ParseRecord(json.Substring(start, end - start + 1));
+                    DrawRecord r = ParseRecord(obj);
                     if (r != null && seen.Add(r.DrawNumber)) list.Add(r);
                 }
             }
