@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -48,16 +47,6 @@ namespace LotteryMonitor.Tests
 
         private static bool Seen(List<string> states, string text) { lock (states) return states.Contains(text); }
 
-        private static T Field<T>(object target, string name)
-        {
-            return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
-        }
-
-        private static object Call(object target, string name, params object[] args)
-        {
-            return target.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
-        }
-
         [Fact]
         public void LoginForm_RegistersLogsInAndShowsTheServersMessageForAWrongPassword()
         {
@@ -71,14 +60,14 @@ namespace LotteryMonitor.Tests
             {
                 var form = new LoginForm(service, settings, root);
                 form.Show();
-                Field<TextBox>(form, "_userBox").Text = user;
-                Field<TextBox>(form, "_passBox").Text = password;
+                FormDriver.Get<TextBox>(form, "_userBox").Text = user;
+                FormDriver.Get<TextBox>(form, "_passBox").Text = password;
                 form.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
                 return form;
             };
 
             using (var form = open("注册", "pw-1"))
-                WaitFor(() => Field<Label>(form, "_hintLabel").Text == "注册成功，请登录；需后台激活后才能使用", "register");
+                WaitFor(() => FormDriver.Get<Label>(form, "_hintLabel").Text == "注册成功，请登录；需后台激活后才能使用", "register");
 
             var login = open("登录", "pw-1");
             WaitFor(() => login.IsDisposed, "the login form to close");
@@ -93,7 +82,7 @@ namespace LotteryMonitor.Tests
             Assert.False(Directory.Exists(Path.Combine(_stub.StateDir, "sync", user)));
 
             using (var form = open("登录", "wrong"))
-                WaitFor(() => Field<Label>(form, "_hintLabel").Text == "用户名或密码错误", "the server's message");
+                WaitFor(() => FormDriver.Get<Label>(form, "_hintLabel").Text == "用户名或密码错误", "the server's message");
 
             service.Logout();
             Assert.False(AuthSession.Load(root).IsLoggedIn);
@@ -135,9 +124,9 @@ namespace LotteryMonitor.Tests
                 Assert.True(client.Ping(out pingError), pingError);
                 var cursor = SyncCursor.Load(root);
                 var args = new object[] { client, cursor, null };
-                bool settingsSent = (bool)Call(service, "SyncSettings", args);
+                bool settingsSent = (bool)FormDriver.Call(service, "SyncSettings", args);
                 foreach (string step in new[] { "SyncDraws", "SyncBetRecords", "SyncDecisions", "SyncRuntime" })
-                    Call(service, step, client, cursor, "PK10JSC");
+                    FormDriver.Call(service, step, client, cursor, "PK10JSC");
                 cursor.Save(root);
                 return settingsSent;
             };

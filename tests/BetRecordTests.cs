@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -32,24 +31,19 @@ namespace LotteryMonitor.Tests
                 FormDriver.Show(form, null);
                 // on 位置次数查询 the 10th row shows its position as "0"
                 FormDriver.All(form).OfType<Button>().Single(b => b.Text == "位置次数查询").PerformClick();
-                var rows = (IEnumerable<StatsRowUi>)Call(form, "EnumerateDynamicFunctionRows");
+                var rows = (IEnumerable<StatsRowUi>)FormDriver.Call(form, "EnumerateDynamicFunctionRows");
                 StatsRowUi tenth = rows.First(r => r.RowIndex == 9);
                 Position10Box = tenth.PositionBox.Visible ? tenth.PositionBox.Text : "";
                 for (int n = 1; n <= 3; n++)
-                    Call(form, "AdvanceDynamicSharedSchemeState", Draws.Skip(3 - n).ToList(), Code);
+                    FormDriver.Call(form, "AdvanceDynamicSharedSchemeState", Draws.Skip(3 - n).ToList(), Code);
                 string path = BetRecordStore.GetFilePath(Root, Code);
                 Lines = File.ReadAllLines(path, Encoding.UTF8);
                 // a catch-up run that goes over the newest draw again (e.g. older runtime state after a crash)
-                typeof(MainForm).GetField("_dynamicSharedLastProcessedDraw", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, Draws[1].DrawNumber);
-                Call(form, "AdvanceDynamicSharedSchemeState", Draws, Code);
+                FormDriver.Set(form, "_dynamicSharedLastProcessedDraw", Draws[1].DrawNumber);
+                FormDriver.Call(form, "AdvanceDynamicSharedSchemeState", Draws, Code);
                 LinesAfterReprocess = File.ReadAllLines(path, Encoding.UTF8);
                 FormDriver.Close(form);
             }
-        }
-
-        private static object Call(MainForm form, string method, params object[] args)
-        {
-            return typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
         }
 
         public void Dispose() { Stub.Dispose(); }

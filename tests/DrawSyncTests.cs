@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -21,22 +20,17 @@ namespace LotteryMonitor.Tests
             _stub = stub;
         }
 
-        private static object Call(MainForm form, string method, params object[] args)
-        {
-            return typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
-        }
-
         private static string Status(MainForm form)
         {
-            return ((ToolStripStatusLabel)typeof(MainForm).GetField("_statusLabel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form)).Text;
+            return FormDriver.Get<ToolStripStatusLabel>(form, "_statusLabel").Text;
         }
 
         /// <summary>Loads the settings as the Load handler does, presses 刷新 and waits for the worker's result on the UI thread.</summary>
         private static string ForcedRefresh(MainForm form)
         {
             IntPtr handle = form.Handle;
-            Call(form, "LoadSettings");
-            Call(form, "RefreshData", true);
+            FormDriver.Call(form, "LoadSettings");
+            FormDriver.Call(form, "RefreshData", true);
             var watch = Stopwatch.StartNew();
             while (Status(form).Contains("正在同步") && watch.Elapsed < TimeSpan.FromSeconds(30))
             {
@@ -115,7 +109,7 @@ namespace LotteryMonitor.Tests
                 using (var form = new MainForm())
                 {
                     Assert.Contains("429", ForcedRefresh(form));
-                    Call(form, "RefreshData", false);
+                    FormDriver.Call(form, "RefreshData", false);
                     Match wait = Regex.Match(Status(form), "退避中\\((\\d+)秒，防封IP\\)");
                     Assert.True(wait.Success, Status(form));
                     Assert.InRange(int.Parse(wait.Groups[1].Value), 61, 120);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -39,7 +40,7 @@ namespace LotteryMonitor.Tests
         {
             Settle();
             form.Close();
-            foreach (System.Reflection.FieldInfo field in typeof(MainForm).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
+            foreach (FieldInfo field in typeof(MainForm).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
             {
                 object value = field.GetValue(form);
                 if (value is System.Windows.Forms.Timer) ((System.Windows.Forms.Timer)value).Dispose();
@@ -64,6 +65,36 @@ namespace LotteryMonitor.Tests
                 ThreadPool.GetMaxThreads(out max, out io);
                 if (available < max) quietSince = DateTime.Now;
             }
+        }
+
+        private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static
+            | BindingFlags.Public | BindingFlags.NonPublic;
+
+        /// <summary>A private field of the program's object, as the tests read the program's own state.</summary>
+        public static T Get<T>(object target, string field)
+        {
+            return (T)target.GetType().GetField(field, Any).GetValue(target);
+        }
+
+        public static void Set(object target, string field, object value)
+        {
+            target.GetType().GetField(field, Any).SetValue(target, value);
+        }
+
+        /// <summary>Calls the program's own (private) method by name and arity, searching base types too.</summary>
+        public static object Call(object target, string method, params object[] args)
+        {
+            for (Type t = target as Type ?? target.GetType(); t != null; t = t.BaseType)
+                foreach (MethodInfo m in t.GetMethods(Any))
+                    if (m.Name == method && m.GetParameters().Length == args.Length)
+                        return m.Invoke(m.IsStatic ? null : target, args);
+            throw new MissingMethodException(method);
+        }
+
+        /// <summary>Raises the control's Click / DoubleClick handlers (PerformClick does nothing on a form that is not shown).</summary>
+        public static void Raise(Control control, string onEvent)
+        {
+            typeof(Control).GetMethod(onEvent, Any).Invoke(control, new object[] { EventArgs.Empty });
         }
 
         public static bool PumpUntil(Func<bool> done)

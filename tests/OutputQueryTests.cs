@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -10,7 +9,6 @@ namespace LotteryMonitor.Tests
     /// <summary>Starts MainForm on a test root with 80 draws of the last ~100 minutes, as the program loads them (Load handler, then 刷新 from the local database), without showing it.</summary>
     internal static class OutputWindowDriver
     {
-        private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
         public static MainForm Start(int port)
         {
@@ -18,8 +16,8 @@ namespace LotteryMonitor.Tests
             for (int i = 80; i >= 1; i--) SaveDraw(i);
             var main = new MainForm();
             Assert.NotEqual(IntPtr.Zero, main.Handle);
-            Call(main, "OnLoad", EventArgs.Empty);
-            Call(main, "RefreshData", false);
+            FormDriver.Call(main, "OnLoad", EventArgs.Empty);
+            FormDriver.Call(main, "RefreshData", false);
             FormDriver.Settle();
             return main;
         }
@@ -35,35 +33,15 @@ namespace LotteryMonitor.Tests
             new DrawRecordDatabase(AppDomain.CurrentDomain.BaseDirectory).MergeAndSave(new ProfileConfig { Name = "极速赛车", LotteryCode = "PK10JSC" }, new[] { r });
         }
 
-        public static T Get<T>(object target, string field)
-        {
-            return (T)target.GetType().GetField(field, Any).GetValue(target);
-        }
-
-        public static object Call(object target, string method, params object[] args)
-        {
-            for (Type t = target as Type ?? target.GetType(); t != null; t = t.BaseType)
-                foreach (MethodInfo m in t.GetMethods(Any))
-                    if (m.Name == method && m.GetParameters().Length == args.Length)
-                        return m.Invoke(m.IsStatic ? null : target, args);
-            throw new MissingMethodException(method);
-        }
-
-        /// <summary>Raises the control's Click / DoubleClick handlers (PerformClick does nothing on a form that is not shown).</summary>
-        public static void Raise(Control control, string onEvent)
-        {
-            typeof(Control).GetMethod(onEvent, Any).Invoke(control, new object[] { EventArgs.Empty });
-        }
-
         public static StatsRowUi BottomRow(MainForm main, int rowIndex)
         {
-            StatsSectionUi section = Get<StatsSectionUi>(main, "_positionSection");
+            StatsSectionUi section = FormDriver.Get<StatsSectionUi>(main, "_positionSection");
             return section.Rows.First(r => r.Mode == StatsRowMode.Function && r.Grid == section.SecondGrid && r.RowIndex == rowIndex);
         }
 
         public static void SelectTab(MainForm main, int tab)
         {
-            Raise(Get<StatsSectionUi>(main, "_positionSection").FunctionQueryTabHeaders[tab], "OnClick");
+            FormDriver.Raise(FormDriver.Get<StatsSectionUi>(main, "_positionSection").FunctionQueryTabHeaders[tab], "OnClick");
         }
     }
 
@@ -79,17 +57,17 @@ namespace LotteryMonitor.Tests
             OutputQueryForm[] forms = null;
             try
             {
-                OutputWindowDriver.Raise(OutputWindowDriver.Get<Button>(main, "_outputBtn"), "OnClick");
-                forms = OutputWindowDriver.Get<OutputQueryForm[]>(main, "_outputQueryForms");
+                FormDriver.Raise(FormDriver.Get<Button>(main, "_outputBtn"), "OnClick");
+                forms = FormDriver.Get<OutputQueryForm[]>(main, "_outputQueryForms");
                 Assert.Equal(new[] { "查询条件1 - 位置次数查询", "查询条件2 - 位追切换", "查询条件3 - 位置查询" }, forms.Select(f => f.Text));
                 Assert.All(forms, f => Assert.True(f.Visible));
 
                 OutputWindowDriver.SaveDraw(0);
-                OutputWindowDriver.Call(main, "RefreshData", false);
+                FormDriver.Call(main, "RefreshData", false);
                 OutputQueryForm w1 = forms[0];
-                TextBox[] hide = OutputWindowDriver.Get<TextBox[]>(w1, "_hideCountBoxes");
-                TextBox[] sorted = OutputWindowDriver.Get<TextBox[]>(w1, "_sortedBoxes");
-                TextBox[] numbers = OutputWindowDriver.Get<TextBox[]>(w1, "_numbersBoxes");
+                TextBox[] hide = FormDriver.Get<TextBox[]>(w1, "_hideCountBoxes");
+                TextBox[] sorted = FormDriver.Get<TextBox[]>(w1, "_sortedBoxes");
+                TextBox[] numbers = FormDriver.Get<TextBox[]>(w1, "_numbersBoxes");
                 OutputWindowDriver.SelectTab(main, 3);
                 StatsRowUi row = OutputWindowDriver.BottomRow(main, 0);
                 Assert.Equal(row.HideCountBox.Text, hide[0].Text);
@@ -102,7 +80,7 @@ namespace LotteryMonitor.Tests
                 Assert.Equal(row.HiddenNumbersBox.Text, numbers[0].Text);
                 Assert.Equal(row.SortedNumbersBox.Text, sorted[0].Text);
 
-                OutputWindowDriver.Raise(hide[0], "OnDoubleClick");
+                FormDriver.Raise(hide[0], "OnDoubleClick");
                 for (int i = 1; i < 10; i++)
                 {
                     Assert.Equal("3", OutputWindowDriver.BottomRow(main, i).HideCountBox.Text);
@@ -112,7 +90,7 @@ namespace LotteryMonitor.Tests
                 // the 10th row shows its position as "0" and counts position 10
                 StatsRowUi tenth = OutputWindowDriver.BottomRow(main, 9);
                 Assert.Equal("0", tenth.PositionBox.Text);
-                var position10 = (string[])OutputWindowDriver.Call(main, "ResolvePositionCountAggregateDisplay", 10, "PK10JSC");
+                var position10 = (string[])FormDriver.Call(main, "ResolvePositionCountAggregateDisplay", 10, "PK10JSC");
                 Assert.Equal(position10, Enumerable.Range(0, 10).Select(c => (string)tenth.Grid.Rows[9].Cells[c].Value));
             }
             finally
@@ -133,7 +111,7 @@ namespace LotteryMonitor.Tests
                 form.UpdateRowNumbers(0, "6", "1234", "567890");
                 form.UpdateRowNumbers(10, "6", "", "");
                 Assert.Empty(raised);
-                TextBox[] hide = OutputWindowDriver.Get<TextBox[]>(form, "_hideCountBoxes");
+                TextBox[] hide = FormDriver.Get<TextBox[]>(form, "_hideCountBoxes");
                 Assert.Equal("6", hide[0].Text);
                 Assert.Equal("", hide[9].Text);
                 hide[4].Text = "2";

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -78,21 +77,21 @@ namespace LotteryMonitor.Tests
         {
             using (MainForm form = OpenForm("smart_ai_api_key", "\"" + Key + "\""))
             {
-                var section = (StatsSectionUi)Get(form, "_positionSection");
-                Call(form, "ApplyFunctionQueryTabIndex", section, 9);
-                Call(form, "StartSmartAiPredict");
+                var section = FormDriver.Get<StatsSectionUi>(form, "_positionSection");
+                FormDriver.Call(form, "ApplyFunctionQueryTabIndex", section, 9);
+                FormDriver.Call(form, "StartSmartAiPredict");
                 Pump(() => Status(form).StartsWith("智能AI下期号码推演完成"), "status: " + Status(form));
 
-                var cache = (Dictionary<string, SmartAiPredictResult>)Get(form, "_smartAiCache");
-                var records = (List<DrawRecord>)Call(form, "GetStatsQueryRecords");
+                var cache = FormDriver.Get<Dictionary<string, SmartAiPredictResult>>(form, "_smartAiCache");
+                var records = (List<DrawRecord>)FormDriver.Call(form, "GetStatsQueryRecords");
                 foreach (StatsRowUi row in BottomRows(section))
                 {
                     var args = new object[] { row, "PK10JSC", records, null };
-                    Assert.True((bool)Call(form, "TryGetSmartAiRowCacheKey", args));
+                    Assert.True((bool)FormDriver.Call(form, "TryGetSmartAiRowCacheKey", args));
                     SmartAiPredictResult cached = cache[(string)args[3]];
                     Assert.True(cached.Ok && !cached.LocalFallback, cached.Error);
                     Assert.Equal("--", row.Grid.Rows[row.RowIndex].Cells[0].Value);
-                    Call(form, "RefreshSmartAiRowsForCacheKey", (string)args[3]);
+                    FormDriver.Call(form, "RefreshSmartAiRowsForCacheKey", (string)args[3]);
                     Assert.Equal(cached.GridCells[0], row.Grid.Rows[row.RowIndex].Cells[0].Value);
                 }
                 FormDriver.Close(form);
@@ -104,18 +103,18 @@ namespace LotteryMonitor.Tests
         {
             using (MainForm form = OpenForm("smart_ai_api_key", "\"" + Key + "\""))
             {
-                var section = (StatsSectionUi)Get(form, "_positionSection");
-                Call(form, "ApplyFunctionQueryTabIndex", section, 13);
+                var section = FormDriver.Get<StatsSectionUi>(form, "_positionSection");
+                FormDriver.Call(form, "ApplyFunctionQueryTabIndex", section, 13);
                 section.DynamicAiControlAllBox.Checked = true; // AI每期微调8码: the codes go into the rows
                 FormDriver.Settle(); // the rank the box starts
-                Set(form, "_dynamicLastAiRankResult", null);
-                Call(form, "StartDynamicAiSchemeRank", false, false);
-                Pump(() => Get(form, "_dynamicLastAiRankResult") != null, "no rank result");
+                FormDriver.Set(form, "_dynamicLastAiRankResult", null);
+                FormDriver.Call(form, "StartDynamicAiSchemeRank", false, false);
+                Pump(() => FormDriver.Get<object>(form, "_dynamicLastAiRankResult") != null, "no rank result");
 
-                var result = (SmartAiDynamicRankResult)Get(form, "_dynamicLastAiRankResult");
+                var result = FormDriver.Get<SmartAiDynamicRankResult>(form, "_dynamicLastAiRankResult");
                 Assert.True(result.UsedAi, result.Error);
                 Assert.Equal(10, result.PositionCodes.Count);
-                var applied = (Dictionary<int, string>)Get(form, "_dynamicAiPositionCodes");
+                var applied = FormDriver.Get<Dictionary<int, string>>(form, "_dynamicAiPositionCodes");
                 foreach (StatsRowUi row in BottomRows(section))
                 {
                     string codes = result.PositionCodes[row.RowIndex + 1];
@@ -125,7 +124,7 @@ namespace LotteryMonitor.Tests
                 }
                 // on screen the 10th row's position box reads "0"; its codes are those of 第10名
                 var tenth = new StatsRowUi { Mode = StatsRowMode.Function, RowIndex = 9, PositionBox = new TextBox { Text = "0" } };
-                Assert.Equal(10, (int)Call(form, "ResolveDynamicRowPosition", tenth, "PK10JSC"));
+                Assert.Equal(10, (int)FormDriver.Call(form, "ResolveDynamicRowPosition", tenth, "PK10JSC"));
                 FormDriver.Close(form);
             }
         }
@@ -135,37 +134,37 @@ namespace LotteryMonitor.Tests
         {
             using (MainForm form = OpenForm("ui_dynamic_capture_only", "true"))
             {
-                var start = (Button)Get(form, "_aiCaptureOnlyStartStopBtn");
-                Click(start);
+                var start = FormDriver.Get<Button>(form, "_aiCaptureOnlyStartStopBtn");
+                FormDriver.Raise(start, "OnClick");
                 Assert.Equal("请先填写并验证AI密钥", Status(form));
 
-                Call(form, "BeginAiCaptureOnlyKeyValidation", "sk-unknown");
+                FormDriver.Call(form, "BeginAiCaptureOnlyKeyValidation", "sk-unknown");
                 Pump(() => Status(form).StartsWith("AI密钥验证失败"), "status: " + Status(form));
-                Call(form, "BeginAiCaptureOnlyKeyValidation", Key);
-                Pump(() => (bool)Get(form, "_smartAiKeyVerified"), "key not verified");
-                Assert.Equal(Key, ((TextBox)Get(form, "_aiCaptureOnlyKeyBox")).Text);
+                FormDriver.Call(form, "BeginAiCaptureOnlyKeyValidation", Key);
+                Pump(() => FormDriver.Get<bool>(form, "_smartAiKeyVerified"), "key not verified");
+                Assert.Equal(Key, (FormDriver.Get<TextBox>(form, "_aiCaptureOnlyKeyBox")).Text);
 
-                Click(start);
+                FormDriver.Raise(start, "OnClick");
                 Assert.Equal("停止", start.Text);
                 var balls = new List<int>[10];
                 Pump(() => Enumerable.Range(1, 10).All(p =>
                 {
                     var args = new object[] { p, null };
-                    bool ok = (bool)Call(form, "TryGetAiCaptureOnlyPredictBalls", args);
+                    bool ok = (bool)FormDriver.Call(form, "TryGetAiCaptureOnlyPredictBalls", args);
                     balls[p - 1] = (List<int>)args[1];
                     return ok;
                 }), "round not finished");
 
                 // rows are refreshed through the licence gate; reach them from behind it, as UpdateStatsRow does when allowed
-                var section = (StatsSectionUi)Get(form, "_positionSection");
-                var records = (List<DrawRecord>)Call(form, "GetStatsQueryRecords");
+                var section = FormDriver.Get<StatsSectionUi>(form, "_positionSection");
+                var records = (List<DrawRecord>)FormDriver.Call(form, "GetStatsQueryRecords");
                 foreach (StatsRowUi row in BottomRows(section))
-                    Call(form, "UpdateSmartNumberStatsRow", row, row.Grid, records, "PK10JSC");
-                var labels = (Label[])Get(form, "_aiCaptureOnlyPosValueLabels");
+                    FormDriver.Call(form, "UpdateSmartNumberStatsRow", row, row.Grid, records, "PK10JSC");
+                var labels = FormDriver.Get<Label[]>(form, "_aiCaptureOnlyPosValueLabels");
                 for (int i = 0; i < 10; i++)
                     Assert.Equal(string.Concat(balls[i].Take(8).Select(b => b % 10)), labels[i].Text);
 
-                Click(start);
+                FormDriver.Raise(start, "OnClick");
                 Assert.Equal("开始", start.Text);
                 FormDriver.Close(form);
             }
@@ -180,7 +179,7 @@ namespace LotteryMonitor.Tests
                 RecordParser.BuildDbJson(new ProfileConfig { Name = "极速赛车", LotteryCode = "PK10JSC" }, History(), false), new UTF8Encoding(false));
             var form = new MainForm();
             IntPtr handle = form.Handle;
-            Call(form, "OnLoad", EventArgs.Empty);
+            FormDriver.Call(form, "OnLoad", EventArgs.Empty);
             // the load starts workers (list-sticky pick, …) whose late results would refresh the rows through the licence gate
             FormDriver.Settle();
             return form;
@@ -193,42 +192,12 @@ namespace LotteryMonitor.Tests
 
         private static string Status(MainForm form)
         {
-            object label = Get(form, "_statusLabel");
-            return (string)label.GetType().GetProperty("Text").GetValue(label) ?? "";
-        }
-
-        private static void Click(Control c)
-        {
-            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
+            return FormDriver.Get<ToolStripStatusLabel>(form, "_statusLabel").Text ?? "";
         }
 
         private static void Pump(Func<bool> done, string what)
         {
-            var sw = Stopwatch.StartNew();
-            while (!done())
-            {
-                if (sw.ElapsedMilliseconds > 30000) Assert.Fail("timed out: " + what);
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
+            Assert.True(FormDriver.PumpUntil(done), "timed out: " + what);
         }
-
-        private static object Call(object target, string name, params object[] args)
-        {
-            MethodInfo m = null;
-            for (Type t = target.GetType(); m == null && t != null; t = t.BaseType)
-                m = t.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
-                    .FirstOrDefault(x => x.Name == name && x.GetParameters().Length == args.Length);
-            return m.Invoke(target, args);
-        }
-
-        private static FieldInfo Field(object target, string name)
-        {
-            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
-        }
-
-        private static object Get(object target, string name) { return Field(target, name).GetValue(target); }
-
-        private static void Set(object target, string name, object value) { Field(target, name).SetValue(target, value); }
     }
 }

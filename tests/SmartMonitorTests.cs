@@ -25,7 +25,7 @@ namespace LotteryMonitor.Tests
             var rows = new List<ExternalSchemeRow>();
             foreach (string[] c in cols)
             {
-                var row = (ExternalSchemeRow)OutputWindowDriver.Call(Reader, "ParseRow", c[0], c[1], c[2], c[3], c[4], c[5], c[8], c[9]);
+                var row = (ExternalSchemeRow)FormDriver.Call(Reader, "ParseRow", c[0], c[1], c[2], c[3], c[4], c[5], c[8], c[9]);
                 if (row != null) rows.Add(row);
             }
             return rows;
@@ -40,8 +40,8 @@ namespace LotteryMonitor.Tests
             Assert.Equal(new object[] { 4, "202612100467", "99999999", "4", "中", 2 }, new object[] { r4.Rank, r4.Issue, r4.Numbers, r4.DrawResult, r4.Status, r4.Round });
             Assert.Equal(1, list[10].Round);
 
-            Assert.Null(OutputWindowDriver.Call(Reader, "ParseRow", "1", "序号", "11", "12345678", "", "", "", ""));
-            ExternalSchemeRow shifted = (ExternalSchemeRow)OutputWindowDriver.Call(Reader, "ParseRow", "202612100467", "3", "名次?", "12345678", "", "", "", "");
+            Assert.Null(FormDriver.Call(Reader, "ParseRow", "1", "序号", "11", "12345678", "", "", "", ""));
+            ExternalSchemeRow shifted = (ExternalSchemeRow)FormDriver.Call(Reader, "ParseRow", "202612100467", "3", "名次?", "12345678", "", "", "", "");
             Assert.Equal(new object[] { 3, "202612100467" }, new object[] { shifted.Rank, shifted.Issue });
 
             ExternalSchemeRow line = ExternalSchemeUiaReader.ParseRowLine("7\t202612100467\t5\t3,4,5,6,7,8,9,0\t成功\t6\t1.98\t3");
@@ -51,13 +51,13 @@ namespace LotteryMonitor.Tests
             Assert.Null(ExternalSchemeUiaReader.ParseRowLine("202612100467 11 12345678 中 1"));
 
             var fewLines = new List<ExternalSchemeRow> { line };
-            int listScore2 = (int)OutputWindowDriver.Call(Reader, "ScoreSchemeRows", list, 2);
-            Assert.True(listScore2 > (int)OutputWindowDriver.Call(Reader, "ScoreSchemeRows", fewLines, 2));
-            Assert.Equal(10, listScore2 - (int)OutputWindowDriver.Call(Reader, "ScoreSchemeRows", list, 1));
+            int listScore2 = (int)FormDriver.Call(Reader, "ScoreSchemeRows", list, 2);
+            Assert.True(listScore2 > (int)FormDriver.Call(Reader, "ScoreSchemeRows", fewLines, 2));
+            Assert.Equal(10, listScore2 - (int)FormDriver.Call(Reader, "ScoreSchemeRows", list, 1));
 
             Assert.Equal("202612100467", ExternalSchemeReader.GetLatestIssue(list));
             List<ExternalSchemeRow> latest = list.Where(r => r.Issue == "202612100467").ToList();
-            OutputWindowDriver.Call(Reader, "DeduplicateByRank", latest);
+            FormDriver.Call(Reader, "DeduplicateByRank", latest);
             Assert.Equal(Enumerable.Range(1, 10), latest.Select(r => r.Rank));
             Assert.Equal("45678901", latest[3].Numbers);
         }
@@ -80,16 +80,16 @@ namespace LotteryMonitor.Tests
             using (MainForm main = OutputWindowDriver.Start(_stub.Port))
             {
                 OutputWindowDriver.SelectTab(main, 14);
-                Assert.False((bool)OutputWindowDriver.Call(main, "SyncSmartMonitorFromExternalWindow", true));
-                Assert.All(OutputWindowDriver.Get<StatsSectionUi>(main, "_positionSection").SmartMonitorSchemeIssueBoxes, b => Assert.Equal("-", b.Text));
+                Assert.False((bool)FormDriver.Call(main, "SyncSmartMonitorFromExternalWindow", true));
+                Assert.All(FormDriver.Get<StatsSectionUi>(main, "_positionSection").SmartMonitorSchemeIssueBoxes, b => Assert.Equal("-", b.Text));
 
                 List<ExternalSchemeRow> rows = ReadSchemeList().Where(r => r.Issue == "202612100467").ToList();
-                OutputWindowDriver.Call(Reader, "DeduplicateByRank", rows);
+                FormDriver.Call(Reader, "DeduplicateByRank", rows);
                 foreach (ExternalSchemeRow er in rows)
                 {
-                    StatsRowUi row = (StatsRowUi)OutputWindowDriver.Call(main, "FindDynamicFunctionRowByRank", er.Rank);
+                    StatsRowUi row = (StatsRowUi)FormDriver.Call(main, "FindDynamicFunctionRowByRank", er.Rank);
                     row.DynamicMissStreak = Math.Max(0, Math.Min(2, er.Round - 1));
-                    OutputWindowDriver.Call(main, "ApplyExternalSchemeNumbersToRow", row, er, "PK10JSC");
+                    FormDriver.Call(main, "ApplyExternalSchemeNumbersToRow", row, er, "PK10JSC");
                 }
 
                 StatsRowUi r2 = OutputWindowDriver.BottomRow(main, 1);
