@@ -116,7 +116,7 @@ namespace LotteryMonitor
                 ? ReadIssueText(row.NumberBox, row.RowIndex + 1, 1, StatsAnalysis.MaxPosition(lotteryCode))
                 : row.PositionBox == null || !row.PositionBox.Visible
                     ? row.RowIndex + 1
-                    : ReadIssueText(row.PositionBox, row.RowIndex + 1, 1, StatsAnalysis.MaxPosition(lotteryCode));
+                    : ResolvePositionFromDisplayBox(row.PositionBox, row.RowIndex, StatsAnalysis.MaxPosition(lotteryCode));
 
             if (records == null || records.Count == 0 || position < 1 || position > StatsAnalysis.MaxPosition(lotteryCode))
             {
@@ -673,6 +673,7 @@ namespace LotteryMonitor
         {
             if (snapshot == null)
             {
+                _dynamicSharedLastProcessedDraw = "";
                 EnsureDynamicSharedSchemeOrder();
                 return;
             }

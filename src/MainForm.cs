@@ -78,7 +78,7 @@ namespace LotteryMonitor
                     row.PosChaseNumberModeStartedDraw = null;
                 }
 
-                if (row.PosChaseDisplayQueryNum > 0 && (latestBallNum <= 0 || latestBallNum != row.PosChaseDisplayQueryNum))
+                if (row.PosChaseDisplayQueryNum > 0 && (latestBallNum <= 0 || latestBallNum == row.PosChaseDisplayQueryNum))
                 {
                     row.PosChaseDisplayQueryNum = 0;
                     row.PosChaseNumberModeStartedDraw = null;

@@ -88,21 +88,111 @@ namespace LotteryMonitor.Tests
             Assert.Contains("\"dynamic_continue_on_hit\": false", json);
         }
 
-        /// <summary>Writes data/PK10JSC.db as the program writes it; returns the newest draw number (its time lies in the current 07:00 session).</summary>
-        private static string WriteLocalDraws(string root)
+        [Fact]
+        public void RestartOnAnotherTabKeepsTheDynamicStateAndRuleOptions()
+        {
+            string root = TestRoot.CreateAppRoot(_stub.Port, "dynamic_continue_on_hit", "true", "dynamic_list_scheme_stick_enabled", "false",
+                "dynamic_scheme_eval_periods", "12", "dynamic_scheme_run_periods", "7");
+            // every draw source points at a closed port: the engine sees only the local draws, the newest of which the saved state has judged
+            string settings = Path.Combine(root, "config", "config", "settings.json");
+            File.WriteAllText(settings, File.ReadAllText(settings, Encoding.UTF8).Replace("\"domain\": \"127.0.0.1:" + _stub.Port, "\"domain\": \"127.0.0.1:1")
+                .Replace("127.0.0.1:" + _stub.Port + "/api68", "127.0.0.1:1/api68"), Encoding.UTF8);
+            string newest = WriteLocalDraws(root);
+            string newestLucky = WriteLocalDraws(root, "幸运飞艇", "LUCKYSB", 8010);
+            new DynamicRuntimeStore(root).Save(new DynamicRuntimeSnapshot { LotteryCode = "PK10JSC", SchemeOrder = new[] { 5, 2, 7 }, CycleCount = 4, LastDraw = newest });
+            using (MainForm form = new MainForm())
+            {
+                FormDriver.Show(form, null);
+                DynamicRuntimeSnapshot kept = new DynamicRuntimeStore(root).Load("PK10JSC");
+                Assert.Equal(new[] { 5, 2, 7 }, kept.SchemeOrder);
+                Assert.Equal(4, kept.CycleCount);
+                Assert.Equal(newest, kept.LastDraw);
+                // a 玩法 without saved state starts as a first run: only its newest draw is judged
+                FormDriver.Get<ComboBox>(form, "_profileCombo").SelectedIndex = 1;
+                FormDriver.Settle();
+                string bets = BetRecordStore.GetFilePath(root, "LUCKYSB");
+                Assert.All(File.Exists(bets) ? File.ReadAllLines(bets, Encoding.UTF8) : new string[0], line => Assert.Contains(newestLucky, line));
+                FormDriver.Close(form);
+            }
+            string json = File.ReadAllText(settings, Encoding.UTF8);
+            foreach (string option in new[] { "\"dynamic_continue_on_hit\": true", "\"dynamic_list_scheme_stick_enabled\": false", "\"dynamic_scheme_eval_periods\": 12", "\"dynamic_scheme_run_periods\": 7" })
+                Assert.Contains(option, json);
+        }
+
+        [Fact]
+        public void TenthRowReadsItsPositionBoxZeroAsPositionTen()
+        {
+            string root = TestRoot.CreateAppRoot(_stub.Port, "domain", "\"127.0.0.1:1\"", "open_api_url", "\"http://127.0.0.1:1/api68\"",
+                "dynamic_list_scheme_stick_enabled", "false");
+            WriteLocalDraws(root);
+            using (MainForm form = new MainForm())
+            {
+                FormDriver.Show(form, null);
+                var records = (List<DrawRecord>)FormDriver.Call(form, "GetStatsQueryRecords");
+                StatsRowUi tenth = OutputWindowDriver.BottomRow(form, 9);
+                // what the row shows with its box at "0" (as shown) equals what it shows for "10"
+                Func<string, string, object[], string> shown = delegate(string box, string update, object[] args)
+                {
+                    tenth.PositionBox.Text = box;
+                    FormDriver.Call(form, update, args);
+                    return string.Join(" ", Enumerable.Range(0, 10).Select(c => (string)tenth.Grid.Rows[9].Cells[c].Value)) + " | " + tenth.HiddenNumbersBox.Text;
+                };
+                var cases = new Dictionary<int, string> { { 13, "UpdateDynamicNumberStatsRow" }, { 12, "UpdateBaselineStatsRow" }, { 4, "UpdateRecentStatsRow" } };
+                foreach (var tab in cases)
+                {
+                    OutputWindowDriver.SelectTab(form, tab.Key);
+                    Assert.True(tenth.PositionBox.Visible);
+                    Assert.Equal("0", tenth.PositionBox.Text);
+                    object[] args = tab.Key == 4 ? new object[] { tenth, tenth.Grid, "PK10JSC" } : new object[] { tenth, tenth.Grid, records, "PK10JSC" };
+                    Assert.Equal(shown("10", tab.Value, args), shown("0", tab.Value, args));
+                }
+                FormDriver.Close(form);
+            }
+        }
+
+        [Fact]
+        public void PosChaseSwitchFollowsAnUntrackedBallUntilItRepeats()
+        {
+            using (MainForm main = OutputWindowDriver.Start(_stub.Port))
+            {
+                OutputWindowDriver.SelectTab(main, 10);
+                StatsRowUi row = OutputWindowDriver.BottomRow(main, 0);
+                var draws = new List<DrawRecord>();
+                Action<int> draw = delegate(int first)
+                {
+                    var r = new DrawRecord { DrawNumber = (20261211000 + draws.Count).ToString() };
+                    r.Numbers = Enumerable.Range(0, 10).Select(k => ((first - 1 + k) % 10 + 1).ToString()).ToList();
+                    draws.Insert(0, r);
+                    FormDriver.Call(main, "UpdatePosChaseSwitchStatsRow", row, row.Grid, draws, "PK10JSC", false);
+                };
+                for (int i = 0; i < 40; i++) draw(i % 8 + 1); // 第1名 draws only 1–8: those are tracked
+                draw(9);
+                Assert.Equal(0, row.PosChaseDisplayQueryNum);
+                draw(3);
+                Assert.Equal(9, row.PosChaseDisplayQueryNum); // number mode on the draw after the untracked 9
+                draw(5);
+                Assert.Equal(9, row.PosChaseDisplayQueryNum);
+                draw(9);
+                Assert.Equal(0, row.PosChaseDisplayQueryNum); // back when 9 repeats
+                FormDriver.Close(main);
+            }
+        }
+
+        /// <summary>Writes data/<code>.db as the program writes it; returns the newest draw number (its time lies in the current 07:00 session).</summary>
+        private static string WriteLocalDraws(string root, string name = "极速赛车", string code = "PK10JSC", int newest = 9010)
         {
             DateTime last = DaySession.IsSessionActive() ? DateTime.Now : DateTime.Today.AddHours(6).AddMinutes(-1);
             var draws = new List<DrawRecord>();
             for (int k = 0; k < 10; k++)
             {
                 DateTime t = last.AddSeconds(-75 * k);
-                var r = new DrawRecord { DrawNumber = last.ToString("yyyyMMdd") + (9010 - k), TimeText = t.ToString("HH:mm:ss"), DrawTimeMs = (long)(t.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalMilliseconds };
+                var r = new DrawRecord { DrawNumber = last.ToString("yyyyMMdd") + (newest - k), TimeText = t.ToString("HH:mm:ss"), DrawTimeMs = (long)(t.ToUniversalTime() - new DateTime(1970, 1, 1)).TotalMilliseconds };
                 for (int b = 0; b < 10; b++) r.Numbers.Add(((b + k) % 10 + 1).ToString());
                 draws.Add(r);
             }
             Directory.CreateDirectory(Path.Combine(root, "data"));
-            File.WriteAllText(Path.Combine(root, "data", "PK10JSC.db"),
-                RecordParser.BuildDbJson(new ProfileConfig { Name = "极速赛车", LotteryCode = "PK10JSC" }, draws, false), Encoding.UTF8);
+            File.WriteAllText(Path.Combine(root, "data", code + ".db"),
+                RecordParser.BuildDbJson(new ProfileConfig { Name = name, LotteryCode = code }, draws, false), Encoding.UTF8);
             return draws[0].DrawNumber;
         }
     }

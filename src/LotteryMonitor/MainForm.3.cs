@@ -336,7 +336,7 @@ namespace LotteryMonitor
 
         private void CaptureDynamicRulePanelToSettings(StatsSectionUi section)
         {
-            if (section == null) return;
+            if (section == null || !_statsInputsReady) return;
             EnsureDynamicNumberSettings();
             if (section.DynamicEvalPeriodBox != null)
                 _appSettings.DynamicSchemeEvalPeriods = (int)section.DynamicEvalPeriodBox.Value;

@@ -232,7 +232,7 @@ namespace LotteryMonitor
                 ? ReadIssueText(row.NumberBox, row.RowIndex + 1, 1, StatsAnalysis.MaxPosition(lotteryCode))
                 : (row.PositionBox == null || !row.PositionBox.Visible
                     ? row.RowIndex + 1
-                    : ReadIssueText(row.PositionBox, row.RowIndex + 1, 1, StatsAnalysis.MaxPosition(lotteryCode)));
+                    : ResolvePositionFromDisplayBox(row.PositionBox, row.RowIndex, StatsAnalysis.MaxPosition(lotteryCode)));
             int hideCount = ResolveBaselineHideCount(row);
             if (records == null || records.Count == 0 || causePosition < 1 || causePosition > StatsAnalysis.MaxPosition(lotteryCode))
             {

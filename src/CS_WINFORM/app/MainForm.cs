@@ -605,6 +605,7 @@ namespace LotteryMonitor
             {
                 SyncFunctionQueryModeLayout(_positionSection);
             }
+            TryRestoreDynamicRuntimeState();
             RefreshData(false);
             TryRestoreDynamicRuntimeState();
             if (!_usageSkipProfileTelemetry)

@@ -433,6 +433,7 @@ namespace LotteryMonitor
             }
             EnsureAiCaptureOnlyInputBar();
             SyncAiCaptureOnlyInputBarFromSettings();
+            SyncDynamicRulePanelFromSettings(_positionSection);
         }
 
         private ProfileConfig CurrentProfile()

@@ -215,7 +215,7 @@ namespace LotteryMonitor
                 } else {
                     int funcPositionFallback = IsPositionQueryComboIndex(comboIndex)
                         ? (row.RowIndex + 1)
-                        : ReadIssueText(row.PositionBox, row.RowIndex + 1, 1, StatsAnalysis.MaxPosition(lotteryCode));
+                        : ResolvePositionFromDisplayBox(row.PositionBox, row.RowIndex, StatsAnalysis.MaxPosition(lotteryCode));
                     funcRes = ResolvePositionQueryDisplay(rowSubset, funcPositionFallback, lotteryCode, comboIndex);
                 }
                 for (int k = 0; k < 10; k++) { grid.Rows[row.RowIndex].Cells[k].Value = funcRes[k]; }
@@ -247,7 +247,7 @@ namespace LotteryMonitor
             if (row.Mode == StatsRowMode.Number) {
                 startPos = ReadIssueText(row.NumberBox, row.RowIndex + 1, 1, maxPos);
             } else if (row.Mode == StatsRowMode.Function) {
-                startPos = ReadIssueText(row.PositionBox, row.RowIndex + 1, 1, maxPos);
+                startPos = ResolvePositionFromDisplayBox(row.PositionBox, row.RowIndex, maxPos);
             } else {
                 startPos = 1;
             }
