@@ -29,6 +29,9 @@ LOTTERY = "PK10JSC"  # the deduction endpoints carry no lottery code; the scheme
 SCHEME_NAMES = ["位置查询", "位置动态", "基线对照", "自动切换", "动态捕捉", "近期号码", "位置次数", "AI数据",
                 "连号查询", "号码模式", "方1", "方2", "方3", "方4", "方5", "方6", "方7", "方8"]
 BALLS = range(1, 11)
+# 方k is the client's k-th scheme pool window (AppSettings.CreateDefaultDynamicBefore/After): k-th of these before the
+# center, 7 minus it after
+POOL_BEFORE = [1, 2, 3, 4, 5, 6, 0, 7]
 
 
 # ---- files -------------------------------------------------------------------------------------------
@@ -209,7 +212,7 @@ def _wrap(b):
 def predict(scheme, rows, p):
     """Eight balls for position p (0-based) from earlier draws `rows` (newest first); the center ball is the
     latest ball at p. Each named scheme ranks the ten balls its own way; 方k is the window of eight balls
-    around the center with k-1 before it."""
+    around the center with POOL_BEFORE[k-1] before it."""
     h = [r[p] for r in rows]
     c = h[0]
     if scheme == "位置查询":
@@ -232,8 +235,8 @@ def predict(scheme, rows, p):
         return [_wrap(c + d) for d in (1, -1, 2, -2, 3, -3, 4, -4)]
     if scheme == "号码模式":  # what followed the center ball at this position
         return _ranked(_freq([h[i - 1] for i in range(1, min(len(h), 60)) if h[i] == c], 60))
-    k = int(scheme[1:])
-    return [_wrap(c + d) for d in range(1 - k, 9 - k)]
+    before = POOL_BEFORE[int(scheme[1:]) - 1]
+    return [_wrap(c + d) for d in range(-before, 8 - before)]
 
 
 def summary(req):

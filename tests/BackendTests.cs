@@ -196,7 +196,7 @@ namespace LotteryMonitor.Tests
             Assert.All(prediction.Positions, p =>
             {
                 Assert.Equal(8, p.Balls.Distinct().Count());
-                Assert.Equal(0, p.CenterCodeIndex); // 方1: the center ball and the seven after it
+                Assert.Equal(1, p.CenterCodeIndex); // 方1 is the program's first pool window, 前1后6
             });
             Assert.True(DeductionSchemesClient.TryFetchLatestPrediction(settings, "连号查询", out prediction));
             Assert.All(prediction.Positions, p => Assert.Equal(-1, p.CenterCodeIndex));
