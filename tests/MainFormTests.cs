@@ -73,14 +73,17 @@ namespace LotteryMonitor.Tests
         }
 
         [Fact]
-        public void RestartOnTheDynamicTabKeepsTheSavedKeyAndOptions()
+        public void RestartOnTheDynamicTabKeepsTheSavedKeyOptionsAndState()
         {
-            string root = TestRoot.CreateAppRoot(_stub.Port, "smart_ai_api_key", "\"sk-saved\"", "dynamic_continue_on_hit", "false");
+            string newest;
+            string root = RootWithSavedDynamicState(out newest, "smart_ai_api_key", "\"sk-saved\"", "dynamic_continue_on_hit", "false",
+                "dynamic_list_scheme_stick_enabled", "false");
             string config = Path.Combine(root, "config", "config");
             File.WriteAllText(Path.Combine(config, "stats_inputs.json"), "{\"profiles\":{\"极速赛车\":{\"fields\":{\"__combo_index__\":\"13\"}}}}", Encoding.UTF8);
             using (MainForm form = new MainForm())
             {
                 FormDriver.Show(form, null);
+                AssertSavedDynamicStateKept(root, newest);
                 FormDriver.Close(form);
             }
             string json = File.ReadAllText(Path.Combine(config, "settings.json"), Encoding.UTF8);
@@ -91,22 +94,14 @@ namespace LotteryMonitor.Tests
         [Fact]
         public void RestartOnAnotherTabKeepsTheDynamicStateAndRuleOptions()
         {
-            string root = TestRoot.CreateAppRoot(_stub.Port, "dynamic_continue_on_hit", "true", "dynamic_list_scheme_stick_enabled", "false",
+            string newest;
+            string root = RootWithSavedDynamicState(out newest, "dynamic_continue_on_hit", "true", "dynamic_list_scheme_stick_enabled", "false",
                 "dynamic_scheme_eval_periods", "12", "dynamic_scheme_run_periods", "7");
-            // every draw source points at a closed port: the engine sees only the local draws, the newest of which the saved state has judged
-            string settings = Path.Combine(root, "config", "config", "settings.json");
-            File.WriteAllText(settings, File.ReadAllText(settings, Encoding.UTF8).Replace("\"domain\": \"127.0.0.1:" + _stub.Port, "\"domain\": \"127.0.0.1:1")
-                .Replace("127.0.0.1:" + _stub.Port + "/api68", "127.0.0.1:1/api68"), Encoding.UTF8);
-            string newest = WriteLocalDraws(root);
             string newestLucky = WriteLocalDraws(root, "幸运飞艇", "LUCKYSB", 8010);
-            new DynamicRuntimeStore(root).Save(new DynamicRuntimeSnapshot { LotteryCode = "PK10JSC", SchemeOrder = new[] { 5, 2, 7 }, CycleCount = 4, LastDraw = newest });
             using (MainForm form = new MainForm())
             {
                 FormDriver.Show(form, null);
-                DynamicRuntimeSnapshot kept = new DynamicRuntimeStore(root).Load("PK10JSC");
-                Assert.Equal(new[] { 5, 2, 7 }, kept.SchemeOrder);
-                Assert.Equal(4, kept.CycleCount);
-                Assert.Equal(newest, kept.LastDraw);
+                AssertSavedDynamicStateKept(root, newest);
                 // a 玩法 without saved state starts as a first run: only its newest draw is judged
                 FormDriver.Get<ComboBox>(form, "_profileCombo").SelectedIndex = 1;
                 FormDriver.Settle();
@@ -114,9 +109,30 @@ namespace LotteryMonitor.Tests
                 Assert.All(File.Exists(bets) ? File.ReadAllLines(bets, Encoding.UTF8) : new string[0], line => Assert.Contains(newestLucky, line));
                 FormDriver.Close(form);
             }
-            string json = File.ReadAllText(settings, Encoding.UTF8);
+            string json = File.ReadAllText(Path.Combine(root, "config", "config", "settings.json"), Encoding.UTF8);
             foreach (string option in new[] { "\"dynamic_continue_on_hit\": true", "\"dynamic_list_scheme_stick_enabled\": false", "\"dynamic_scheme_eval_periods\": 12", "\"dynamic_scheme_run_periods\": 7" })
                 Assert.Contains(option, json);
+        }
+
+        /// <summary>An app root whose draw sources point at a closed port, so that the engine sees only the local draws, and whose saved
+        /// dynamic state (order 5/2/7, cycle 4) has judged the newest of them.</summary>
+        private string RootWithSavedDynamicState(out string newest, params string[] replacements)
+        {
+            string root = TestRoot.CreateAppRoot(_stub.Port, replacements);
+            string settings = Path.Combine(root, "config", "config", "settings.json");
+            File.WriteAllText(settings, File.ReadAllText(settings, Encoding.UTF8).Replace("\"domain\": \"127.0.0.1:" + _stub.Port, "\"domain\": \"127.0.0.1:1")
+                .Replace("127.0.0.1:" + _stub.Port + "/api68", "127.0.0.1:1/api68"), Encoding.UTF8);
+            newest = WriteLocalDraws(root);
+            new DynamicRuntimeStore(root).Save(new DynamicRuntimeSnapshot { LotteryCode = "PK10JSC", SchemeOrder = new[] { 5, 2, 7 }, CycleCount = 4, LastDraw = newest });
+            return root;
+        }
+
+        private static void AssertSavedDynamicStateKept(string root, string newest)
+        {
+            DynamicRuntimeSnapshot kept = new DynamicRuntimeStore(root).Load("PK10JSC");
+            Assert.Equal(new[] { 5, 2, 7 }, kept.SchemeOrder);
+            Assert.Equal(4, kept.CycleCount);
+            Assert.Equal(newest, kept.LastDraw);
         }
 
         [Fact]

@@ -595,6 +595,7 @@ namespace LotteryMonitor
             {
                 WriteStatsInputsFile(_statsInputsProfileName, CaptureCurrentStatsInputs());
             }
+            TryRestoreDynamicRuntimeState();
             if (profile != null)
             {
                 LoadStatsInputsForProfile(profile.Name);
@@ -605,7 +606,6 @@ namespace LotteryMonitor
             {
                 SyncFunctionQueryModeLayout(_positionSection);
             }
-            TryRestoreDynamicRuntimeState();
             RefreshData(false);
             TryRestoreDynamicRuntimeState();
             if (!_usageSkipProfileTelemetry)
