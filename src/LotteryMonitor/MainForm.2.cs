@@ -175,7 +175,7 @@ namespace LotteryMonitor
                 _listStickySchemeKind = null;
                 _listStickyDynamicOrder = null;
                 _listStickyConsecutiveMiss = 0;
-                SaveDynamicRuntimeState();
+                if (_statsInputsReady) SaveDynamicRuntimeState(); // 启动填充面板时运行态尚未恢复，不写盘
             }
             RefreshDynamicFeedbackPanel();
             BeginStatsGridBatchUpdate();

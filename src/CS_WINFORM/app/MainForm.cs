@@ -595,7 +595,6 @@ namespace LotteryMonitor
             {
                 WriteStatsInputsFile(_statsInputsProfileName, CaptureCurrentStatsInputs());
             }
-            TryRestoreDynamicRuntimeState();
             if (profile != null)
             {
                 LoadStatsInputsForProfile(profile.Name);
@@ -606,6 +605,7 @@ namespace LotteryMonitor
             {
                 SyncFunctionQueryModeLayout(_positionSection);
             }
+            TryRestoreDynamicRuntimeState();
             RefreshData(false);
             TryRestoreDynamicRuntimeState();
             if (!_usageSkipProfileTelemetry)
