@@ -112,11 +112,7 @@ namespace LotteryMonitor
                 }
                 return;
             }
-            int position = row.Mode == StatsRowMode.Number
-                ? ReadIssueText(row.NumberBox, row.RowIndex + 1, 1, StatsAnalysis.MaxPosition(lotteryCode))
-                : row.PositionBox == null || !row.PositionBox.Visible
-                    ? row.RowIndex + 1
-                    : ResolvePositionFromDisplayBox(row.PositionBox, row.RowIndex, StatsAnalysis.MaxPosition(lotteryCode));
+            int position = ResolveDynamicRowPosition(row, lotteryCode);
 
             if (records == null || records.Count == 0 || position < 1 || position > StatsAnalysis.MaxPosition(lotteryCode))
             {

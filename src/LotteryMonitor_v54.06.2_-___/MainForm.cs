@@ -228,11 +228,7 @@ namespace LotteryMonitor
                 return;
             }
 
-            int causePosition = row.Mode == StatsRowMode.Number
-                ? ReadIssueText(row.NumberBox, row.RowIndex + 1, 1, StatsAnalysis.MaxPosition(lotteryCode))
-                : (row.PositionBox == null || !row.PositionBox.Visible
-                    ? row.RowIndex + 1
-                    : ResolvePositionFromDisplayBox(row.PositionBox, row.RowIndex, StatsAnalysis.MaxPosition(lotteryCode)));
+            int causePosition = ResolveDynamicRowPosition(row, lotteryCode);
             int hideCount = ResolveBaselineHideCount(row);
             if (records == null || records.Count == 0 || causePosition < 1 || causePosition > StatsAnalysis.MaxPosition(lotteryCode))
             {
