@@ -114,15 +114,21 @@ namespace LotteryMonitor.Tests
                 Assert.Contains(option, json);
         }
 
-        /// <summary>An app root whose draw sources point at a closed port, so that the engine sees only the local draws, and whose saved
-        /// dynamic state (order 5/2/7, cycle 4) has judged the newest of them.</summary>
-        private string RootWithSavedDynamicState(out string newest, params string[] replacements)
+        /// <summary>An app root whose draw sources point at a closed port, so that the engine sees only the local draws.</summary>
+        private string RootWithOnlyLocalDraws(out string newest, params string[] replacements)
         {
             string root = TestRoot.CreateAppRoot(_stub.Port, replacements);
             string settings = Path.Combine(root, "config", "config", "settings.json");
             File.WriteAllText(settings, File.ReadAllText(settings, Encoding.UTF8).Replace("\"domain\": \"127.0.0.1:" + _stub.Port, "\"domain\": \"127.0.0.1:1")
                 .Replace("127.0.0.1:" + _stub.Port + "/api68", "127.0.0.1:1/api68"), Encoding.UTF8);
             newest = WriteLocalDraws(root);
+            return root;
+        }
+
+        /// <summary>As <see cref="RootWithOnlyLocalDraws"/>, with a saved dynamic state (order 5/2/7, cycle 4) that has judged the newest local draw.</summary>
+        private string RootWithSavedDynamicState(out string newest, params string[] replacements)
+        {
+            string root = RootWithOnlyLocalDraws(out newest, replacements);
             new DynamicRuntimeStore(root).Save(new DynamicRuntimeSnapshot { LotteryCode = "PK10JSC", SchemeOrder = new[] { 5, 2, 7 }, CycleCount = 4, LastDraw = newest });
             return root;
         }
@@ -138,9 +144,8 @@ namespace LotteryMonitor.Tests
         [Fact]
         public void TenthRowReadsItsPositionBoxZeroAsPositionTen()
         {
-            string root = TestRoot.CreateAppRoot(_stub.Port, "domain", "\"127.0.0.1:1\"", "open_api_url", "\"http://127.0.0.1:1/api68\"",
-                "dynamic_list_scheme_stick_enabled", "false");
-            WriteLocalDraws(root);
+            string newest;
+            RootWithOnlyLocalDraws(out newest, "dynamic_list_scheme_stick_enabled", "false");
             using (MainForm form = new MainForm())
             {
                 FormDriver.Show(form, null);
