@@ -2144,7 +2144,7 @@ namespace LotteryMonitor
                     string arr = content.Substring(arrOpen, arrClose - arrOpen + 1);
                     MatchCollection itemM = Regex.Matches(
                         arr,
-                        "\\{\\s*\"pos\"\\s*:\\s*(\\d+)\\s*,\\s*\"codes\"\\s*:\\s*\"([0-9]+)\"\\s*\\}",
+                        "\\{\\s*\"pos\"\\s*:\\s*(\\d+)\\s*,\\s*\"codes\"\\s*:\\s*\"([0-9]+)\"[^{}]*\\}",
                         RegexOptions.IgnoreCase);
                     foreach (Match im in itemM)
                     {

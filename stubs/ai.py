@@ -7,6 +7,7 @@ envelope (choices[0].message.content), the content computed from the draw histor
   第p名/近n期 ... (Predict)              -> {"cells":[{"n":..}x10]}, balls ranked by recency-weighted frequency at p
   号码q/n期 ... (PredictNumber)          -> {"cells":[{"n":..}x10]}, balls ranked by the co-occurrence/follow counts
   任务:本地已选定方案映射 / 任务:方案竞技场 -> {"reason","feedback","predictions":[{"pos":p,"codes":"8 digits"}x10]}
+                                           (方案竞技场: each item also has the "pick" the prompt asks for, the Top1 name or 融合)
 """
 import hashlib
 import json
@@ -101,7 +102,11 @@ def answer_rank(prompt):
         if centers.get(p, 0) > 0:
             score[ball(centers[p])] += 100.0
         codes = ranked(score, "rank%d" % p)[:8]
-        predictions.append({"pos": p, "codes": "".join(str(b % 10) for b in codes)})
+        item = {"pos": p, "codes": "".join(str(b % 10) for b in codes)}
+        if "任务:方案竞技场" in prompt:
+            pick = re.search(r"第%d名[^\n]*\n\s+Top1 ([^\n(]+)\(分" % p, prompt)
+            item["pick"] = pick.group(1) if pick else "融合"
+        predictions.append(item)
     first = [d[0] for d in draws if d]
     hot = max(range(1, 11), key=lambda b: (first.count(b), -first.index(b) if b in first else -99))
     body = {"reason": "按近%d期走势微调各位置8码" % len(draws),

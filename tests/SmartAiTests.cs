@@ -112,6 +112,8 @@ namespace LotteryMonitor.Tests
                 Pump(() => FormDriver.Get<object>(form, "_dynamicLastAiRankResult") != null, "no rank result");
 
                 var result = FormDriver.Get<SmartAiDynamicRankResult>(form, "_dynamicLastAiRankResult");
+                // 方案竞技场 is on by default: an arena synthesis, whose items carry the "pick" its prompt asks for
+                Assert.True((bool)FormDriver.Call(form, "GetDynamicArenaEnabled"));
                 Assert.True(result.UsedAi, result.Error);
                 Assert.Equal(10, result.PositionCodes.Count);
                 var applied = FormDriver.Get<Dictionary<int, string>>(form, "_dynamicAiPositionCodes");
