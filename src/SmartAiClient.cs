@@ -2166,7 +2166,7 @@ namespace LotteryMonitor
             int aiPositions = 0;
             for (int p = 1; p <= 10; p++)
             {
-                if (!string.IsNullOrEmpty(result.PositionCodes[p]))
+                if (result.PositionCodes.ContainsKey(p))
                 {
                     aiPositions++;
                 }

@@ -127,6 +127,12 @@ namespace LotteryMonitor.Tests
                 // on screen the 10th row's position box reads "0"; its codes are those of 第10名
                 var tenth = new StatsRowUi { Mode = StatsRowMode.Function, RowIndex = 9, PositionBox = new TextBox { Text = "0" } };
                 Assert.Equal(10, (int)FormDriver.Call(form, "ResolveDynamicRowPosition", tenth, "PK10JSC"));
+
+                // an answer that leaves positions out keeps the codes it gives
+                var one = (SmartAiDynamicRankResult)FormDriver.Call(typeof(SmartAiClient), "ParseDynamicSchemeRankResponse",
+                    "{\"reason\":\"r\",\"predictions\":[{\"pos\":2,\"codes\":\"12345678\",\"pick\":\"融合\"}]}", new SmartAiDynamicRankResult(), new int[8], new[] { 0, 1, 2 });
+                Assert.True(one.UsedAi, one.Error);
+                Assert.Equal("12345678", one.PositionCodes[2]);
                 FormDriver.Close(form);
             }
         }
