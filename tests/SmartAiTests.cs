@@ -133,6 +133,14 @@ namespace LotteryMonitor.Tests
                     "{\"reason\":\"r\",\"predictions\":[{\"pos\":2,\"codes\":\"12345678\",\"pick\":\"融合\"}]}", new SmartAiDynamicRankResult(), new int[8], new[] { 0, 1, 2 });
                 Assert.True(one.UsedAi, one.Error);
                 Assert.Equal("12345678", one.PositionCodes[2]);
+
+                // a result that comes back after a new cycle began is ignored, and the rank button is usable again
+                FormDriver.Call(form, "StartDynamicAiSchemeRank", false, false);
+                Assert.False(section.DynamicAiRankBtn.Enabled);
+                FormDriver.Set(form, "_dynamicAiRankEpoch", FormDriver.Get<int>(form, "_dynamicAiRankEpoch") + 1);
+                Pump(() => !FormDriver.Get<bool>(form, "_dynamicAiRanking"), "rank not finished");
+                Assert.Same(result, FormDriver.Get<SmartAiDynamicRankResult>(form, "_dynamicLastAiRankResult"));
+                Assert.True(section.DynamicAiRankBtn.Enabled);
                 FormDriver.Close(form);
             }
         }

@@ -95,6 +95,10 @@ namespace LotteryMonitor
             bool restartCycleOnApply)
         {
             _dynamicAiRanking = false;
+            if (_positionSection?.DynamicAiRankBtn != null)
+            {
+                _positionSection.DynamicAiRankBtn.Enabled = true;
+            }
             if (rankSerial != _dynamicAiRankSerial)
             {
                 AppendDynamicLog("AI评选结果已过期，已忽略");
@@ -106,10 +110,6 @@ namespace LotteryMonitor
                 AppendDynamicLog("AI评选结果已过期，已忽略");
                 RefreshDynamicFeedbackPanel();
                 return;
-            }
-            if (_positionSection?.DynamicAiRankBtn != null)
-            {
-                _positionSection.DynamicAiRankBtn.Enabled = true;
             }
             if (rankResult == null || !rankResult.Ok)
             {
