@@ -73,6 +73,28 @@ namespace LotteryMonitor.Tests
         }
 
         [Fact]
+        public void MultiOpenStartsTheClientExeFoundBesideWhenHmjcExeIsMissing()
+        {
+            TestRoot.CreateAppRoot(_stub.Port);
+            string dir = TestRoot.NewTempDir("multi"), started = Path.Combine(dir, "started");
+            string exe = Path.Combine(dir, "app_release.exe"); // the fallback client: a script that leaves a mark when started
+            File.WriteAllText(exe, "#!/bin/sh\ntouch \"" + started + "\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
+            var dialogs = new List<string>();
+            using (MainForm form = new MainForm())
+            {
+                FormDriver.Show(form, delegate(Form dlg) { dialogs.Add(string.Join(" ", FormDriver.All(dlg).Select(c => c.Text))); dlg.Close(); });
+                string root = FormDriver.Get<string>(form, "_rootDir");
+                FormDriver.Set(form, "_rootDir", dir);
+                FormDriver.Call(form, "LaunchAnotherClientInstance", (object)null);
+                FormDriver.Set(form, "_rootDir", root);
+                Assert.Empty(dialogs);
+                Assert.True(FormDriver.PumpUntil(() => File.Exists(started)), "app_release.exe was not started");
+                FormDriver.Close(form);
+            }
+        }
+
+        [Fact]
         public void RestartOnTheDynamicTabKeepsTheSavedKeyOptionsAndState()
         {
             string newest;

@@ -608,7 +608,7 @@ namespace LotteryMonitor
                 workDir = Path.GetDirectoryName(exe) ?? workDir;
                 string duoKaiCmd = Path.Combine(workDir, "duo_kai.cmd");
                 string shortWorkDir = Win32Native.GetShortPath(workDir);
-                if (File.Exists(duoKaiCmd))
+                if (File.Exists(duoKaiCmd) && string.Equals(Path.GetFileName(exe), "hmjc.exe", StringComparison.OrdinalIgnoreCase))
                 {
                     string shortCmd = Win32Native.GetShortPath(duoKaiCmd);
                     Process.Start(new ProcessStartInfo
