@@ -655,7 +655,7 @@ namespace LotteryMonitor
                         "del /f /q \"%~dp0._*\" >nul 2>&1\r\n" +
                         "if not exist \"%~dp0hmjc.exe\" exit /b 1\r\n" +
                         "start \"\" \"%~dp0hmjc.exe\"\r\n",
-                        new UTF8Encoding(true));
+                        new UTF8Encoding(false));
                 }
             }
             catch
