@@ -551,7 +551,7 @@ namespace LotteryMonitor
                     hasAiPanel = true;
                 }
             }
-            else if (result != null && !string.IsNullOrWhiteSpace(result.Error) && result.UsedAi)
+            if (!hasAiPanel && result != null && !string.IsNullOrWhiteSpace(result.Error) && result.UsedAi)
             {
                 sb.AppendLine("【AI反馈】");
                 sb.AppendLine(result.Error.Trim());
