@@ -1804,11 +1804,12 @@ namespace LotteryMonitor
             {
                 return s ?? "";
             }
-            return s.Replace("\\\"", "\"")
-                    .Replace("\\\\", "\\")
+            return s.Replace("\\\\", "\u0001")
+                    .Replace("\\\"", "\"")
                     .Replace("\\n", Environment.NewLine)
                     .Replace("\\r", "")
-                    .Replace("\\t", "\t");
+                    .Replace("\\t", "\t")
+                    .Replace("\u0001", "\\");
         }
         /// <summary>本地评选 8 方案；若配置密钥则由 AI 输出各位置最终 8 码。</summary>
         public static SmartAiDynamicRankResult RankDynamicSchemes(
