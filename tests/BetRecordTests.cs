@@ -141,6 +141,21 @@ namespace LotteryMonitor.Tests
             Assert.False(store.ExportCsv("LUCKYSB", csv + "2", 7));
             Assert.False(File.Exists(csv + "2"));
         }
+
+        [Fact]
+        public void ZeroBasedLotteryJudgesBallZeroLikeAnyOtherBall()
+        {
+            // 极速时时彩, 第1名 newest first 0, 9, 0, 7, 9; every tier's window 前1后1
+            var draws = new[] { "0", "9", "0", "7", "9" }.Select(b => new DrawRecord { Numbers = { b, "1", "2", "3", "4" } }).ToList();
+            int[] one = Enumerable.Repeat(1, 8).ToArray(), order = { 0, 1, 2 };
+            // 0 in 9's window (8 9 0) and 9 in 0's window (9 0 1) are hits; 0 in 7's window (6 7 8) and 7 in 9's window are not
+            Assert.Equal(2, StatsAnalysis.CountDynamicSchemeHits(draws, 1, 1, 1, 4, true, "SSCJSC"));
+            Assert.Equal(4 + 3, StatsAnalysis.CountDynamicSchemeHitsWeighted(draws, 1, 1, 1, 4, true, "SSCJSC"));
+            Assert.Equal(2, StatsAnalysis.CountDynamicTierChainHits(draws, 1, order, one, one, 4, true, false, true, "SSCJSC"));
+            Assert.Equal(4 + 3, StatsAnalysis.CountDynamicTierChainHitsWeighted(draws, 1, order, one, one, 4, true, false, true, "SSCJSC"));
+            Assert.Equal(new[] { "1", "2", "3", "4", "5", "6", "7", "8", "9", "0" }, StatsAnalysis.CalcNumberDynamicDisplay(9, 0, one, one, true, "SSCJSC"));
+            Assert.Equal(new[] { "2", "3", "4", "5", "6", "7", "8", "9", "0", "1" }, StatsAnalysis.CalcNumberDynamicDisplay(0, 0, one, one, true, "SSCJSC"));
+        }
     }
 
     public sealed class BetRecordStoreTests

@@ -1399,7 +1399,7 @@ namespace LotteryMonitor
             return CalcNumberDynamicDisplay(queryNum, 0, null, null, true, lotteryCode);
         }
 
-        /// <summary>动态一数底部格（10 列）：按遗漏层级取窗口序列，0 占位显示「--」，10 显示为「0」</summary>
+        /// <summary>动态一数底部格（10 列）：按遗漏层级取窗口序列，0 占位显示「--」（0–9 彩种的 0 是球号），10 显示为「0」</summary>
         public static string[] CalcNumberDynamicDisplay(int queryNum, int missStreak, string lotteryCode)
         {
             return CalcNumberDynamicDisplay(queryNum, missStreak, null, null, true, lotteryCode);
@@ -1414,7 +1414,7 @@ namespace LotteryMonitor
             int[] numbers = CalcNumberDynamicSequenceByMiss(queryNum, missStreak, beforeArr, afterArr, loop, lotteryCode);
             for (int i = 0; i < 10 && i < numbers.Length; i++)
             {
-                if (numbers[i] > 0)
+                if (IsValidBall(numbers[i], lotteryCode))
                     display[i] = numbers[i] == 10 ? "0" : numbers[i].ToString();
             }
             return display;
@@ -1431,7 +1431,7 @@ namespace LotteryMonitor
             int[] seq = CalcNumberDynamicSequence(centerBall, before, after, loop, lotteryCode);
             int actualCount = 0;
             for (int i = 0; i < seq.Length; i++)
-                if (seq[i] > 0) actualCount++;
+                if (IsValidBall(seq[i], lotteryCode)) actualCount++;
 
             int startIdx = Math.Max(0, actualCount - expectedCount);
             for (int i = startIdx; i < seq.Length; i++)
@@ -1458,7 +1458,7 @@ namespace LotteryMonitor
             int[] seq = CalcNumberDynamicSequence(centerBall, before, after, loop, lotteryCode);
             int actualCount = 0;
             for (int i = 0; i < seq.Length; i++)
-                if (seq[i] > 0) actualCount++;
+                if (IsValidBall(seq[i], lotteryCode)) actualCount++;
 
             int startIdx = Math.Max(0, actualCount - expectedCount);
             for (int i = startIdx; i < seq.Length; i++)
@@ -1475,7 +1475,7 @@ namespace LotteryMonitor
             {
                 int digit;
                 if (c < '0' || c > '9') continue;
-                digit = c == '0' ? 10 : c - '0';
+                digit = c == '0' && !IsZeroBasedLottery(lotteryCode) ? 10 : c - '0';
                 if (digit == ball) return true;
             }
             return false;
@@ -1536,7 +1536,7 @@ namespace LotteryMonitor
 
                 int drawn = ParseRecordBallNumber(lastRecord.Numbers[position - 1], lotteryCode);
                 int center = ParseRecordBallNumber(prevRecord.Numbers[position - 1], lotteryCode);
-                if (drawn > 0 && center > 0 && IsBallInCenteredWindow(drawn, center, before, after, loop, lotteryCode))
+                if (drawn >= 0 && center >= 0 && IsBallInCenteredWindow(drawn, center, before, after, loop, lotteryCode))
                     hits++;
             }
 
@@ -1561,7 +1561,7 @@ namespace LotteryMonitor
 
                 int drawn = ParseRecordBallNumber(lastRecord.Numbers[position - 1], lotteryCode);
                 int center = ParseRecordBallNumber(prevRecord.Numbers[position - 1], lotteryCode);
-                if (drawn > 0 && center > 0 && IsBallInCenteredWindow(drawn, center, before, after, loop, lotteryCode))
+                if (drawn >= 0 && center >= 0 && IsBallInCenteredWindow(drawn, center, before, after, loop, lotteryCode))
                     score += GetDynamicEvalPeriodWeight(periodIdx, evalPeriods);
             }
 
@@ -1589,7 +1589,7 @@ namespace LotteryMonitor
 
                 int center = ParseRecordBallNumber(prevRecord.Numbers[position - 1], lotteryCode);
                 int drawn = ParseRecordBallNumber(lastRecord.Numbers[position - 1], lotteryCode);
-                if (center <= 0 || drawn <= 0) continue;
+                if (center < 0 || drawn < 0) continue;
 
                 GetDynamicNumberWindowByOrder(missStreak, schemeOrder, beforeArr, afterArr,
                     out int before, out int after);
@@ -1627,7 +1627,7 @@ namespace LotteryMonitor
 
                 int center = ParseRecordBallNumber(prevRecord.Numbers[position - 1], lotteryCode);
                 int drawn = ParseRecordBallNumber(lastRecord.Numbers[position - 1], lotteryCode);
-                if (center <= 0 || drawn <= 0) continue;
+                if (center < 0 || drawn < 0) continue;
 
                 GetDynamicNumberWindowByOrder(missStreak, schemeOrder, beforeArr, afterArr,
                     out int before, out int after);
