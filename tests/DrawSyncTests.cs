@@ -80,6 +80,23 @@ namespace LotteryMonitor.Tests
         }
 
         [Fact]
+        public void ListsLeaveOutRecordsWithoutANumericDrawNumber()
+        {
+            DateTime now = DateTime.Now;
+            var records = new[] { "202612110005", "", null, "2026121100x4" }.Select(n => new DrawRecord { DrawNumber = n, DrawTimeLocal = now, TimeText = now.ToString("HH:mm:ss") }).ToList();
+            Assert.Equal(new[] { "202612110005" }, DailyStats.GetListRecords(records).Select(r => r.DrawNumber));
+            Assert.Equal(new[] { "202612110005" }, DailyStats.GetStatsSourceRecords(records).Select(r => r.DrawNumber));
+            Assert.Equal(5, DailyStats.GetLatestPeriodNumber(records));
+            TestRoot.CreateAppRoot(_stub.Port);
+            using (var form = new MainForm())
+            {
+                FormDriver.Call(form, "SetAllDrawRecords", records);
+                Assert.Equal(new[] { "202612110005" }, ((System.Collections.Generic.List<DrawRecord>)FormDriver.Call(form, "GetStatsQueryRecords")).Select(r => r.DrawNumber));
+                FormDriver.Close(form);
+            }
+        }
+
+        [Fact]
         public void Http429FromTheSourcesMakesTheNextRefreshBackOff()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);

@@ -23,7 +23,7 @@ namespace LotteryMonitor
         public static List<DrawRecord> GetTodayRecords(List<DrawRecord> records)
         {
             if (records == null || records.Count == 0) return new List<DrawRecord>();
-            var filtered = records.Where(DaySession.IsInCurrentSession)
+            var filtered = records.Where(r => DaySession.IsInCurrentSession(r) && decimal.TryParse(r.DrawNumber, out _))
                 .OrderByDescending(r => decimal.Parse(r.DrawNumber))
                 .ToList();
             if (filtered.Count > 0) return filtered;
@@ -44,7 +44,7 @@ namespace LotteryMonitor
         {
             if (records == null || records.Count == 0) return new List<DrawRecord>();
 
-            var sessionRecords = records.Where(DaySession.IsInCurrentSession)
+            var sessionRecords = records.Where(r => DaySession.IsInCurrentSession(r) && decimal.TryParse(r.DrawNumber, out _))
                 .OrderByDescending(r => decimal.Parse(r.DrawNumber))
                 .ToList();
             if (sessionRecords.Count > 0) return sessionRecords;
@@ -52,14 +52,14 @@ namespace LotteryMonitor
             var todayRecords = GetTodayRecordsByPeriod(records);
             if (todayRecords.Count > 0) return todayRecords;
 
-            return records.Where(r => !string.IsNullOrEmpty(r.DrawNumber))
+            return records.Where(r => decimal.TryParse(r.DrawNumber, out _))
                 .OrderByDescending(r => decimal.Parse(r.DrawNumber))
                 .ToList();
         }
 
         private static List<DrawRecord> GetTodayRecordsByPeriod(List<DrawRecord> records)
         {
-            var ordered = records.Where(r => !string.IsNullOrEmpty(r.DrawNumber))
+            var ordered = records.Where(r => decimal.TryParse(r.DrawNumber, out _))
                 .OrderByDescending(r => decimal.Parse(r.DrawNumber))
                 .ToList();
             if (ordered.Count == 0) return ordered;
@@ -86,8 +86,9 @@ namespace LotteryMonitor
         public static int GetLatestPeriodNumber(List<DrawRecord> records)
         {
             if (records == null || records.Count == 0) return 0;
-            var latest = records.OrderByDescending(r => decimal.Parse(r.DrawNumber)).First();
-            return GetPeriodNumber(latest.DrawNumber);
+            var latest = records.Where(r => decimal.TryParse(r.DrawNumber, out _))
+                .OrderByDescending(r => decimal.Parse(r.DrawNumber)).FirstOrDefault();
+            return latest == null ? 0 : GetPeriodNumber(latest.DrawNumber);
         }
 
         private static int GetPeriodNumber(string drawNumber)

@@ -363,7 +363,7 @@ namespace LotteryMonitor
             }
 
             _allDrawRecords = records
-                .Where(r => !string.IsNullOrEmpty(r.DrawNumber))
+                .Where(r => decimal.TryParse(r.DrawNumber, out _))
                 .OrderByDescending(r => decimal.Parse(r.DrawNumber))
                 .ToList();
         }
