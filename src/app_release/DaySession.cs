@@ -55,7 +55,7 @@ namespace LotteryMonitor
                 if (ts.Hours >= CloseHour && ts.Hours < StartHour) return false;
                 var sessionBegin = TimeSpan.FromHours(StartHour);
                 if (end >= DateTime.Today.AddHours(StartHour))
-                    return ts >= sessionBegin;
+                    return ts >= sessionBegin && ts <= end.TimeOfDay;
                 return (ts >= sessionBegin) || (ts <= end.TimeOfDay);
             }
             return false;
