@@ -7,7 +7,7 @@ namespace LotteryMonitor
 {
     /// <summary>
     /// 决策历史 JSONL 为 append-only；定期整理避免工具性能下降。
-    /// 整理策略：超过 MaxFileBytes 或 MaxLines 时只保留最近 TrimToLines 行。
+    /// 整理策略：超过 MaxFileBytes 或 MaxLines 时只保留最近 TrimToLines 行；超过 MaxFileBytes 时另按行均字节数缩到其 TrimToLines/MaxLines。
     /// </summary>
     internal sealed class DynamicDecisionHistory
     {
@@ -43,7 +43,7 @@ namespace LotteryMonitor
             }
         }
 
-        /// <summary>文件过大或行数过多时：从尾部保留最近 TrimToLines 行。</summary>
+        /// <summary>文件过大或行数过多时：从尾部保留最近 TrimToLines 行（过大时按字节比例保留更少）。</summary>
         private void TrimIfNeeded()
         {
             try
@@ -53,6 +53,8 @@ namespace LotteryMonitor
                 var lines = File.ReadAllLines(_path, Encoding.UTF8);
                 if (fi.Length <= MaxFileBytes && lines.Length <= MaxLines) return;
                 int keep = Math.Min(TrimToLines, lines.Length);
+                if (fi.Length > MaxFileBytes)
+                    keep = Math.Min(keep, (int)(lines.Length * (MaxFileBytes * (double)TrimToLines / MaxLines) / fi.Length));
                 var tail = new string[keep];
                 Array.Copy(lines, lines.Length - keep, tail, 0, keep);
                 File.WriteAllLines(_path, tail, Encoding.UTF8);
