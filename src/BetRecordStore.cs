@@ -130,6 +130,8 @@ namespace LotteryMonitor
             }
             catch
             {
+                _draws.Remove(path); // 读不到时不缓存，下次重读
+                return set;
             }
             _draws[path] = set;
             _knownLength[path] = length;
