@@ -33,6 +33,24 @@ namespace LotteryMonitor
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         private static extern IntPtr SendMessage(IntPtr hWnd, int msg, int wParam, int lParam);
 
+        [DllImport("kernel32.dll")]
+        private static extern IntPtr OpenProcess(int dwDesiredAccess, bool bInheritHandle, uint dwProcessId);
+
+        [DllImport("kernel32.dll")]
+        private static extern IntPtr VirtualAllocEx(IntPtr hProcess, IntPtr lpAddress, IntPtr dwSize, int flAllocationType, int flProtect);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool VirtualFreeEx(IntPtr hProcess, IntPtr lpAddress, IntPtr dwSize, int dwFreeType);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool WriteProcessMemory(IntPtr hProcess, IntPtr lpBaseAddress, ref LvItem lpBuffer, IntPtr nSize, out IntPtr lpNumberOfBytesWritten);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool ReadProcessMemory(IntPtr hProcess, IntPtr lpBaseAddress, IntPtr lpBuffer, IntPtr nSize, out IntPtr lpNumberOfBytesRead);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool CloseHandle(IntPtr hObject);
+
         public static bool TryReadSchemeRows(IntPtr boundRoot, int schemeNumber, out List<ExternalSchemeRow> rows, out string error)
         {
             rows = new List<ExternalSchemeRow>();
@@ -240,8 +258,8 @@ namespace LotteryMonitor
             IntPtr buf = Marshal.AllocHGlobal((len + 2) * 2);
             try
             {
-                SendMessage(hwnd, 0x000D, len + 1, buf); // WM_GETTEXT
-                return Marshal.PtrToStringUni(buf)?.Trim() ?? "";
+                int got = (int)SendMessage(hwnd, 0x000D, len + 1, buf); // WM_GETTEXT：返回复制的字符数
+                return got > 0 ? Marshal.PtrToStringUni(buf, Math.Min(got, len)).Trim() : "";
             }
             finally
             {
@@ -537,8 +555,18 @@ namespace LotteryMonitor
             return value;
         }
 
+        /// <summary>列表控件属于绑定进程：LVITEM 与文本缓冲须分配在该进程内，由它写入后再读回。</summary>
         private static string GetListViewText(IntPtr listView, int row, int col)
         {
+            uint pid;
+            GetWindowThreadProcessId(listView, out pid);
+            IntPtr process = OpenProcess(0x0008 | 0x0010 | 0x0020, false, pid); // PROCESS_VM_OPERATION | VM_READ | VM_WRITE
+            if (process == IntPtr.Zero)
+            {
+                return "";
+            }
+            int itemSize = Marshal.SizeOf(typeof(LvItem));
+            IntPtr remote = VirtualAllocEx(process, IntPtr.Zero, (IntPtr)(itemSize + 512), 0x1000, 0x04); // MEM_COMMIT, PAGE_READWRITE
             IntPtr buffer = Marshal.AllocHGlobal(512);
             try
             {
@@ -546,14 +574,28 @@ namespace LotteryMonitor
                 item.mask = 0x0001; // LVIF_TEXT
                 item.iItem = row;
                 item.iSubItem = col;
-                item.pszText = buffer;
+                item.pszText = IntPtr.Add(remote, itemSize);
                 item.cchTextMax = 256;
-                SendMessage(listView, 0x1073, row, ref item); // LVM_GETITEMTEXT
-                return Marshal.PtrToStringUni(buffer)?.Trim() ?? "";
+                IntPtr done;
+                if (remote == IntPtr.Zero || !WriteProcessMemory(process, remote, ref item, (IntPtr)itemSize, out done))
+                {
+                    return "";
+                }
+                int len = (int)SendMessage(listView, 0x1073, row, remote); // LVM_GETITEMTEXT：返回写入的字符数
+                if (len <= 0 || !ReadProcessMemory(process, item.pszText, buffer, (IntPtr)512, out done))
+                {
+                    return "";
+                }
+                return Marshal.PtrToStringUni(buffer, Math.Min(len, 255)).Trim();
             }
             finally
             {
                 Marshal.FreeHGlobal(buffer);
+                if (remote != IntPtr.Zero)
+                {
+                    VirtualFreeEx(process, remote, IntPtr.Zero, 0x8000); // MEM_RELEASE
+                }
+                CloseHandle(process);
             }
         }
 
