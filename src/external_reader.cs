@@ -324,7 +324,8 @@ namespace LotteryMonitor
                 return false;
             }
             status = status.Trim();
-            if (status.IndexOf("失败", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (status.IndexOf("失败", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                status.IndexOf("未中", StringComparison.OrdinalIgnoreCase) >= 0)
             {
                 return false;
             }

@@ -63,6 +63,18 @@ namespace LotteryMonitor.Tests
         }
 
         [Fact]
+        public void AMissedRowIsNotCountedAsAHit()
+        {
+            // 状态列「未中」, the draw's number not among the row's codes
+            var missed = (ExternalSchemeRow)FormDriver.Call(Reader, "ParseRow", "3", "202612100467", "3", "1234", "", "9", "未中", "2");
+            Assert.False((bool)FormDriver.Call(typeof(MainForm), "IsExternalSchemeHit", missed));
+            Assert.False((bool)FormDriver.Call(Reader, "IsHitStatus", missed.Status));
+            missed.Status = "中";
+            Assert.True((bool)FormDriver.Call(typeof(MainForm), "IsExternalSchemeHit", missed));
+            Assert.True((bool)FormDriver.Call(Reader, "IsHitStatus", missed.Status));
+        }
+
+        [Fact]
         public void WithoutBindingNothingIsReadAndWindowLookupsFailSafely()
         {
             List<ExternalSchemeRow> rows;

@@ -295,7 +295,8 @@ public sealed partial class MainForm : Form
         if (!string.IsNullOrEmpty(result) && !string.IsNullOrEmpty(nums) && nums.IndexOf(result, StringComparison.Ordinal) >= 0)
             return true;
         string status = row.Status ?? "";
-        if (status.IndexOf("失败", StringComparison.OrdinalIgnoreCase) >= 0)
+        if (status.IndexOf("失败", StringComparison.OrdinalIgnoreCase) >= 0
+            || status.IndexOf("未中", StringComparison.OrdinalIgnoreCase) >= 0)
             return false;
         if (status.IndexOf("中", StringComparison.OrdinalIgnoreCase) >= 0
             || status.IndexOf("赢", StringComparison.OrdinalIgnoreCase) >= 0
