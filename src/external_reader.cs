@@ -314,7 +314,15 @@ namespace LotteryMonitor
         public static string BuildSummaryText(List<ExternalSchemeRow> rows, int[] beforeArr, int[] afterArr)
         {
             int n = rows != null ? rows.Count : 0;
-            return BuildSummaryText(rows, beforeArr, afterArr, 10, n, n);
+            int hits = 0;
+            for (int i = 0; i < n; i++)
+            {
+                if (IsHitStatus(rows[i].Status))
+                {
+                    hits++;
+                }
+            }
+            return BuildSummaryText(rows, beforeArr, afterArr, 10, hits, n);
         }
 
         private static bool IsHitStatus(string status)
@@ -661,7 +669,7 @@ namespace LotteryMonitor
             }
             catch
             {
-                return false;
+                return rows.Count > 0;
             }
         }
 

@@ -96,6 +96,8 @@ public sealed partial class MainForm : Form
             ApplyLocalSmartMonitorSchemeToFunctionGrid(1, records, lotteryCode, beforeArr, afterArr);
             _smartMonitorLastSyncKey = syncKey;
             _smartMonitorExternalApplied = false;
+            _smartMonitorLastHitCount = 0;
+            _smartMonitorLastTrackCount = 0;
             SetDynamicStatusText("本地推演", busy: false);
             UpdateSmartMonitorPanel();
             return records != null && records.Count > 0;
