@@ -252,7 +252,7 @@ namespace LotteryMonitor
             section.HeaderPanel = CreateStatsHeaderBlock(title, y, mode == StatsRowMode.Cycle);
             section.Track(section.HeaderPanel, y);
             _statsScroll.Controls.Add(section.HeaderPanel);
-            y += 18 + (mode == StatsRowMode.Number ? 32 : 2);
+            y += 18 + (mode == StatsRowMode.Cycle ? 32 : 2);
 
             section.Grid = CreateStatsGrid(mode, y, rowCount);
             section.Track(section.Grid, y);

@@ -194,6 +194,23 @@ namespace LotteryMonitor.Tests
         }
 
         [Fact]
+        public void StatsGridsStartBelowTheirHeaders()
+        {
+            using (MainForm main = OutputWindowDriver.Start(_stub.Port))
+            {
+                // a 周期 header holds the coloured number row under its title, a 号码 header only the title
+                foreach (StatsRowMode mode in new[] { StatsRowMode.Cycle, StatsRowMode.Number })
+                {
+                    FormDriver.Call(main, "AddStatsSection", "统计", mode, 0, new[] { 40 }, 1);
+                    StatsSectionUi added = FormDriver.Get<List<StatsSectionUi>>(main, "_statsSections").Last();
+                    Assert.Equal(added.HeaderPanel.Bottom + 2, added.Grid.Top);
+                }
+
+                FormDriver.Close(main);
+            }
+        }
+
+        [Fact]
         public void PosChaseSwitchFollowsAnUntrackedBallUntilItRepeats()
         {
             using (MainForm main = OutputWindowDriver.Start(_stub.Port))
