@@ -194,7 +194,7 @@ namespace LotteryMonitor.Tests
         }
 
         [Fact]
-        public void StatsGridsStartBelowTheirHeaders()
+        public void StatsGridsStartBelowTheirHeadersAndSmartNumberSyncsReleaseWhatTheyReplace()
         {
             using (MainForm main = OutputWindowDriver.Start(_stub.Port))
             {
@@ -206,6 +206,17 @@ namespace LotteryMonitor.Tests
                     Assert.Equal(added.HeaderPanel.Bottom + 2, added.Grid.Top);
                 }
 
+                OutputWindowDriver.SelectTab(main, 15);
+                StatsSectionUi section = FormDriver.Get<StatsSectionUi>(main, "_positionSection");
+                FormDriver.Call(main, "SyncSmartNumberDeductionTabStyle", section);
+                Control[] labels = section.SmartNumberPositionSchemeStrip.Controls.Cast<Control>().ToArray();
+                Func<System.Drawing.Font[]> fonts = () => section.SmartNumberSchemeTabHeaders
+                    .Concat(new[] { section.SmartNumberPlanABtn, section.SmartNumberPlanBBtn }).Select(b => b.Font).ToArray();
+                System.Drawing.Font[] before = fonts();
+                FormDriver.Call(main, "SyncSmartNumberDeductionTabStyle", section);
+                Assert.NotEmpty(labels);
+                Assert.All(labels, l => Assert.True(l.IsDisposed));
+                Assert.True(before.Zip(fonts(), ReferenceEquals).All(same => same), "a restyle that changed nothing replaced a tab's font");
                 FormDriver.Close(main);
             }
         }

@@ -222,7 +222,15 @@ namespace LotteryMonitor
             strip.SuspendLayout();
             try
             {
+                var oldLabels = new Control[strip.Controls.Count];
+                strip.Controls.CopyTo(oldLabels, 0);
+                var oldFont = oldLabels.Length > 0 ? oldLabels[0].Font : null; // 上次各标签共用的字体
                 strip.Controls.Clear();
+                foreach (var oldLabel in oldLabels)
+                {
+                    oldLabel.Dispose();
+                }
+                oldFont?.Dispose();
                 var font = new Font(Font.FontFamily, 9.75f, FontStyle.Bold);
                 for (int i = 0; i < segments.Count; i++)
                 {
@@ -322,7 +330,12 @@ namespace LotteryMonitor
             button.BackColor = active ? StatsFunctionQueryTabActiveBackColor : StatsFunctionQueryTabInactiveBackColor;
             button.ForeColor = active ? StatsFunctionQueryTabActiveForeColor : StatsFunctionQueryTabInactiveForeColor;
             button.FlatAppearance.BorderColor = active ? StatsFunctionQueryTabActiveBorderColor : StatsFunctionQueryTabInactiveBorderColor;
-            button.Font = new Font(button.Font.FontFamily, 9f, active ? FontStyle.Bold : FontStyle.Regular);
+            var oldFont = button.Font;
+            if (oldFont.Bold != active)
+            {
+                button.Font = new Font(oldFont.FontFamily, 9f, active ? FontStyle.Bold : FontStyle.Regular);
+                oldFont.Dispose();
+            }
         }
 
         private int GetSmartNumberDeductionTabIndex()
@@ -411,8 +424,13 @@ namespace LotteryMonitor
                 tab.BackColor = active ? StatsFunctionQueryTabActiveBackColor : StatsFunctionQueryTabInactiveBackColor;
                 tab.ForeColor = active ? StatsFunctionQueryTabActiveForeColor : StatsFunctionQueryTabInactiveForeColor;
                 tab.FlatAppearance.BorderColor = active ? StatsFunctionQueryTabActiveBorderColor : StatsFunctionQueryTabInactiveBorderColor;
-                var font = new Font(tab.Font.FontFamily, 9f, active ? FontStyle.Bold : FontStyle.Regular);
-                tab.Font = font;
+                var font = tab.Font;
+                if (font.Bold != active)
+                {
+                    tab.Font = new Font(font.FontFamily, 9f, active ? FontStyle.Bold : FontStyle.Regular);
+                    font.Dispose();
+                    font = tab.Font;
+                }
 
                 string baseLabel = GetSmartNumberDeductionTabLabel(i);
                 int miss3 = _smartNumberRoundMiss3Counts != null && i < _smartNumberRoundMiss3Counts.Length
