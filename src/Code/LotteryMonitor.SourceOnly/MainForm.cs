@@ -469,6 +469,7 @@ namespace LotteryMonitor
             tip.SetToolTip(
                 section.SmartNumberPlanBBtn,
                 "悬停只显示方案B规则\r\n下方10行保持当前选定结果\r\n连续未中N次后按位选优\r\n必须点击后才会切换选定");
+            section.SmartNumberPlanPanel.MouseLeave += (s, ev) => ClearSmartNumberRulePlanPreview(section);
             section.SmartNumberPlanPanel.Controls.Add(section.SmartNumberPlanABtn);
             section.SmartNumberPlanPanel.Controls.Add(section.SmartNumberPlanBBtn);
             _statsScroll.Controls.Add(section.SmartNumberPlanPanel);
