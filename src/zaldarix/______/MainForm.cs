@@ -510,7 +510,7 @@ namespace LotteryMonitor
         private static int ResolvePositionFromDisplayBox(TextBox box, int rowIndex, int maxPosition) {
             if (box == null || !box.Visible) { return rowIndex + 1; }
             string t = (box.Text ?? "").Trim();
-            if (t == "0") { return 10; }
+            if (t == "0" && maxPosition >= 10) { return 10; }
             int n;
             if (int.TryParse(t, out n) && n >= 1 && n <= maxPosition) { return n; }
             return rowIndex + 1;
