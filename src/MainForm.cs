@@ -223,7 +223,7 @@ namespace LotteryMonitor
                 Cursor = Cursors.Hand
             };
             saveButton.FlatAppearance.BorderSize = 1;
-            saveButton.FlatAppearance.BorderColor = Color.FromArgb(10, StatsNumberIssueBoxX, 85);
+            saveButton.FlatAppearance.BorderColor = Color.FromArgb(10, 110, 85);
             saveButton.MouseEnter += delegate(object s, EventArgs e)
             {
                 saveButton.BackColor = StatsFunctionQueryTabSaveHoverBackColor;

@@ -260,7 +260,7 @@ namespace LotteryMonitor
         {
             if (SmartNumberPositionSchemeColors == null || SmartNumberPositionSchemeColors.Length == 0)
             {
-                return Color.FromArgb(16, StatsNumberIssueBoxX, 190);
+                return Color.FromArgb(16, 110, 190);
             }
 
             int index = schemeIndex % SmartNumberPositionSchemeColors.Length;
