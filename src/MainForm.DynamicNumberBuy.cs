@@ -175,7 +175,7 @@ namespace LotteryMonitor
             string[] displayDigits = new string[10];
             for (int col = 0; col < 10; col++)
             {
-                displayDigits[col] = values[col] > 0 ? FormatFunctionBallDigit(values[col]) : "--";
+                displayDigits[col] = values[col] >= StatsAnalysis.MinBallNumber(lotteryCode) ? FormatFunctionBallDigit(values[col]) : "--";
                 grid.Rows[row.RowIndex].Cells[col].Value = displayDigits[col];
             }
             grid.InvalidateRow(row.RowIndex);

@@ -194,6 +194,22 @@ namespace LotteryMonitor.Tests
         }
 
         [Fact]
+        public void DynamicRowOfTheZeroBasedLotteryShowsBallZero()
+        {
+            using (MainForm main = OutputWindowDriver.Start(_stub.Port))
+            {
+                // 极速时时彩 balls are 0–9: every window round 第1名's 9 holds ball 0, which is a number, not an empty "--" cell
+                OutputWindowDriver.SelectTab(main, 13);
+                StatsRowUi first = OutputWindowDriver.BottomRow(main, 0);
+                var draws = new List<DrawRecord> { new DrawRecord { DrawNumber = "202612110001", Numbers = { "9", "1", "2", "3", "4" } } };
+                FormDriver.Call(main, "UpdateDynamicNumberStatsRow", first, first.Grid, draws, "SSCJSC");
+                string[] cells = Enumerable.Range(0, 10).Select(c => (string)first.Grid.Rows[0].Cells[c].Value).ToArray();
+                Assert.Equal(Enumerable.Range(0, 10).Select(b => b.ToString()).OrderBy(b => b), cells.OrderBy(b => b));
+                FormDriver.Close(main);
+            }
+        }
+
+        [Fact]
         public void StatsGridsStartBelowTheirHeadersAndSmartNumberSyncsReleaseWhatTheyReplace()
         {
             using (MainForm main = OutputWindowDriver.Start(_stub.Port))
