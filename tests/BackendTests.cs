@@ -153,6 +153,18 @@ namespace LotteryMonitor.Tests
         }
 
         [Fact]
+        public void SettingsSyncFilter_DropsCredentialsAtEveryLevelAndKeepsEachValueWhole()
+        {
+            string settings = "{\n  \"selected_profile\": \"极速赛车 \\\"夜场\\\"\",\n  \"admin_password\": \"pw-7\",\n"
+                + "  \"window\": {\"pane_sash_x\": 420, \"cookie\": \"sid=1\"},\n  \"function_query_tab_visible\": [true, false],\n"
+                + "  \"profiles\": [\n    {\"name\": \"极速赛车 \\\"夜场\\\"\", \"cookie\": \"sid=2\", \"refresh_seconds\": 75},\n"
+                + "    {\"name\": \"幸运飞艇\", \"refresh_seconds\": 0}\n  ]\n}";
+            Assert.Equal("{\"selected_profile\":\"极速赛车 \\\"夜场\\\"\",\"window\":{\"pane_sash_x\":420},\"function_query_tab_visible\":[true, false],"
+                + "\"profiles\":[{\"name\":\"极速赛车 \\\"夜场\\\"\",\"refresh_seconds\":75},{\"name\":\"幸运飞艇\",\"refresh_seconds\":0}]}",
+                SettingsSyncFilter.BuildSyncJson(settings));
+        }
+
+        [Fact]
         public void LicenseService_ResolveAgainstTheStandInDeniesAndCachesTheDenial()
         {
             string root = TestRoot.Create(_stub.Port);

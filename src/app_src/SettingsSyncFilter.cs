@@ -29,10 +29,27 @@ namespace LotteryMonitor
             var sb = new StringBuilder(settingsJson.Length);
             sb.Append('{');
             bool first = true;
-            var kvp = new Regex("\"([^\"]+)\"\\s*:\\s*((?:\"[^\"]*\"|[\\d.\\-+eE]+|true|false|null|\\[[^\\]]*\\]))");
-            foreach (Match m in kvp.Matches(settingsJson))
+            var kvp = new Regex("\"([^\"]+)\"\\s*:\\s*((?:\"(?:\\\\.|[^\"\\\\])*\"|[\\d.\\-+eE]+|true|false|null|[\\[{]))");
+            int next = 0;
+            for (Match m = kvp.Match(settingsJson); m.Success; m = kvp.Match(settingsJson, next))
             {
                 string key = m.Groups[1].Value;
+                string value = m.Groups[2].Value;
+                next = m.Index + m.Length;
+                if (value == "{" || value == "[")
+                {
+                    // 嵌套对象整体取出（其内部键不当作顶层键），对象与对象数组内同样过滤
+                    int open = m.Groups[2].Index;
+                    int close = value == "{" ? JsonHelper.FindMatchingBrace(settingsJson, open) : JsonHelper.FindMatchingBracket(settingsJson, open);
+                    if (close < 0)
+                        break;
+                    value = settingsJson.Substring(open, close - open + 1);
+                    next = close + 1;
+                    if (value[0] == '{')
+                        value = BuildSyncJson(value);
+                    else if (Regex.IsMatch(value, "^\\[\\s*\\{"))
+                        value = "[" + string.Join(",", JsonHelper.GetObjectsInArray(settingsJson.Substring(m.Index), key).ConvertAll(BuildSyncJson)) + "]";
+                }
                 if (IsBlockedKey(key))
                     continue;
                 if (key.StartsWith("profile", StringComparison.OrdinalIgnoreCase)
@@ -42,7 +59,7 @@ namespace LotteryMonitor
                     sb.Append(',');
                 first = false;
                 sb.Append('"').Append(JsonHelper.Escape(key)).Append("\":");
-                sb.Append(m.Groups[2].Value);
+                sb.Append(value);
             }
 
             if (first)
