@@ -150,6 +150,14 @@ namespace LotteryMonitor.Tests
             Assert.Equal("1", count("decisions_PK10JSC.jsonl"));
             Assert.Contains("runtime_PK10JSC.json", page);
             Assert.Contains("settings.json", page);
+
+            // More new draws than one upload takes (80): two rounds send them all, oldest first.
+            for (int i = 5; i < 90; i++) addDraw("2026010100" + i.ToString("D2"));
+            cycle();
+            cycle();
+            Assert.Equal("202601010089", SyncCursor.Load(root).GetLastDraw("PK10JSC"));
+            page = _stub.Get("/analysis?user=" + user);
+            Assert.Equal("89", count("draws_PK10JSC.json"));
         }
 
         [Fact]

@@ -197,8 +197,8 @@ namespace LotteryMonitor
             if (draws == null || draws.Count == 0) return;
             var lastUploaded = cursor.GetLastDraw(lotteryCode);
             var batch = new List<string>();
-            var newest = draws[0];
-            for (var i = 0; i < draws.Count; i++)
+            string newest = null;
+            for (var i = draws.Count - 1; i >= 0; i--)
             {
                 if (batch.Count >= 80) break;
                 var d = draws[i];
@@ -218,12 +218,14 @@ namespace LotteryMonitor
                 }
                 sb.Append("]}");
                 batch.Add(sb.ToString());
+                if (newest == null || string.Compare(d.DrawNumber, newest, StringComparison.Ordinal) > 0)
+                    newest = d.DrawNumber;
             }
             if (batch.Count == 0) return;
             var bodyArr = "[" + string.Join(",", batch) + "]";
             string err;
             if (client.UploadDraws(lotteryCode, bodyArr, out err))
-                cursor.SetLastDraw(lotteryCode, newest.DrawNumber);
+                cursor.SetLastDraw(lotteryCode, newest);
         }
 
         private void SyncBetRecords(CloudApiClient client, SyncCursor cursor, string lotteryCode)
