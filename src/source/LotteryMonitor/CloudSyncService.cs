@@ -237,9 +237,11 @@ namespace LotteryMonitor
             var lines = File.ReadAllLines(path, Encoding.UTF8);
             if (last >= lines.Length) return;
             var batch = new List<string>();
+            var next = last;
             for (var i = last; i < lines.Length; i++)
             {
                 if (batch.Count >= 100) break;
+                next = i + 1;
                 var line = lines[i] != null ? lines[i].Trim() : "";
                 if (string.IsNullOrEmpty(line)) continue;
                 batch.Add(line);
@@ -248,7 +250,7 @@ namespace LotteryMonitor
             var bodyArr = "[" + string.Join(",", batch) + "]";
             string err;
             if (client.UploadBetRecords(lotteryCode, bodyArr, out err))
-                cursor.SetBetRecordLine(lotteryCode, last + batch.Count);
+                cursor.SetBetRecordLine(lotteryCode, next);
         }
 
         private void SyncDecisions(CloudApiClient client, SyncCursor cursor, string lotteryCode)
