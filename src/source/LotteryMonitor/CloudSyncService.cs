@@ -25,6 +25,7 @@ namespace LotteryMonitor
         private DynamicRuntimeStore _runtimeStore;
         private AiBalanceInfo _aiBalanceInfo;
         private bool _hasAiBalanceInfo;
+        private string _uploadError;
 
         public AuthSession Session { get { return _session; } }
         public event Action<CloudSyncState, string> StatusChanged;
@@ -153,6 +154,7 @@ namespace LotteryMonitor
 
                 if (SyncSettings(client, cursor, out uploadErr))
                     cursor.SettingsSyncedAt = DateTime.Now.ToString("o");
+                _uploadError = uploadErr;
 
                 var profile = _getProfile != null ? _getProfile() : null;
                 var code = profile != null ? profile.LotteryCode : "";
@@ -165,7 +167,10 @@ namespace LotteryMonitor
                 }
 
                 cursor.Save(_rootDir);
-                SetState(CloudSyncState.Ok, BuildSyncedStatusText());
+                if (!string.IsNullOrEmpty(_uploadError))
+                    SetState(CloudSyncState.Error, "云同步失败：" + _uploadError);
+                else
+                    SetState(CloudSyncState.Ok, BuildSyncedStatusText());
             }
             catch (Exception ex)
             {
@@ -226,6 +231,8 @@ namespace LotteryMonitor
             string err;
             if (client.UploadDraws(lotteryCode, bodyArr, out err))
                 cursor.SetLastDraw(lotteryCode, newest);
+            else
+                _uploadError = err;
         }
 
         private void SyncBetRecords(CloudApiClient client, SyncCursor cursor, string lotteryCode)
@@ -251,6 +258,8 @@ namespace LotteryMonitor
             string err;
             if (client.UploadBetRecords(lotteryCode, bodyArr, out err))
                 cursor.SetBetRecordLine(lotteryCode, next);
+            else
+                _uploadError = err;
         }
 
         private void SyncDecisions(CloudApiClient client, SyncCursor cursor, string lotteryCode)
@@ -280,6 +289,8 @@ namespace LotteryMonitor
             string err;
             if (client.UploadDecisions(lotteryCode, bodyArr, out err))
                 cursor.SetDecisionLine(lotteryCode, next);
+            else
+                _uploadError = err;
         }
 
         private void SyncRuntime(CloudApiClient client, SyncCursor cursor, string lotteryCode)
@@ -295,6 +306,8 @@ namespace LotteryMonitor
             string err;
             if (client.UploadRuntime(lotteryCode, json, out err))
                 cursor.SetRuntimeHash(lotteryCode, hash);
+            else
+                _uploadError = err;
         }
 
         private void SyncAiBalance(CloudApiClient client)
