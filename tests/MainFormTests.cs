@@ -24,8 +24,9 @@ namespace LotteryMonitor.Tests
         [Fact]
         public void StartsWithToolbarTabsAndTheLocalDrawsAndSavesOnClose()
         {
-            string root = TestRoot.CreateAppRoot(_stub.Port);
-            string newest = WriteLocalDraws(root);
+            // a 玩法 name and an AI key (智谱-style) that begin with a digit
+            string root = TestRoot.CreateAppRoot(_stub.Port, "selected_profile", "\"5分赛车\"", "name", "\"5分赛车\"", "smart_ai_api_key", "\"3f9c0e7a.Zh1puKey\"");
+            string newest = WriteLocalDraws(root, "5分赛车");
             using (MainForm form = new MainForm())
             {
                 FormDriver.Show(form, null);
@@ -44,7 +45,10 @@ namespace LotteryMonitor.Tests
                 FormDriver.Close(form);
             }
             Assert.True(File.Exists(Path.Combine(root, "config", "config", "stats_inputs.json")));
-            Assert.Contains("\"window_geometry\"", File.ReadAllText(Path.Combine(root, "config", "config", "settings.json"), Encoding.UTF8));
+            string json = File.ReadAllText(Path.Combine(root, "config", "config", "settings.json"), Encoding.UTF8);
+            Assert.Contains("\"window_geometry\"", json);
+            Assert.Contains("\"selected_profile\": \"5分赛车\"", json);
+            Assert.Contains("\"smart_ai_api_key\": \"3f9c0e7a.Zh1puKey\"", json);
         }
 
         [Fact]

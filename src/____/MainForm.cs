@@ -32,7 +32,7 @@ namespace LotteryMonitor
                     : _aiCaptureOnlyIssueBox.Text.Trim();
 
             string text = File.ReadAllText(_settingsPath, Encoding.UTF8);
-            text = Regex.Replace(text, "(\"selected_profile\"\\s*:\\s*\")([^\"]*)(\")", "$1" + JsonHelper.Escape(_appSettings.SelectedProfile) + "$3");
+            text = Regex.Replace(text, "(\"selected_profile\"\\s*:\\s*\")([^\"]*)(\")", delegate(Match m) { return m.Groups[1].Value + JsonHelper.Escape(_appSettings.SelectedProfile) + m.Groups[3].Value; });
             text = Regex.Replace(text, "(\"auto_refresh\"\\s*:\\s*)(true|false)", "$1" + (_appSettings.AutoRefresh ? "true" : "false"));
             if (text.IndexOf("\"show_draw_list_on_startup\"", StringComparison.OrdinalIgnoreCase) < 0)
             {
@@ -68,11 +68,11 @@ namespace LotteryMonitor
             string smartAiKeySafe = JsonHelper.Escape(_appSettings.SmartAiApiKey ?? "");
             if (text.IndexOf("\"smart_ai_api_key\"", StringComparison.OrdinalIgnoreCase) < 0)
             {
-                text = Regex.Replace(text, "(\"function_query_tab_visible\"\\s*:\\s*\\[[^\\]]*\\]\\s*,)", "$1\n  \"smart_ai_api_key\": \"" + smartAiKeySafe + "\",");
+                text = Regex.Replace(text, "(\"function_query_tab_visible\"\\s*:\\s*\\[[^\\]]*\\]\\s*,)", delegate(Match m) { return m.Groups[1].Value + "\n  \"smart_ai_api_key\": \"" + smartAiKeySafe + "\","; });
             }
             else
             {
-                text = Regex.Replace(text, "(\"smart_ai_api_key\"\\s*:\\s*\")([^\"]*)(\")", "$1" + smartAiKeySafe + "$3");
+                text = Regex.Replace(text, "(\"smart_ai_api_key\"\\s*:\\s*\")([^\"]*)(\")", delegate(Match m) { return m.Groups[1].Value + smartAiKeySafe + m.Groups[3].Value; });
             }
             UpsertSettingsStringField(ref text, "ai_capture_issue", _appSettings.AiCaptureIssue ?? "40", "smart_ai_api_key");
             string providerSafe = JsonHelper.Escape(SmartAiClient.NormalizeProvider(_appSettings.SmartAiProvider ?? "deepseek"));
