@@ -250,7 +250,7 @@ namespace LotteryMonitor
 
             EnsureCloudLoginPrompt();
             StartCloudSyncRuntime();
-            _pendingCloudLoginPrompt = true;
+            _pendingCloudLoginPrompt = false;
         }
 
         private void CompleteDeferredCloudLoginPrompt()
