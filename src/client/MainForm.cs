@@ -374,7 +374,7 @@ public sealed partial class MainForm
         for (int r = 0; r < 10; r++)
         {
             string legacy = fields.TryGetValue("Number:" + r + ":main.i", out string v) ? v : "40";
-            for (int t = 0; t < 15; t++)
+            for (int t = 0; t < 16; t++)
                 _functionQueryTabIssueCounts[t][r] = legacy ?? "40";
         }
     }
