@@ -200,7 +200,7 @@ namespace LotteryMonitor
                 }
                 var balStr = JsonHelper.GetNumberString(json, "ai_power_balance", "");
                 double bal = 0;
-                if (!string.IsNullOrWhiteSpace(balStr)) double.TryParse(balStr, out bal);
+                if (!string.IsNullOrWhiteSpace(balStr)) double.TryParse(balStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out bal);
                 info = new AiBalanceInfo
                 {
                     Balance = bal,
