@@ -203,7 +203,7 @@ namespace LotteryMonitor
             else
             {
                 _hintLabel.ForeColor = Color.FromArgb(180, 60, 40);
-                _hintLabel.Text = error ?? (login ? "登录失败" : "注册失败");
+                _hintLabel.Text = string.IsNullOrEmpty(error) ? (login ? "登录失败" : "注册失败") : error;
             }
         }
 
