@@ -218,7 +218,8 @@ namespace LotteryMonitor
             SiteConfigHelper.SyncMonitorJson(_rootDir, _appSettings);
             lock (SettingsFileLock)
             {
-                try { AtomicFileIo.WriteAllTextAtomic(_settingsPath, text, Encoding.UTF8); } catch { }
+                try { AtomicFileIo.WriteAllTextAtomic(_settingsPath, text, Encoding.UTF8); }
+                catch (Exception ex) { if (_statusLabel != null) _statusLabel.Text = "设置保存失败：" + ex.Message; }
             }
             if (_cloudSyncService != null)
                 _cloudSyncService.RequestSyncSoon();
@@ -389,7 +390,8 @@ namespace LotteryMonitor
             string text = File.ReadAllText(_settingsPath, Encoding.UTF8);
             string pattern = "(\"name\"\\s*:\\s*\"" + Regex.Escape(profileName) + "\"[\\s\\S]*?\"refresh_seconds\"\\s*:\\s*)(\\d+)";
             text = Regex.Replace(text, pattern, delegate(Match m) { return m.Groups[1].Value + refreshSeconds; });
-            try { AtomicFileIo.WriteAllTextAtomic(_settingsPath, text, Encoding.UTF8); } catch { }
+            try { AtomicFileIo.WriteAllTextAtomic(_settingsPath, text, Encoding.UTF8); }
+            catch (Exception ex) { if (_statusLabel != null) _statusLabel.Text = "刷新秒数保存失败：" + ex.Message; }
         }
     }
 }
