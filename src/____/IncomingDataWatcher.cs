@@ -86,6 +86,7 @@ namespace LotteryMonitor
                 {
                     present.Add(file);
                     var fi = new FileInfo(file);
+                    if (!fi.Exists) continue;
                     string stamp = fi.Length + "|" + fi.LastWriteTimeUtc.Ticks;
                     string before;
                     if (!_seen.TryGetValue(file, out before) || before != stamp)
