@@ -160,7 +160,7 @@ namespace LotteryMonitor {
                 sb.AppendLine("  decision_history.jsonl  每期结构化决策历史（供分析与改进）");
                 sb.AppendLine("  bet_records_*.jsonl     各彩种每期每位置 8 码下注与判中记录");
                 sb.AppendLine("  dynamic_runtime_*.json  各彩种动态捕捉循环状态");
-                sb.AppendLine("  以上日志与决策历史自动保留 " + 7 + " 天；开奖缓存同保留 " + 7 + " 天");
+                sb.AppendLine("  以上日志与决策历史自动保留 " + DataLogRetention.RetentionDays + " 天；开奖缓存同保留 " + DrawRecordDatabase.RetentionDays + " 天");
                 sb.AppendLine();
                 sb.AppendLine("备份建议：定期复制整个 data 文件夹即可保留全部历史。");
                 System.IO.File.WriteAllText(readme, sb.ToString(), new System.Text.UTF8Encoding(false));
@@ -311,7 +311,7 @@ namespace LotteryMonitor {
                 s.DynamicSchemeRunPeriods = DynamicSchemeRunPeriodsMin;
             if (s.DynamicSchemeRunPeriods > DynamicSchemeRunPeriodsMax)
                 s.DynamicSchemeRunPeriods = DynamicSchemeRunPeriodsMax;
-            s.DynamicRuntimeSchemeOrder = LoadOptionalIntArray(json, "dynamic_runtime_scheme_order", 3);
+            s.DynamicRuntimeSchemeOrder = LoadOptionalIntArray(json, "dynamic_runtime_scheme_order", DynamicTierSlotCount);
             s.DynamicRuntimeCycleCount = JsonHelper.GetInt(json, "dynamic_runtime_cycle_count", 0);
             s.DynamicRuntimeLastDraw = JsonHelper.GetString(json, "dynamic_runtime_last_draw", "");
             s.DynamicRuntimeMissStreaks = LoadOptionalIntArray(json, "dynamic_runtime_miss_streaks", 10);
