@@ -368,10 +368,10 @@ namespace LotteryMonitor {
                 case 3:
                     return (int[])defaults.Clone();
                 case 6: {
-                    int[] six = (int[])defaults.Clone();
-                    int[] old6 = LoadIntArray(json, key, new int[6]);
-                    Array.Copy(old6, six, Math.Min(6, old6.Length));
-                    return six;
+                    int[] merged = (int[])defaults.Clone();
+                    int[] legacy = LoadIntArray(json, key, new int[6]);
+                    Array.Copy(legacy, merged, Math.Min(6, legacy.Length));
+                    return merged;
                 }
                 default: {
                     int[] oldPool = LoadIntArray(json, key, defaults);
