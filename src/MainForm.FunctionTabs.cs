@@ -159,7 +159,7 @@ public sealed partial class MainForm
             return;
 
         EnsureFunctionQueryTabVisibleSettings();
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < StatsFunctionQueryTabCount; i++)
             _appSettings.FunctionQueryTabVisible[i] = IsDynamicCaptureOnlyAllowedFunctionTab(i);
         _appSettings.UiDynamicCaptureOnly = true;
         _appSettings.ShowDrawListOnStartup = false;
@@ -263,8 +263,8 @@ public sealed partial class MainForm
 
     private static string[][] CreateDefaultFunctionQueryTabIssueCounts()
     {
-        var counts = new string[16][];
-        for (int t = 0; t < 16; t++)
+        var counts = new string[StatsFunctionQueryTabCount][];
+        for (int t = 0; t < StatsFunctionQueryTabCount; t++)
         {
             counts[t] = new string[10];
             for (int r = 0; r < 10; r++)
@@ -280,7 +280,7 @@ public sealed partial class MainForm
 
     private void CaptureTabIssueCountsFromUi(int tabIndex)
     {
-        if (tabIndex < 0 || tabIndex >= 16 || _numberQuerySection == null)
+        if (tabIndex < 0 || tabIndex >= StatsFunctionQueryTabCount || _numberQuerySection == null)
             return;
         foreach (StatsRowUi row in _numberQuerySection.Rows)
         {
@@ -296,7 +296,7 @@ public sealed partial class MainForm
 
     private void LoadTabIssueCountsToUi(int tabIndex)
     {
-        if (tabIndex < 0 || tabIndex >= 16 || _numberQuerySection == null)
+        if (tabIndex < 0 || tabIndex >= StatsFunctionQueryTabCount || _numberQuerySection == null)
             return;
         _syncingTabIssueCounts = true;
         try
@@ -325,7 +325,7 @@ public sealed partial class MainForm
         if (_syncingTabIssueCounts || row?.IssueBox == null)
             return;
         int tab = GetFunctionQueryComboIndex();
-        if (tab >= 0 && tab < 16 && row.RowIndex >= 0 && row.RowIndex < 10)
+        if (tab >= 0 && tab < StatsFunctionQueryTabCount && row.RowIndex >= 0 && row.RowIndex < 10)
             _functionQueryTabIssueCounts[tab][row.RowIndex] = row.IssueBox.Text ?? "";
         OnNumberQueryInputsChanged();
     }
@@ -341,7 +341,7 @@ public sealed partial class MainForm
 
     private int GetStoredTabIssueCount(int tabIndex, int rowIndex, int defaultValue)
     {
-        if (tabIndex < 0 || tabIndex >= 16 || rowIndex < 0 || rowIndex >= 10)
+        if (tabIndex < 0 || tabIndex >= StatsFunctionQueryTabCount || rowIndex < 0 || rowIndex >= 10)
             return defaultValue;
         return ParseStoredIssueCount(_functionQueryTabIssueCounts[tabIndex][rowIndex], defaultValue);
     }
@@ -361,7 +361,7 @@ public sealed partial class MainForm
         }
         if (hasPerTabKeys)
         {
-            for (int t = 0; t < 16; t++)
+            for (int t = 0; t < StatsFunctionQueryTabCount; t++)
             {
                 for (int r = 0; r < 10; r++)
                 {
@@ -374,7 +374,7 @@ public sealed partial class MainForm
         for (int r = 0; r < 10; r++)
         {
             string legacy = fields.TryGetValue("Number:" + r + ":main.i", out string v) ? v : "40";
-            for (int t = 0; t < 16; t++)
+            for (int t = 0; t < StatsFunctionQueryTabCount; t++)
                 _functionQueryTabIssueCounts[t][r] = legacy ?? "40";
         }
     }
@@ -384,9 +384,9 @@ public sealed partial class MainForm
         if (fields == null)
             return;
         int activeTab = GetFunctionQueryComboIndex();
-        if (activeTab >= 0 && activeTab < 16)
+        if (activeTab >= 0 && activeTab < StatsFunctionQueryTabCount)
             CaptureTabIssueCountsFromUi(activeTab);
-        for (int t = 0; t < 16; t++)
+        for (int t = 0; t < StatsFunctionQueryTabCount; t++)
         {
             for (int r = 0; r < 10; r++)
                 fields[TabIssueStorageKey(t, r)] = _functionQueryTabIssueCounts[t][r] ?? "40";

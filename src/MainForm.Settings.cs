@@ -33,8 +33,8 @@ namespace LotteryMonitor
                     Location = new Point(16, 12),
                     Size = new Size(448, 148)
                 };
-                var tabChecks = new CheckBox[16];
-                for (int i = 0; i < 16; i++)
+                var tabChecks = new CheckBox[StatsFunctionQueryTabCount];
+                for (int i = 0; i < StatsFunctionQueryTabCount; i++)
                 {
                     tabChecks[i] = new CheckBox
                     {
@@ -84,7 +84,7 @@ namespace LotteryMonitor
                 if (dlg.ShowDialog(this) != DialogResult.OK)
                     return;
 
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < StatsFunctionQueryTabCount; i++)
                     _appSettings.FunctionQueryTabVisible[i] = tabChecks[i].Checked;
                 _appSettings.AdminPassword = passwordBox.Text.Trim();
                 _appSettings.WebsiteBaseUrl = websiteBox.Text.Trim().TrimEnd('/');
