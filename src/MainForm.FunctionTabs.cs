@@ -192,7 +192,7 @@ public sealed partial class MainForm
             if (section?.FunctionQueryCombo != null)
             {
                 if (section.FunctionQueryCombo.SelectedIndex < 0)
-                    ApplyFunctionQueryTabIndex(section, 15);
+                    ApplyFunctionQueryTabIndex(section, DynamicCaptureOnlyFunctionTabIndex);
             }
         }
 
@@ -230,7 +230,7 @@ public sealed partial class MainForm
         if (section?.FunctionQueryCombo == null || index < 0 || index >= section.FunctionQueryCombo.TabPages.Count)
             return;
         if (IsDynamicCaptureOnlyUi() && !IsDynamicCaptureOnlyAllowedFunctionTab(index))
-            index = 15;
+            index = DynamicCaptureOnlyFunctionTabIndex;
 
         int prevIndex = section.FunctionQueryCombo.SelectedIndex;
         if (prevIndex >= 0 && prevIndex != index)

@@ -366,10 +366,10 @@ namespace LotteryMonitor
             ApplyDynamicCaptureOnlyUi();
             if (_positionSection != null)
             {
-                int funcIndex = _positionSection.FunctionQueryCombo?.SelectedIndex ?? 15;
+                int funcIndex = _positionSection.FunctionQueryCombo?.SelectedIndex ?? DynamicCaptureOnlyFunctionTabIndex;
                 if (!IsDynamicCaptureOnlyAllowedFunctionTab(funcIndex))
                 {
-                    funcIndex = 15;
+                    funcIndex = DynamicCaptureOnlyFunctionTabIndex;
                 }
                 ApplyFunctionQueryTabIndex(_positionSection, funcIndex);
                 SyncDynamicRulePanelFromSettings(_positionSection);
