@@ -41,7 +41,7 @@ public sealed partial class MainForm
         if (_statusLabel != null)
             _statusLabel.Text = IsDynamicCaptureOnlySmartAiPage()
                 ? "AI推演已开始"
-                : "AI智能已开始 · 允许慢一点出齐（约" + 40 + "秒内）";
+                : "AI智能已开始 · 允许慢一点出齐（约" + AiCaptureRoundDeadlineMs / 1000 + "秒内）";
         if (_positionSection != null)
         {
             RefreshSmartNumberRows(_positionSection);
