@@ -52,9 +52,9 @@ namespace LotteryMonitor
                 {
                     Location = new Point(160, 236),
                     Width = 80,
-                    Minimum = 5,
+                    Minimum = MinUserRefreshSeconds,
                     Maximum = 3600,
-                    Value = Math.Max(5, Math.Min(3600, GetProfileRefreshSeconds(profile))),
+                    Value = Math.Max(MinUserRefreshSeconds, Math.Min(3600, GetProfileRefreshSeconds(profile))),
                     Enabled = profile != null
                 };
                 var cloudLabel = new Label { Text = GetCloudSyncStatusHint(), AutoSize = true, Location = new Point(160, 273) };

@@ -468,7 +468,7 @@ namespace LotteryMonitor
             int apiInterval = GetExpectedDrawIntervalSeconds(profile.LotteryCode);
             if (profile.RefreshSeconds > 0)
             {
-                return Math.Max(5, profile.RefreshSeconds);
+                return Math.Max(MinUserRefreshSeconds, profile.RefreshSeconds);
             }
             return apiInterval;
         }
