@@ -492,7 +492,7 @@ namespace LotteryMonitor
             {
                 return apiInterval;
             }
-            double remaining = (latest.AddSeconds(apiInterval + 3) - DateTime.Now).TotalSeconds;
+            double remaining = (latest.AddSeconds(apiInterval + DrawPublishDelaySeconds) - DateTime.Now).TotalSeconds;
             if (remaining > 5)
             {
                 return (int)Math.Ceiling(remaining);
@@ -518,7 +518,7 @@ namespace LotteryMonitor
             {
                 return DateTime.Now.AddSeconds(apiInterval);
             }
-            int bufferSeconds = (IsDynamicCaptureOnlyUi() || UseClientBSchemeRules()) ? 1 : 3;
+            int bufferSeconds = (IsDynamicCaptureOnlyUi() || UseClientBSchemeRules()) ? 1 : DrawPublishDelaySeconds;
             DateTime target = latest.AddSeconds(apiInterval + bufferSeconds);
             if (DateTime.Now >= target)
             {
