@@ -81,8 +81,7 @@ namespace LotteryMonitor
             else
                 text = Regex.Replace(text, "(\"smart_ai_provider\"\\s*:\\s*\")([^\"]*)(\")", "$1" + providerSafe + "$3");
 
-            string smartAiModel = GetSmartAiModel();
-            string smartAiModelSafe = JsonHelper.Escape(smartAiModel);
+            string smartAiModelSafe = JsonHelper.Escape(GetSmartAiModel());
             if (text.IndexOf("\"smart_ai_model\"", StringComparison.OrdinalIgnoreCase) < 0)
                 text = Regex.Replace(text, "(\"smart_ai_api_key\"\\s*:\\s*\"[^\"]*\"\\s*,)", "$1\n  \"smart_ai_model\": \"" + smartAiModelSafe + "\",");
             else

@@ -702,8 +702,7 @@ namespace LotteryMonitor
                     }
                     catch (Exception mergeEx)
                     {
-                        string mergeError = string.IsNullOrEmpty(remoteError) ? mergeEx.Message : remoteError;
-                        remoteError = mergeError;
+                        remoteError = string.IsNullOrEmpty(remoteError) ? mergeEx.Message : remoteError;
                     }
 
                     List<DrawRecord> finalRecords = merged;

@@ -260,7 +260,7 @@ namespace LotteryMonitor
         private Label[] _aiCaptureOnlyPosValueLabels;
         private ListView _listView;
         private Panel _leftPanel;
-        private Nullable<Rectangle> _lastNormalWindowBounds;
+        private Rectangle? _lastNormalWindowBounds;
         private Panel _statsScroll;
         private StatsSectionUi _numberQuerySection;
         private StatsSectionUi _positionSection;
