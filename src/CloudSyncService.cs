@@ -187,11 +187,11 @@ namespace LotteryMonitor
             error = "";
             var path = _getSettingsPath != null ? _getSettingsPath() : null;
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return false;
-            var hash = SettingsSyncFilter.BuildSyncJson(File.ReadAllText(path, Encoding.UTF8));
-            if (string.Equals(hash, cursor.LastSettingsHash, StringComparison.Ordinal)) return false;
+            var syncJson = SettingsSyncFilter.BuildSyncJson(File.ReadAllText(path, Encoding.UTF8));
+            if (string.Equals(syncJson, cursor.LastSettingsHash, StringComparison.Ordinal)) return false;
 
-            if (!client.UploadSettings(hash, out error)) return false;
-            cursor.LastSettingsHash = hash;
+            if (!client.UploadSettings(syncJson, out error)) return false;
+            cursor.LastSettingsHash = syncJson;
             return true;
         }
 
