@@ -71,9 +71,9 @@ namespace LotteryMonitor
         private const int StatsFuncPasteBtnX = 438;
         private const int StatsFuncPasteBtnWidth = 40;
 
-        /// <summary>⑦ 智能预测填码：外接AI输入行高度</summary>
+        /// <summary>智能预测填码：外接AI输入行高度</summary>
         private const int StatsSmartAiKeyPanelHeight = 26;
-        /// <summary>⑦ 智能预测填码：整条载入条宽度（与中部栏 / ④ 绑 Key 对齐约 x=428..1090）</summary>
+        /// <summary>智能预测填码：整条载入条宽度（与中部栏 / 绑 Key 对齐约 x=428..1090）</summary>
         private const int StatsSmartAiKeyPanelWidth = 662;
         private const int StatsSmartAiKeyBoxWidth = 168;
         private const int StatsSmartAiKeyStatusX = StatsSmartAiKeyBoxWidth + 2;
@@ -111,7 +111,7 @@ namespace LotteryMonitor
 
         private const int SmartNumberQueryComboIndex = 15;
 
-        /// <summary>⑨ 动态号码：进入 Client B 动态工作台时选中的标签页（仅该页需截图、Key 与出号）。</summary>
+        /// <summary>动态号码：进入 Client B 动态工作台时选中的标签页（仅该页需截图、Key 与出号）。</summary>
         private const int DynamicCaptureOnlyFunctionTabIndex = 15;
 
         /// <summary>5Q880、SC908 各 18 方案（六项基础 + FC3D/PL3 + PL5 各 3 方案）。</summary>
