@@ -133,7 +133,7 @@ namespace LotteryMonitor
             string[] items = StatsFunctionQueryTabNames;
             EnsureStatsFunctionQueryTabFonts();
 
-            Panel panel = new Panel { Location = new Point(4, y), Size = new Size(StatsFunctionQueryHeaderWidth, 26), BackColor = Color.White };
+            Panel panel = new Panel { Location = new Point(4, y), Size = new Size(StatsFunctionQueryHeaderWidth, StatsFunctionQueryComboHeight), BackColor = Color.White };
 
             section.FunctionQueryCombo = new TabControl
             {
@@ -153,7 +153,7 @@ namespace LotteryMonitor
             Panel tabStrip = new Panel
             {
                 Location = new Point(0, 0),
-                Size = new Size(StatsFunctionQueryBarWidth, 26),
+                Size = new Size(StatsFunctionQueryBarWidth, StatsFunctionQueryComboHeight),
                 BackColor = StatsFunctionQueryTabInactiveBackColor
             };
             tabStrip.Paint += delegate(object s, PaintEventArgs e)
@@ -164,17 +164,17 @@ namespace LotteryMonitor
                 }
             };
             section.FunctionQueryTabStrip = tabStrip;
-            section.FunctionQueryTabHeaders = new Control[16];
+            section.FunctionQueryTabHeaders = new Control[StatsFunctionQueryTabCount];
 
             int tabX = 0;
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < StatsFunctionQueryTabCount; i++)
             {
                 int width = StatsFunctionQueryTabWidths[i];
                 Button tab = new Button
                 {
                     Text = GetFunctionQueryTabDisplayName(i),
                     Location = new Point(tabX, 0),
-                    Size = new Size(width, 26),
+                    Size = new Size(width, StatsFunctionQueryComboHeight),
                     TextAlign = System.Drawing.ContentAlignment.MiddleCenter,
                     Cursor = Cursors.Hand,
                     TabStop = false
@@ -206,14 +206,14 @@ namespace LotteryMonitor
 
             Panel saveRow = new Panel
             {
-                Location = new Point(StatsFunctionQueryBarWidth + 4, 0),
-                Size = new Size(60, 26),
+                Location = new Point(StatsFunctionQueryBarWidth + StatsFunctionQueryHeaderGap, 0),
+                Size = new Size(StatsFunctionQuerySaveWidth, StatsFunctionQueryComboHeight),
                 BackColor = Color.FromArgb(245, 245, 245)
             };
             Button saveButton = new Button
             {
                 Text = "保存",
-                Size = new Size(60, 26),
+                Size = new Size(StatsFunctionQuerySaveWidth, StatsFunctionQueryComboHeight),
                 Location = new Point(0, 0),
                 Font = _statsFunctionQueryTabFont,
                 FlatStyle = FlatStyle.Flat,
@@ -252,7 +252,7 @@ namespace LotteryMonitor
             section.HeaderPanel = CreateStatsHeaderBlock(title, y, mode == StatsRowMode.Cycle);
             section.Track(section.HeaderPanel, y);
             _statsScroll.Controls.Add(section.HeaderPanel);
-            y += 18 + (mode == StatsRowMode.Cycle ? 32 : 2);
+            y += StatsTitleHeight + (mode == StatsRowMode.Cycle ? StatsHeaderHeight + StatsHeaderGap : StatsHeaderGap);
 
             section.Grid = CreateStatsGrid(mode, y, rowCount);
             section.Track(section.Grid, y);
@@ -262,7 +262,7 @@ namespace LotteryMonitor
             for (int i = 0; i < rowCount; i++)
             {
                 int issueDefault = i < defaultIssues.Length ? defaultIssues[i] : defaultIssues[defaultIssues.Length - 1];
-                int panelY = rowPanelBase + 1 + i * 42;
+                int panelY = rowPanelBase + 1 + i * StatsRowHeight;
                 StatsRowUi row = CreateStatsRowControls(section, mode, panelY, issueDefault, i + 1, i);
                 row.Grid = section.Grid;
                 section.Rows.Add(row);
@@ -275,7 +275,7 @@ namespace LotteryMonitor
 
         private Panel CreateStatsHeaderBlock(string title, int y, bool showColoredHeader)
         {
-            int blockHeight = 18 + (showColoredHeader ? 30 : 0);
+            int blockHeight = StatsTitleHeight + (showColoredHeader ? StatsHeaderHeight : 0);
             Panel block = new Panel
             {
                 Location = new Point(4, y),
@@ -287,7 +287,7 @@ namespace LotteryMonitor
             {
                 Text = title,
                 Location = new Point(0, 0),
-                Size = new Size(StatsGridWidth, 18),
+                Size = new Size(StatsGridWidth, StatsTitleHeight),
                 Font = new Font(Font.FontFamily, 9f, FontStyle.Bold),
                 TextAlign = System.Drawing.ContentAlignment.BottomLeft,
                 BackColor = Color.White
@@ -304,12 +304,12 @@ namespace LotteryMonitor
 
         private void StatsHeaderBlock_Paint(object sender, PaintEventArgs e)
         {
-            PaintStatsHeaderRow(e.Graphics, 18);
+            PaintStatsHeaderRow(e.Graphics, StatsTitleHeight);
         }
 
         private void PaintStatsHeaderRow(Graphics g, int top)
         {
-            PaintTrackHeaderRow(g, 0, top, 42, 30);
+            PaintTrackHeaderRow(g, 0, top, StatsColWidth, StatsHeaderHeight);
         }
 
         private void PaintTrackHeaderRow(Graphics g, int left, int top, int cellWidth, int cellHeight)
@@ -341,7 +341,7 @@ namespace LotteryMonitor
             Panel panel = new Panel
             {
                 Location = new Point(4, y),
-                Size = new Size(StatsGridWidth, 30),
+                Size = new Size(StatsGridWidth, StatsHeaderHeight),
                 BackColor = Color.White
             };
             panel.Paint += delegate(object s, PaintEventArgs e)
@@ -354,12 +354,12 @@ namespace LotteryMonitor
 
         private DataGridView CreateStatsGrid(StatsRowMode mode, int y, int rowCount)
         {
-            int gridRowCount = 42 * rowCount + 2;
+            int gridHeight = StatsRowHeight * rowCount + 2;
             Font gridFont = new Font(Font.FontFamily, 8.5f, FontStyle.Regular);
             DataGridView grid = new DataGridView
             {
                 Location = new Point(4, y),
-                Size = new Size(StatsGridWidth, gridRowCount),
+                Size = new Size(StatsGridWidth, gridHeight),
                 RowHeadersVisible = false,
                 ColumnHeadersVisible = false,
                 AllowUserToAddRows = false,
@@ -372,7 +372,7 @@ namespace LotteryMonitor
                 ScrollBars = ScrollBars.None,
                 BorderStyle = BorderStyle.FixedSingle,
                 AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.None,
-                RowTemplate = { Height = 42 },
+                RowTemplate = { Height = StatsRowHeight },
                 BackgroundColor = Color.White,
                 GridColor = Color.FromArgb(210, 210, 210),
                 EnableHeadersVisualStyles = false,
@@ -386,7 +386,7 @@ namespace LotteryMonitor
                 grid.Columns.Add(new DataGridViewTextBoxColumn
                 {
                     HeaderText = "",
-                    Width = 42,
+                    Width = StatsColWidth,
                     SortMode = DataGridViewColumnSortMode.NotSortable,
                     DefaultCellStyle = { Alignment = DataGridViewContentAlignment.MiddleCenter, Font = gridFont }
                 });
@@ -395,7 +395,7 @@ namespace LotteryMonitor
             for (int row = 0; row < rowCount; row++)
             {
                 grid.Rows.Add("", "", "", "", "", "", "", "", "", "");
-                grid.Rows[row].Height = 42;
+                grid.Rows[row].Height = StatsRowHeight;
                 for (int col = 0; col < 10; col++)
                 {
                     grid.Rows[row].Cells[col].Style.BackColor = Color.White;
@@ -568,7 +568,7 @@ namespace LotteryMonitor
             }
 
             // 带号码段：号码在上方区域居中，次数文字贴圆下沿。
-            int countBandHeight = Math.Min(16, Math.Max(StatsLinkedStreakColWidth, band.Height / 3));
+            int countBandHeight = Math.Min(StatsLinkedCountBandHeight, Math.Max(12, band.Height / 3));
             int topHeight = Math.Max(1, band.Height - countBandHeight);
 
             Rectangle streakRectShown = new Rectangle(
@@ -662,7 +662,7 @@ namespace LotteryMonitor
             }
 
             // 上方各段 18px 仅文字；圆号+计数放在最下段。
-            const int textBandHeight = 18;
+            const int textBandHeight = StatsLinkedExtraBandHeight;
             int textBandCount = bands.Count - 1;
             int fixedTextHeight = textBandCount * textBandHeight;
             int ballBandHeight = Math.Max(40, inner.Height - fixedTextHeight);
