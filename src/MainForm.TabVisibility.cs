@@ -20,7 +20,7 @@ namespace LotteryMonitor
             }
             section.SplitAnchorY = y;
 
-            section.SmartAiKeyPanel = new Panel { Location = new Point(4, y), Size = new Size(StatsSmartAiKeyPanelWidth, 26), BackColor = Color.White, Visible = false };
+            section.SmartAiKeyPanel = new Panel { Location = new Point(4, y), Size = new Size(StatsSmartAiKeyPanelWidth, StatsSmartAiKeyPanelHeight), BackColor = Color.White, Visible = false };
             Label lblKey = new Label { Text = "API密钥", AutoSize = true, Location = new Point(0, 5), Font = this.Font };
             section.SmartAiKeyCaptionLabel = lblKey;
             section.SmartAiKeyBox = new TextBox { Location = new Point(52, 2), Width = StatsSmartAiKeyBoxWidth, Font = this.Font, BorderStyle = BorderStyle.FixedSingle };
@@ -68,7 +68,7 @@ namespace LotteryMonitor
             section.SmartAiKeyTagPanel = new Panel
             {
                 Location = new Point(52, 2),
-                Size = new Size(StatsSmartAiKeyTagWidth, SmartMonitorSchemeHeaderHeight),
+                Size = new Size(StatsSmartAiKeyTagWidth, 22),
                 BackColor = Color.FromArgb(232, 242, 255),
                 BorderStyle = BorderStyle.FixedSingle,
                 Visible = false,
@@ -89,7 +89,7 @@ namespace LotteryMonitor
             section.SmartAiPasteBtn = new Button
             {
                 Text = "粘贴",
-                Size = new Size(48, SmartMonitorSchemeHeaderHeight),
+                Size = new Size(StatsSmartAiPasteBtnWidth, 22),
                 Location = new Point(StatsSmartAiPasteBtnX, 2),
                 Font = this.Font,
                 Visible = true
@@ -107,22 +107,22 @@ namespace LotteryMonitor
             {
                 DropDownStyle = ComboBoxStyle.DropDownList,
                 Location = new Point(StatsSmartAiModelComboX, 2),
-                Size = new Size(158, SmartMonitorSchemeHeaderHeight),
+                Size = new Size(StatsSmartAiModelComboWidth, 22),
                 Font = this.Font,
                 Visible = false,
                 DropDownWidth = 210
             };
             section.SmartAiModelCombo.Items.AddRange(new object[] { "DeepSeek Flash", "DeepSeek Pro", "DeepSeek Chat", "DeepSeek Reasoner", "豆包 Lite", "豆包 Pro", "GLM-4-Flash", "Qwen2.5-7B" });
             section.SmartAiModelCombo.SelectedIndexChanged += delegate { OnSmartAiModelComboChanged(section); };
-            section.SmartAiStartBtn = new Button { Text = "启动", Size = new Size(48, SmartMonitorSchemeHeaderHeight), Location = new Point(482, 2), Font = this.Font, Visible = false };
+            section.SmartAiStartBtn = new Button { Text = "启动", Size = new Size(StatsSmartAiStartBtnWidth, 22), Location = new Point(StatsSmartAiStartBtnX, 2), Font = this.Font, Visible = false };
             section.SmartAiStartBtn.Click += delegate { StartSmartAiPredict(); };
-            section.SmartAiStopBtn = new Button { Text = "停止", Size = new Size(48, SmartMonitorSchemeHeaderHeight), Location = new Point(StatsSmartAiStopBtnX, 2), Font = this.Font, Visible = false };
+            section.SmartAiStopBtn = new Button { Text = "停止", Size = new Size(StatsSmartAiStopBtnWidth, 22), Location = new Point(StatsSmartAiStopBtnX, 2), Font = this.Font, Visible = false };
             section.SmartAiStopBtn.Click += delegate { StopSmartAiPredict(); };
             section.SmartAiQueryModeCombo = new ComboBox
             {
                 DropDownStyle = ComboBoxStyle.DropDownList,
                 Location = new Point(StatsSmartAiQueryModeComboX, 2),
-                Size = new Size(72, SmartMonitorSchemeHeaderHeight),
+                Size = new Size(StatsSmartAiQueryModeComboWidth, 22),
                 Font = this.Font,
                 Visible = false,
                 DropDownWidth = 88
@@ -165,29 +165,29 @@ namespace LotteryMonitor
             section.SplitGridHeaderPanel.Visible = false;
             section.Track(section.SplitGridHeaderPanel, y);
             _statsScroll.Controls.Add(section.SplitGridHeaderPanel);
-            y += StatsPrefixBoxX;
+            y += StatsHeaderHeight + StatsHeaderGap;
 
             int splitContentTop = y;
-            section.SecondGrid = CreateStatsGrid(StatsRowMode.Position, y, 10);
+            section.SecondGrid = CreateStatsGrid(StatsRowMode.Position, y, StatsFunctionQueryMainRowCount);
             _statsScroll.Controls.Add(section.SecondGrid);
             y += section.SecondGrid.Height;
             section.FunctionQueryControlsGroupBox = new GroupBox
             {
                 Text = "查询条件",
-                Location = new Point(StatsQueryConditionsLeft, splitContentTop - 20),
-                Size = new Size(StatsQueryConditionsWidth, section.SecondGrid.Height + 20 + 6),
+                Location = new Point(StatsQueryConditionsLeft, splitContentTop - StatsFunctionQueryGroupCaptionHeight),
+                Size = new Size(StatsQueryConditionsWidth, section.SecondGrid.Height + StatsFunctionQueryGroupCaptionHeight + StatsFunctionQueryGroupPadBottom),
                 BackColor = Color.White,
                 ForeColor = Color.FromArgb(0, 70, 160),
                 Font = this.Font
             };
             _statsScroll.Controls.Add(section.FunctionQueryControlsGroupBox);
             section.Track(section.FunctionQueryControlsGroupBox, splitContentTop);
-            for (int r = 0; r < 10; r++)
+            for (int r = 0; r < StatsFunctionQueryMainRowCount; r++)
             {
-                int rowLayoutY = splitContentTop + 1 + r * 42;
+                int rowLayoutY = splitContentTop + 1 + r * StatsRowHeight;
                 StatsRowUi row = CreateStatsRowControls(section, StatsRowMode.Function, rowLayoutY, 40, r + 1, r);
                 row.Grid = section.SecondGrid;
-                row.ControlPanel.Location = new Point(0, 21 + r * 42);
+                row.ControlPanel.Location = new Point(0, 21 + r * StatsRowHeight);
                 row.ControlPanel.BackColor = Color.White;
                 row.ControlPanel.ForeColor = Color.FromArgb(30, 40, 55);
                 section.Rows.Add(row);
@@ -255,7 +255,7 @@ namespace LotteryMonitor
             {
                 _appSettings = new AppSettings();
             }
-            if (_appSettings.FunctionQueryTabVisible == null || _appSettings.FunctionQueryTabVisible.Length != 16)
+            if (_appSettings.FunctionQueryTabVisible == null || _appSettings.FunctionQueryTabVisible.Length != StatsFunctionQueryTabCount)
             {
                 _appSettings.FunctionQueryTabVisible = AppSettings.CreateDefaultFunctionQueryTabVisible();
             }
@@ -268,7 +268,7 @@ namespace LotteryMonitor
                 return IsDynamicCaptureOnlyAllowedFunctionTab(index);
             }
             EnsureFunctionQueryTabVisibleSettings();
-            if (index < 0 || index >= 16)
+            if (index < 0 || index >= StatsFunctionQueryTabCount)
             {
                 return false;
             }
@@ -277,7 +277,7 @@ namespace LotteryMonitor
 
         private int GetFirstVisibleFunctionQueryTabIndex()
         {
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < StatsFunctionQueryTabCount; i++)
             {
                 if (IsFunctionQueryTabVisible(i))
                 {
@@ -302,7 +302,7 @@ namespace LotteryMonitor
             }
 
             int x = 0;
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < StatsFunctionQueryTabCount; i++)
             {
                 Control header = section.FunctionQueryTabHeaders[i];
                 if (header == null)
@@ -317,20 +317,20 @@ namespace LotteryMonitor
                 }
                 header.Text = GetFunctionQueryTabDisplayName(i);
                 header.Location = new Point(x, 0);
-                header.Size = new Size(StatsFunctionQueryTabWidths[i], 26);
+                header.Size = new Size(StatsFunctionQueryTabWidths[i], StatsFunctionQueryComboHeight);
                 x += StatsFunctionQueryTabWidths[i];
             }
             if (section.FunctionQueryTabStrip != null)
             {
-                section.FunctionQueryTabStrip.Size = new Size(x, 26);
+                section.FunctionQueryTabStrip.Size = new Size(x, StatsFunctionQueryComboHeight);
             }
             if (section.FunctionQuerySavePanel != null)
             {
-                section.FunctionQuerySavePanel.Location = new Point(x + 4, 0);
+                section.FunctionQuerySavePanel.Location = new Point(x + StatsFunctionQueryHeaderGap, 0);
             }
             if (section.FunctionQueryComboPanel != null)
             {
-                section.FunctionQueryComboPanel.Size = new Size(x + 4 + 60, 26);
+                section.FunctionQueryComboPanel.Size = new Size(x + StatsFunctionQueryHeaderGap + StatsFunctionQuerySaveWidth, StatsFunctionQueryComboHeight);
             }
             if (section.FunctionQueryCombo != null && !IsFunctionQueryTabVisible(section.FunctionQueryCombo.SelectedIndex))
             {
@@ -356,7 +356,7 @@ namespace LotteryMonitor
                 return;
             }
             EnsureFunctionQueryTabVisibleSettings();
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < StatsFunctionQueryTabCount; i++)
             {
                 _appSettings.FunctionQueryTabVisible[i] = i == 15;
                 if (section.FunctionQueryTabHeaders != null && i < section.FunctionQueryTabHeaders.Length && section.FunctionQueryTabHeaders[i] != null)
@@ -367,7 +367,7 @@ namespace LotteryMonitor
             if (section.FunctionQueryTabStrip != null)
             {
                 section.FunctionQueryTabStrip.Visible = false;
-                section.FunctionQueryTabStrip.Size = new Size(0, 26);
+                section.FunctionQueryTabStrip.Size = new Size(0, StatsFunctionQueryComboHeight);
                 section.FunctionQueryTabStrip.Location = new Point(-4000, -4000);
             }
             EnsureClientBTabButtons(section);
@@ -378,7 +378,7 @@ namespace LotteryMonitor
                 _clientBAiSmartTabBtn.Enabled = true;
                 _clientBAiSmartTabBtn.Text = "AI智能";
                 _clientBAiSmartTabBtn.Location = new Point(0, 0);
-                _clientBAiSmartTabBtn.Size = new Size(86, 26);
+                _clientBAiSmartTabBtn.Size = new Size(86, StatsFunctionQueryComboHeight);
                 _clientBAiSmartTabBtn.BringToFront();
             }
             if (_clientBAiDeduceTabBtn != null)
@@ -386,14 +386,14 @@ namespace LotteryMonitor
                 _clientBAiDeduceTabBtn.Visible = false;
                 _clientBAiDeduceTabBtn.Enabled = false;
             }
-            int debugNoX = 86;
+            int smartTabWidth = 86;
             if (section.FunctionQuerySavePanel != null)
             {
-                section.FunctionQuerySavePanel.Location = new Point(debugNoX + 4, 0);
+                section.FunctionQuerySavePanel.Location = new Point(smartTabWidth + StatsFunctionQueryHeaderGap, 0);
                 section.FunctionQuerySavePanel.Visible = true;
                 section.FunctionQuerySavePanel.BringToFront();
             }
-            host.Size = new Size(debugNoX + 4 + 60, 26);
+            host.Size = new Size(smartTabWidth + StatsFunctionQueryHeaderGap + StatsFunctionQuerySaveWidth, StatsFunctionQueryComboHeight);
             host.Visible = true;
             host.BringToFront();
             if (section.FunctionQueryCombo != null && !IsSmartNumberQueryComboIndex(section.FunctionQueryCombo.SelectedIndex))
@@ -565,7 +565,7 @@ namespace LotteryMonitor
                 return false;
             }
 
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < StatsFunctionQueryTabCount; i++)
             {
                 if (!IsDynamicCaptureOnlyAllowedFunctionTab(i) && _appSettings.FunctionQueryTabVisible[i])
                 {
