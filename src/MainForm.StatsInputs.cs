@@ -679,7 +679,7 @@ namespace LotteryMonitor
                     {
                         if (!IsDynamicCaptureOnlyAllowedFunctionTab(savedIdx))
                         {
-                            savedIdx = 15;
+                            savedIdx = DynamicCaptureOnlyFunctionTabIndex;
                         }
                     }
                     else if (!IsFunctionQueryTabVisible(savedIdx))

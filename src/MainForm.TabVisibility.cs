@@ -358,7 +358,7 @@ namespace LotteryMonitor
             EnsureFunctionQueryTabVisibleSettings();
             for (int i = 0; i < StatsFunctionQueryTabCount; i++)
             {
-                _appSettings.FunctionQueryTabVisible[i] = i == 15;
+                _appSettings.FunctionQueryTabVisible[i] = i == DynamicCaptureOnlyFunctionTabIndex;
                 if (section.FunctionQueryTabHeaders != null && i < section.FunctionQueryTabHeaders.Length && section.FunctionQueryTabHeaders[i] != null)
                 {
                     section.FunctionQueryTabHeaders[i].Visible = false;
@@ -398,7 +398,7 @@ namespace LotteryMonitor
             host.BringToFront();
             if (section.FunctionQueryCombo != null && !IsSmartNumberQueryComboIndex(section.FunctionQueryCombo.SelectedIndex))
             {
-                ApplyFunctionQueryTabIndex(section, 15);
+                ApplyFunctionQueryTabIndex(section, SmartNumberQueryComboIndex);
             }
             SyncClientBTabHeaderStyle(section);
             BringFunctionQueryTabsToFront(section);
@@ -431,7 +431,7 @@ namespace LotteryMonitor
                 {
                     if (_positionSection != null)
                     {
-                        SelectFunctionQueryTab(_positionSection, 15);
+                        SelectFunctionQueryTab(_positionSection, SmartNumberQueryComboIndex);
                     }
                 };
                 _topToolbarPanel.Controls.Add(_clientBTopAiSmartBtn);
@@ -474,8 +474,8 @@ namespace LotteryMonitor
             {
                 return;
             }
-            int idx = _positionSection?.FunctionQueryCombo?.SelectedIndex ?? 15;
-            ApplyFunctionQueryTabHeaderStyle(_clientBTopAiSmartBtn, idx == 15);
+            int idx = _positionSection?.FunctionQueryCombo?.SelectedIndex ?? SmartNumberQueryComboIndex;
+            ApplyFunctionQueryTabHeaderStyle(_clientBTopAiSmartBtn, idx == SmartNumberQueryComboIndex);
         }
 
         /// <summary>客户B：AI智能 / AI推演 直接作为功能查询区首个横向页头（挂在 FunctionQueryComboPanel 上，不参与隐藏页签逻辑）。</summary>
@@ -496,7 +496,7 @@ namespace LotteryMonitor
                     TabStop = false, FlatStyle = FlatStyle.Flat, Font = _statsFunctionQueryTabFont ?? this.Font
                 };
                 _clientBAiSmartTabBtn.FlatAppearance.BorderSize = 1;
-                _clientBAiSmartTabBtn.Click += delegate { SelectFunctionQueryTab(target ?? _positionSection, 15); };
+                _clientBAiSmartTabBtn.Click += delegate { SelectFunctionQueryTab(target ?? _positionSection, SmartNumberQueryComboIndex); };
             }
             if (_clientBAiDeduceTabBtn == null)
             {
@@ -526,8 +526,8 @@ namespace LotteryMonitor
             {
                 return;
             }
-            int idx = section?.FunctionQueryCombo?.SelectedIndex ?? 15;
-            ApplyFunctionQueryTabHeaderStyle(_clientBAiSmartTabBtn, idx == 15);
+            int idx = section?.FunctionQueryCombo?.SelectedIndex ?? SmartNumberQueryComboIndex;
+            ApplyFunctionQueryTabHeaderStyle(_clientBAiSmartTabBtn, idx == SmartNumberQueryComboIndex);
             SyncClientBTopToolbarPageStyle();
         }
 
@@ -560,7 +560,7 @@ namespace LotteryMonitor
             }
 
             EnsureFunctionQueryTabVisibleSettings();
-            if (!_appSettings.FunctionQueryTabVisible[15])
+            if (!_appSettings.FunctionQueryTabVisible[DynamicCaptureOnlyFunctionTabIndex])
             {
                 return false;
             }
