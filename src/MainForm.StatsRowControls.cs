@@ -26,7 +26,7 @@ namespace LotteryMonitor
             row.ControlPanel = new Panel
             {
                 Location = new Point(StatsCtrlLeft, y),
-                Size = new Size(StatsCtrlPanelWidth, 42),
+                Size = new Size(StatsCtrlPanelWidth, StatsCtrlPanelHeight),
                 BackColor = Color.FromArgb(245, 245, 245),
                 ForeColor = Color.FromArgb(30, 40, 55)
             };
@@ -34,18 +34,18 @@ namespace LotteryMonitor
             switch (mode)
             {
                 case StatsRowMode.Cycle:
-                    AddCtrlLabel(row.ControlPanel, "期", 0, 11, 18);
-                    row.IssueBox = CreateIssueTextBox(defaultIssues.ToString(), 20, 8, 48);
+                    AddCtrlLabel(row.ControlPanel, "期", StatsCycleIssueLabelX, 11, 18);
+                    row.IssueBox = CreateIssueTextBox(defaultIssues.ToString(), StatsCycleIssueBoxX, 8, 48);
                     row.ControlPanel.Controls.Add(row.IssueBox);
                     break;
                 case StatsRowMode.Number:
-                    row.ControlPanel.Width = 482;
+                    row.ControlPanel.Width = StatsFuncCtrlPanelWidth;
                     row.PrefixLabel = new Label
                     {
                         Text = "号码",
                         AutoSize = false,
                         Size = new Size(30, 18),
-                        Location = new Point(0, 11),
+                        Location = new Point(StatsPrefixLabelX, 11),
                         TextAlign = ContentAlignment.MiddleLeft,
                         Font = row.ControlPanel.Font,
                         ForeColor = Color.FromArgb(30, 40, 55)
@@ -55,7 +55,7 @@ namespace LotteryMonitor
                         defaultPosition.ToString(),
                         StatsPrefixBoxX, 8, 28);
                     row.ControlPanel.Controls.Add(row.NumberBox);
-                    row.MidBox = CreateIssueTextBox("0", StatsNumberMidBoxX, 8, 28);
+                    row.MidBox = CreateIssueTextBox("0", StatsNumberMidBoxX, 8, StatsNumberMidBoxWidth);
                     row.MidBox.Visible = false;
                     row.ControlPanel.Controls.Add(row.MidBox);
                     row.IssueLabel = new Label
@@ -80,8 +80,8 @@ namespace LotteryMonitor
                     AddRowSortedNumbersControls(row, 11, 8);
                     break;
                 case StatsRowMode.Position:
-                    row.ControlPanel.Width = 482;
-                    AddCtrlLabel(row.ControlPanel, "赛道", 0, 11, 30);
+                    row.ControlPanel.Width = StatsFuncCtrlPanelWidth;
+                    AddCtrlLabel(row.ControlPanel, "赛道", StatsPrefixLabelX, 11, 30);
                     row.PositionBox = CreateIssueTextBox(
                         defaultPosition.ToString(),
                         StatsPrefixBoxX, 8, 28);
@@ -96,13 +96,13 @@ namespace LotteryMonitor
                     AddRowSortedNumbersControls(row, 11, 8);
                     break;
                 case StatsRowMode.Function:
-                    row.ControlPanel.Width = 482;
+                    row.ControlPanel.Width = StatsFuncCtrlPanelWidth;
                     row.PrefixLabel = new Label
                     {
                         Text = "位置",
                         AutoSize = false,
                         Size = new Size(30, 18),
-                        Location = new Point(0, 11),
+                        Location = new Point(StatsPrefixLabelX, 11),
                         TextAlign = ContentAlignment.MiddleLeft,
                         Font = row.ControlPanel.Font,
                         ForeColor = Color.FromArgb(30, 40, 55)
@@ -165,10 +165,10 @@ namespace LotteryMonitor
 
             if (mode != StatsRowMode.Function)
             {
-                int queryX = 158;
+                int queryX = StatsQueryBtnX;
                 switch (mode)
                 {
-                    case StatsRowMode.Cycle: queryX = 72; break;
+                    case StatsRowMode.Cycle: queryX = StatsCycleQueryBtnX; break;
                     case StatsRowMode.Position: queryX = StatsNumberQueryBtnX; break;
                 }
                 row.QueryBtn = new Button
@@ -197,11 +197,11 @@ namespace LotteryMonitor
             row.SortedNumbersLabel = AddCtrlLabel(
                 row.ControlPanel,
                 "号码",
-                202,
+                StatsFuncNumbersLabelX,
                 labelY,
                 StatsFuncNumbersLabelWidth);
 
-            row.SortedNumbersBox = CreateDisplayTextBox("", 240, inputY, 88);
+            row.SortedNumbersBox = CreateDisplayTextBox("", StatsFuncNumbersBoxX, inputY, StatsFuncNumbersBoxWidth);
             row.SortedNumbersBox.Click += (s, e) => CopyFunctionNumbersBox(row.SortedNumbersBox);
             row.ControlPanel.Controls.Add(row.SortedNumbersBox);
 
@@ -210,8 +210,8 @@ namespace LotteryMonitor
                 "码",
                 StatsFuncCountLabelX,
                 labelY,
-                18);
-            row.HideCountBox = CreateIssueTextBox("0", StatsFuncCountBoxX, inputY, 28);
+                StatsFuncCountLabelWidth);
+            row.HideCountBox = CreateIssueTextBox("0", StatsFuncCountBoxX, inputY, StatsFuncCountBoxWidth);
             row.HideCountBox.TextChanged += (s, e) =>
             {
                 if (!_suppressDynamicHideCountSync)
@@ -237,7 +237,7 @@ namespace LotteryMonitor
             AttachChaseQueryRightClickSync(row.HideCountBox, row, "hide");
             row.ControlPanel.Controls.Add(row.HideCountBox);
 
-            row.HiddenNumbersBox = CreateCenterHighlightTextBox("", 386, inputY, 88);
+            row.HiddenNumbersBox = CreateCenterHighlightTextBox("", StatsFuncHiddenNumbersBoxX, inputY, StatsFuncHiddenNumbersBoxWidth);
             row.HiddenNumbersBox.Click += (s, e) =>
                 CopyFunctionNumbersBox(row.HiddenNumbersBox);
             row.ControlPanel.Controls.Add(row.HiddenNumbersBox);
@@ -245,7 +245,7 @@ namespace LotteryMonitor
             row.PasteBtn = new Button
             {
                 Text = "粘贴",
-                Size = new Size(40, 22),
+                Size = new Size(StatsFuncPasteBtnWidth, 22),
                 Location = new Point(StatsFuncPasteBtnX, inputY),
                 Font = this.Font,
                 Visible = false
