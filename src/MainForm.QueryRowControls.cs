@@ -130,9 +130,7 @@ namespace LotteryMonitor
                 int modeIdx = section.FunctionQueryCombo.SelectedIndex;
                 if (IsDynamicNumberQueryComboIndex(modeIdx) && !IsSmartMonitorQueryComboIndex(modeIdx))
                 {
-                    ProfileConfig prof = CurrentProfile();
-                    List<DrawRecord> dynRec = GetStatsQueryRecords();
-                    AdvanceDynamicSharedSchemeState(dynRec, prof?.LotteryCode ?? "");
+                    AdvanceDynamicSharedSchemeState(GetStatsQueryRecords(), CurrentProfile()?.LotteryCode ?? "");
                 }
                 SyncFunctionQueryModeLayout(section);
                 BeginStatsGridBatchUpdate();
@@ -635,8 +633,7 @@ namespace LotteryMonitor
                     defaultCount = "8";
                 else
                 {
-                    int sc = GetSmartNumberCodeCount();
-                    defaultCount = sc.ToString();
+                    defaultCount = GetSmartNumberCodeCount().ToString();
                 }
                 foreach (StatsRowUi row in section.Rows)
                 {

@@ -427,14 +427,13 @@ namespace LotteryMonitor
                 BeginStatsGridBatchUpdate();
                 try
                 {
-                    int qci = GetFunctionQueryComboIndex();
+                    int comboIndex = GetFunctionQueryComboIndex();
                     _smartMonitorExternalApplied = false;
-                    if (!captureDyn && !IsSmartMonitorQueryComboIndex(qci))
+                    if (!captureDyn && !IsSmartMonitorQueryComboIndex(comboIndex))
                     {
-                        string prof = CurrentProfile()?.LotteryCode ?? "";
-                        AdvanceDynamicSharedSchemeState(GetStatsQueryRecords(), prof);
+                        AdvanceDynamicSharedSchemeState(GetStatsQueryRecords(), CurrentProfile()?.LotteryCode ?? "");
                     }
-                    bool countMode = IsCountQueryComboIndex(qci);
+                    bool countMode = IsCountQueryComboIndex(comboIndex);
                     foreach (StatsSectionUi section in _statsSections)
                     {
                         foreach (StatsRowUi row in section.Rows)
@@ -464,8 +463,8 @@ namespace LotteryMonitor
                 _dynamicStatusDrawKey = latestNumber;
             }
 
-            ProfileConfig prof2 = CurrentProfile();
-            string profCode = prof2 != null ? prof2.LotteryCode : "";
+            ProfileConfig profile = CurrentProfile();
+            string profCode = profile != null ? profile.LotteryCode : "";
             if (!captureDyn)
                 AdvanceInactiveSwitchStateMachines(profCode);
 
