@@ -265,13 +265,9 @@ namespace LotteryMonitor
         private static void SyncNumberQueryRowInputLayout(StatsRowUi row, bool showMidBox)
         {
             if (row == null || row.Mode != StatsRowMode.Number) return;
-            const int rowPadLeft = StatsNumberIssueLabelX;
-            const int issueLblX = 74;
-            const int issueBoxX = 104;
-            const int queryBtnX = 158;
-            int issueLblLeft = showMidBox ? rowPadLeft : issueLblX;
-            int issueBoxLeft = showMidBox ? StatsNumberIssueBoxX : issueBoxX;
-            int queryBtnLeft = showMidBox ? StatsNumberQueryBtnX : queryBtnX;
+            int issueLblLeft = showMidBox ? StatsNumberIssueLabelX : StatsIssueLabelX;
+            int issueBoxLeft = showMidBox ? StatsNumberIssueBoxX : StatsIssueBoxX;
+            int queryBtnLeft = showMidBox ? StatsNumberQueryBtnX : StatsQueryBtnX;
 
             if (row.IssueLabel != null)
                 row.IssueLabel.Location = new Point(issueLblLeft, row.IssueLabel.Location.Y);
@@ -291,25 +287,19 @@ namespace LotteryMonitor
 
         private static void ApplyQueryRowControlLayout(StatsRowUi row, bool recentLayout)
         {
-            const int standardSortedLabelX = 202;
-            const int sortedBoxLeftOffset = 38;
-            const int hideCountLabelX = StatsFuncCountLabelX;
-            const int hideCountBoxLeftOffset = StatsFuncCountBoxX;
-            const int hiddenBoxLeftOffset = 386;
-
-            int sortedBoxLeft = recentLayout ? standardSortedLabelX + sortedBoxLeftOffset + 146 : standardSortedLabelX + sortedBoxLeftOffset;
-            int hiddenBoxLeft = recentLayout ? standardSortedLabelX + sortedBoxLeftOffset : hiddenBoxLeftOffset;
+            int sortedBoxLeft = recentLayout ? StatsRecentLongNumbersBoxX : StatsFuncNumbersBoxX;
+            int hiddenBoxLeft = recentLayout ? StatsRecentShortNumbersBoxX : StatsFuncHiddenNumbersBoxX;
 
             if (row != null)
             {
                 if (row.SortedNumbersLabel != null)
-                    row.SortedNumbersLabel.Location = new Point(standardSortedLabelX, row.SortedNumbersLabel.Location.Y);
+                    row.SortedNumbersLabel.Location = new Point(StatsFuncNumbersLabelX, row.SortedNumbersLabel.Location.Y);
                 if (row.SortedNumbersBox != null)
                     row.SortedNumbersBox.Location = new Point(sortedBoxLeft, row.SortedNumbersBox.Location.Y);
                 if (row.HideCountLabel != null)
-                    row.HideCountLabel.Location = new Point(hideCountLabelX, row.HideCountLabel.Location.Y);
+                    row.HideCountLabel.Location = new Point(StatsFuncCountLabelX, row.HideCountLabel.Location.Y);
                 if (row.HideCountBox != null)
-                    row.HideCountBox.Location = new Point(hideCountBoxLeftOffset, row.HideCountBox.Location.Y);
+                    row.HideCountBox.Location = new Point(StatsFuncCountBoxX, row.HideCountBox.Location.Y);
                 if (row.HiddenNumbersBox != null)
                     row.HiddenNumbersBox.Location = new Point(hiddenBoxLeft, row.HiddenNumbersBox.Location.Y);
             }
