@@ -436,7 +436,7 @@ namespace LotteryMonitor
                 {
                     section.SmartMonitorPanel.Location = new Point(4, y);
                     section.SmartMonitorPanel.BringToFront();
-                    y += 104;
+                    y += StatsSmartMonitorPanelHeight + StatsTopBottomSectionGap;
                     UpdateSmartMonitorPanel();
                 }
             }
@@ -448,7 +448,7 @@ namespace LotteryMonitor
                 {
                     section.SmartMonitorSchemePanel.Location = new Point(4, y);
                     section.SmartMonitorSchemePanel.BringToFront();
-                    y += 320;
+                    y += StatsSmartMonitorSchemePanelHeight + StatsTopBottomSectionGap;
                     UpdateSmartMonitorSchemePanels(false, null);
                 }
                 else
@@ -475,7 +475,7 @@ namespace LotteryMonitor
                             y + 28);
                         section.SmartNumberPlanPanel.BringToFront();
                     }
-                    y += 236;
+                    y += StatsSmartNumberPanelHeight + StatsSmartNumberBottomGap;
                 }
                 else
                 {
@@ -534,7 +534,7 @@ namespace LotteryMonitor
                 {
                     section.DynamicRulePanel.Location = new Point(4, y);
                     section.DynamicRulePanel.BringToFront();
-                    y += 260;
+                    y += StatsDynamicRulePanelHeight + StatsTopBottomSectionGap;
                 }
             }
 
@@ -545,7 +545,7 @@ namespace LotteryMonitor
                 {
                     section.DynamicReviewPanel.Location = new Point(4, y);
                     section.DynamicReviewPanel.BringToFront();
-                    y += 204;
+                    y += StatsDynamicReviewPanelHeight + StatsTopBottomSectionGap;
                     RefreshDynamicReviewPanel();
                 }
             }
@@ -558,7 +558,7 @@ namespace LotteryMonitor
                 {
                     section.BetRecordPanel.Location = new Point(4, y);
                     section.BetRecordPanel.BringToFront();
-                    y += GetBetRecordPanelHeight(section) + 28;
+                    y += GetBetRecordPanelHeight(section) + StatsTopBottomSectionGap;
                     ApplyBetRecordPanelExpandedState(section);
                     RefreshBetRecordPanel();
                 }
@@ -569,7 +569,7 @@ namespace LotteryMonitor
             section.SplitGridHeaderPanel.Visible = show && showFnBottom;
             section.SecondGrid.Visible = showFnBottom;
             if (show && showFnBottom)
-                y += 32;
+                y += StatsHeaderHeight + StatsHeaderGap;
             section.SecondGrid.Location = new Point(4, y);
             if (showFnBottom)
             {
@@ -723,8 +723,8 @@ namespace LotteryMonitor
             if (_positionSection?.DynamicRunPeriodBox != null && _positionSection.DynamicRulePanel != null && _positionSection.DynamicRulePanel.Visible)
                 return (int)_positionSection.DynamicRunPeriodBox.Value;
             int v = _appSettings?.DynamicSchemeRunPeriods ?? 10;
-            if (v < 1) v = 1;
-            if (v > 120) v = 120;
+            if (v < AppSettings.DynamicSchemeRunPeriodsMin) v = AppSettings.DynamicSchemeRunPeriodsMin;
+            if (v > AppSettings.DynamicSchemeRunPeriodsMax) v = AppSettings.DynamicSchemeRunPeriodsMax;
             return v;
         }
 
@@ -735,8 +735,8 @@ namespace LotteryMonitor
             if (_positionSection?.DynamicEvalPeriodBox != null && _positionSection.DynamicRulePanel != null && _positionSection.DynamicRulePanel.Visible)
                 return (int)_positionSection.DynamicEvalPeriodBox.Value;
             int v = _appSettings?.DynamicSchemeEvalPeriods ?? 5;
-            if (v < 1) v = 1;
-            if (v > 120) v = 120;
+            if (v < AppSettings.DynamicSchemeEvalPeriodsMin) v = AppSettings.DynamicSchemeEvalPeriodsMin;
+            if (v > AppSettings.DynamicSchemeEvalPeriodsMax) v = AppSettings.DynamicSchemeEvalPeriodsMax;
             return v;
         }
 
