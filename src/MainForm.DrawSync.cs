@@ -219,7 +219,7 @@ namespace LotteryMonitor
                 if (_lastManualRefresh != DateTime.MinValue)
                 {
                     double elapsed = (DateTime.Now - _lastManualRefresh).TotalSeconds;
-                    double manualMin = fastRefresh ? 1.0 : 15.0;
+                    double manualMin = fastRefresh ? 1.0 : ManualRefreshCooldownSeconds;
                     if (elapsed < manualMin)
                     {
                         return "刷新过频(" + Math.Max(1, (int)(manualMin - elapsed)) + "秒后可再试，防封IP)";
@@ -234,7 +234,7 @@ namespace LotteryMonitor
             if (_lastRemoteAttempt != DateTime.MinValue)
             {
                 double since = (DateTime.Now - _lastRemoteAttempt).TotalSeconds;
-                double pollMin = fastRefresh ? 1.0 : 30.0;
+                double pollMin = fastRefresh ? 1.0 : MinRemoteIntervalSeconds;
                 if (since < pollMin)
                 {
                     return "请求过频(" + Math.Max(1, (int)(pollMin - since)) + "秒后，防封IP)";
@@ -271,17 +271,17 @@ namespace LotteryMonitor
                 _nextRemoteAttempt = DateTime.Now.AddSeconds(sec);
                 return;
             }
-            int sec2 = 60;
+            int retrySeconds = RemoteRetryBaseSeconds;
             if (statusCode == 429)
             {
                 int mult = 1 << Math.Min(_remoteFailureCount - 1, 4);
-                sec2 = Math.Min(RemoteRetryMaxSeconds, 60 * mult);
+                retrySeconds = Math.Min(RemoteRetryMaxSeconds, RemoteRetryBaseSeconds * mult);
             }
             else if (_remoteFailureCount > 1)
             {
-                sec2 = Math.Min(RemoteRetryMaxSeconds, 60 * _remoteFailureCount);
+                retrySeconds = Math.Min(RemoteRetryMaxSeconds, RemoteRetryBaseSeconds * _remoteFailureCount);
             }
-            _nextRemoteAttempt = DateTime.Now.AddSeconds(sec2);
+            _nextRemoteAttempt = DateTime.Now.AddSeconds(retrySeconds);
         }
 
         private string FetchRemoteSafe(ProfileConfig profile, out string error)

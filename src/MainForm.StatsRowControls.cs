@@ -329,7 +329,7 @@ namespace LotteryMonitor
             int intervalSec = GetExpectedDrawIntervalSeconds(profile.LotteryCode);
             DateTime latest = GetLatestDrawTime(records);
             if (latest == DateTime.MinValue) return true;
-            int grace = (IsDynamicCaptureOnlyUi() || UseClientBSchemeRules()) ? 1 : 3;
+            int grace = (IsDynamicCaptureOnlyUi() || UseClientBSchemeRules()) ? 1 : DrawPublishDelaySeconds;
             return (DateTime.Now - latest).TotalSeconds >= intervalSec + grace;
         }
 
