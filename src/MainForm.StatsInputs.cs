@@ -467,8 +467,7 @@ namespace LotteryMonitor
                 {
                     return;
                 }
-                string cb = (Clipboard.GetText() ?? "").Trim();
-                row.HiddenNumbersBox.Text = cb;
+                row.HiddenNumbersBox.Text = (Clipboard.GetText() ?? "").Trim();
                 if (row.Section != null && row.Section.FunctionQueryCombo != null && IsSmartAiLikeQueryComboIndex(row.Section.FunctionQueryCombo.SelectedIndex))
                 {
                     UpdateStatsRow(row);

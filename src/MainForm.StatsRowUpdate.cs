@@ -150,15 +150,15 @@ namespace LotteryMonitor
                     int linkedNum = ReadIssueText(row.NumberBox, StatsAnalysis.MinBallNumber(lotteryCode), StatsAnalysis.MinBallNumber(lotteryCode), StatsAnalysis.MaxBallNumber(lotteryCode));
                     numRes = StatsAnalysis.CalcLinkedNumberDisplay(rowSubset, linkedNum, lotteryCode);
                 } else if (IsChaseNumberQueryComboIndex(comboIndex)) {
-                    int chaseNum, minHit;
-                    if (!TryReadChaseQueryPair(row, lotteryCode, out chaseNum, out minHit)) {
+                    int chaseNum, chaseSecondNum;
+                    if (!TryReadChaseQueryPair(row, lotteryCode, out chaseNum, out chaseSecondNum)) {
                         for (int k = 0; k < 10; k++) { grid.Rows[row.RowIndex].Cells[k].Value = "--"; }
                         grid.InvalidateRow(row.RowIndex);
                         if (row.SortedNumbersBox != null) { row.SortedNumbersBox.Text = ""; }
                         if (row.HiddenNumbersBox != null) { row.HiddenNumbersBox.Text = ""; }
                         return;
                     }
-                    numRes = StatsAnalysis.CalcChaseNumberDisplay(rowSubset, chaseNum, minHit, lotteryCode);
+                    numRes = StatsAnalysis.CalcChaseNumberDisplay(rowSubset, chaseNum, chaseSecondNum, lotteryCode);
                 } else if (IsDynamicNumberQueryComboIndex(comboIndex)) {
                     int dynNum = ReadIssueText(row.NumberBox, StatsAnalysis.MinBallNumber(lotteryCode), StatsAnalysis.MinBallNumber(lotteryCode), StatsAnalysis.MaxBallNumber(lotteryCode));
                     numRes = StatsAnalysis.CalcNumberDynamicDisplay(rowSubset, dynNum, lotteryCode);
@@ -464,8 +464,7 @@ namespace LotteryMonitor
                 }
                 int hideCountF = ReadIssueText(row.HideCountBox, 0, 0, 9);
                 if (hideCountF > filtered.Count) { hideCountF = filtered.Count; }
-                IEnumerable<int> x2 = filtered.Skip(hideCountF);
-                row.SortedNumbersBox.Text = string.Concat(x2.Select(FormatFunctionBallDigit));
+                row.SortedNumbersBox.Text = string.Concat(filtered.Skip(hideCountF).Select(FormatFunctionBallDigit));
                 return;
             }
             int maxStreak = 0;
@@ -491,8 +490,7 @@ namespace LotteryMonitor
             }
             int hideCount = ReadIssueText(row.HideCountBox, 0, 0, 9);
             if (hideCount > maxNums.Count) { hideCount = maxNums.Count; }
-            IEnumerable<int> x = maxNums.Skip(hideCount);
-            row.SortedNumbersBox.Text = string.Concat(x.Select(FormatFunctionBallDigit));
+            row.SortedNumbersBox.Text = string.Concat(maxNums.Skip(hideCount).Select(FormatFunctionBallDigit));
             if (row.HiddenNumbersBox != null) {
                 row.HiddenNumbersBox.Text = maxStreak.ToString() + "连";
             }
