@@ -679,7 +679,7 @@ namespace LotteryMonitor
                 if (row.HideCountBox != null)
                 {
                     if (string.IsNullOrWhiteSpace(row.HideCountBox.Text) || ReadIssueText(row.HideCountBox, -1, -1, 10) < 0)
-                        row.HideCountBox.Text = 8.ToString();
+                        row.HideCountBox.Text = "8";
                     row.HideCountBox.ReadOnly = false;
                 }
                 if (row.PrefixLabel != null)
