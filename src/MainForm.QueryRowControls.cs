@@ -130,9 +130,7 @@ namespace LotteryMonitor
                 int modeIdx = section.FunctionQueryCombo.SelectedIndex;
                 if (IsDynamicNumberQueryComboIndex(modeIdx) && !IsSmartMonitorQueryComboIndex(modeIdx))
                 {
-                    ProfileConfig prof = CurrentProfile();
-                    List<DrawRecord> dynRec = GetStatsQueryRecords();
-                    AdvanceDynamicSharedSchemeState(dynRec, prof?.LotteryCode ?? "");
+                    AdvanceDynamicSharedSchemeState(GetStatsQueryRecords(), CurrentProfile()?.LotteryCode ?? "");
                 }
                 SyncFunctionQueryModeLayout(section);
                 BeginStatsGridBatchUpdate();
@@ -267,13 +265,9 @@ namespace LotteryMonitor
         private static void SyncNumberQueryRowInputLayout(StatsRowUi row, bool showMidBox)
         {
             if (row == null || row.Mode != StatsRowMode.Number) return;
-            const int rowPadLeft = StatsNumberIssueLabelX;
-            const int issueLblX = 74;
-            const int issueBoxX = 104;
-            const int queryBtnX = 158;
-            int issueLblLeft = showMidBox ? rowPadLeft : issueLblX;
-            int issueBoxLeft = showMidBox ? StatsNumberIssueBoxX : issueBoxX;
-            int queryBtnLeft = showMidBox ? StatsNumberQueryBtnX : queryBtnX;
+            int issueLblLeft = showMidBox ? StatsNumberIssueLabelX : StatsIssueLabelX;
+            int issueBoxLeft = showMidBox ? StatsNumberIssueBoxX : StatsIssueBoxX;
+            int queryBtnLeft = showMidBox ? StatsNumberQueryBtnX : StatsQueryBtnX;
 
             if (row.IssueLabel != null)
                 row.IssueLabel.Location = new Point(issueLblLeft, row.IssueLabel.Location.Y);
@@ -293,25 +287,19 @@ namespace LotteryMonitor
 
         private static void ApplyQueryRowControlLayout(StatsRowUi row, bool recentLayout)
         {
-            const int standardSortedLabelX = 202;
-            const int sortedBoxLeftOffset = 38;
-            const int hideCountLabelX = StatsFuncCountLabelX;
-            const int hideCountBoxLeftOffset = StatsFuncCountBoxX;
-            const int hiddenBoxLeftOffset = 386;
-
-            int sortedBoxLeft = recentLayout ? standardSortedLabelX + sortedBoxLeftOffset + 146 : standardSortedLabelX + sortedBoxLeftOffset;
-            int hiddenBoxLeft = recentLayout ? standardSortedLabelX + sortedBoxLeftOffset : hiddenBoxLeftOffset;
+            int sortedBoxLeft = recentLayout ? StatsRecentLongNumbersBoxX : StatsFuncNumbersBoxX;
+            int hiddenBoxLeft = recentLayout ? StatsRecentShortNumbersBoxX : StatsFuncHiddenNumbersBoxX;
 
             if (row != null)
             {
                 if (row.SortedNumbersLabel != null)
-                    row.SortedNumbersLabel.Location = new Point(standardSortedLabelX, row.SortedNumbersLabel.Location.Y);
+                    row.SortedNumbersLabel.Location = new Point(StatsFuncNumbersLabelX, row.SortedNumbersLabel.Location.Y);
                 if (row.SortedNumbersBox != null)
                     row.SortedNumbersBox.Location = new Point(sortedBoxLeft, row.SortedNumbersBox.Location.Y);
                 if (row.HideCountLabel != null)
-                    row.HideCountLabel.Location = new Point(hideCountLabelX, row.HideCountLabel.Location.Y);
+                    row.HideCountLabel.Location = new Point(StatsFuncCountLabelX, row.HideCountLabel.Location.Y);
                 if (row.HideCountBox != null)
-                    row.HideCountBox.Location = new Point(hideCountBoxLeftOffset, row.HideCountBox.Location.Y);
+                    row.HideCountBox.Location = new Point(StatsFuncCountBoxX, row.HideCountBox.Location.Y);
                 if (row.HiddenNumbersBox != null)
                     row.HiddenNumbersBox.Location = new Point(hiddenBoxLeft, row.HiddenNumbersBox.Location.Y);
             }
@@ -448,7 +436,7 @@ namespace LotteryMonitor
                 {
                     section.SmartMonitorPanel.Location = new Point(4, y);
                     section.SmartMonitorPanel.BringToFront();
-                    y += 104;
+                    y += StatsSmartMonitorPanelHeight + StatsTopBottomSectionGap;
                     UpdateSmartMonitorPanel();
                 }
             }
@@ -460,7 +448,7 @@ namespace LotteryMonitor
                 {
                     section.SmartMonitorSchemePanel.Location = new Point(4, y);
                     section.SmartMonitorSchemePanel.BringToFront();
-                    y += 320;
+                    y += StatsSmartMonitorSchemePanelHeight + StatsTopBottomSectionGap;
                     UpdateSmartMonitorSchemePanels(false, null);
                 }
                 else
@@ -487,7 +475,7 @@ namespace LotteryMonitor
                             y + 28);
                         section.SmartNumberPlanPanel.BringToFront();
                     }
-                    y += 236;
+                    y += StatsSmartNumberPanelHeight + StatsSmartNumberBottomGap;
                 }
                 else
                 {
@@ -546,7 +534,7 @@ namespace LotteryMonitor
                 {
                     section.DynamicRulePanel.Location = new Point(4, y);
                     section.DynamicRulePanel.BringToFront();
-                    y += 260;
+                    y += StatsDynamicRulePanelHeight + StatsTopBottomSectionGap;
                 }
             }
 
@@ -557,7 +545,7 @@ namespace LotteryMonitor
                 {
                     section.DynamicReviewPanel.Location = new Point(4, y);
                     section.DynamicReviewPanel.BringToFront();
-                    y += 204;
+                    y += StatsDynamicReviewPanelHeight + StatsTopBottomSectionGap;
                     RefreshDynamicReviewPanel();
                 }
             }
@@ -570,7 +558,7 @@ namespace LotteryMonitor
                 {
                     section.BetRecordPanel.Location = new Point(4, y);
                     section.BetRecordPanel.BringToFront();
-                    y += GetBetRecordPanelHeight(section) + 28;
+                    y += GetBetRecordPanelHeight(section) + StatsTopBottomSectionGap;
                     ApplyBetRecordPanelExpandedState(section);
                     RefreshBetRecordPanel();
                 }
@@ -581,7 +569,7 @@ namespace LotteryMonitor
             section.SplitGridHeaderPanel.Visible = show && showFnBottom;
             section.SecondGrid.Visible = showFnBottom;
             if (show && showFnBottom)
-                y += 32;
+                y += StatsHeaderHeight + StatsHeaderGap;
             section.SecondGrid.Location = new Point(4, y);
             if (showFnBottom)
             {
@@ -635,8 +623,7 @@ namespace LotteryMonitor
                     defaultCount = "8";
                 else
                 {
-                    int sc = GetSmartNumberCodeCount();
-                    defaultCount = sc.ToString();
+                    defaultCount = GetSmartNumberCodeCount().ToString();
                 }
                 foreach (StatsRowUi row in section.Rows)
                 {
@@ -692,7 +679,7 @@ namespace LotteryMonitor
                 if (row.HideCountBox != null)
                 {
                     if (string.IsNullOrWhiteSpace(row.HideCountBox.Text) || ReadIssueText(row.HideCountBox, -1, -1, 10) < 0)
-                        row.HideCountBox.Text = 8.ToString();
+                        row.HideCountBox.Text = "8";
                     row.HideCountBox.ReadOnly = false;
                 }
                 if (row.PrefixLabel != null)
@@ -736,8 +723,8 @@ namespace LotteryMonitor
             if (_positionSection?.DynamicRunPeriodBox != null && _positionSection.DynamicRulePanel != null && _positionSection.DynamicRulePanel.Visible)
                 return (int)_positionSection.DynamicRunPeriodBox.Value;
             int v = _appSettings?.DynamicSchemeRunPeriods ?? 10;
-            if (v < 1) v = 1;
-            if (v > 120) v = 120;
+            if (v < AppSettings.DynamicSchemeRunPeriodsMin) v = AppSettings.DynamicSchemeRunPeriodsMin;
+            if (v > AppSettings.DynamicSchemeRunPeriodsMax) v = AppSettings.DynamicSchemeRunPeriodsMax;
             return v;
         }
 
@@ -748,8 +735,8 @@ namespace LotteryMonitor
             if (_positionSection?.DynamicEvalPeriodBox != null && _positionSection.DynamicRulePanel != null && _positionSection.DynamicRulePanel.Visible)
                 return (int)_positionSection.DynamicEvalPeriodBox.Value;
             int v = _appSettings?.DynamicSchemeEvalPeriods ?? 5;
-            if (v < 1) v = 1;
-            if (v > 120) v = 120;
+            if (v < AppSettings.DynamicSchemeEvalPeriodsMin) v = AppSettings.DynamicSchemeEvalPeriodsMin;
+            if (v > AppSettings.DynamicSchemeEvalPeriodsMax) v = AppSettings.DynamicSchemeEvalPeriodsMax;
             return v;
         }
 
