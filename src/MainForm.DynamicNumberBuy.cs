@@ -488,7 +488,7 @@ namespace LotteryMonitor
                 ArenaMaxScore = arenaMax,
                 AiEnabled = ShouldRunDynamicAiPredictions(),
                 ListSticky = GetDynamicListSchemeStickEnabled() && _listStickySchemeKind.HasValue
-                    ? SchemeArena.GetSchemeName(_listStickySchemeKind.Value) + " ·连非10/10 " + _listStickyConsecutiveMiss.ToString() + "/" + 3.ToString()
+                    ? SchemeArena.GetSchemeName(_listStickySchemeKind.Value) + " ·连非10/10 " + _listStickyConsecutiveMiss.ToString() + "/" + SchemeListStick.ConsecutiveMissToReplace.ToString()
                     : "",
                 ListStickyConsecutiveMiss = _listStickyConsecutiveMiss,
                 TierChanges = _dynamicLastTierChangesForLog ?? ""
@@ -551,7 +551,7 @@ namespace LotteryMonitor
             List<DrawRecord> contextRecords = GetDrawListForSchemeStick();
             bool stickyApplied = GetDynamicListSchemeStickEnabled()
                 && contextRecords != null
-                && contextRecords.Count >= 6;
+                && contextRecords.Count >= SchemeListStick.MinDrawListCount;
             if (stickyApplied
                 && !_listStickySchemeKind.HasValue
                 && !_listStickyPickRunning)

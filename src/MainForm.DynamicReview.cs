@@ -102,7 +102,7 @@ namespace LotteryMonitor
             {
                 int sep = record.ListSticky.IndexOf(" ·");
                 stickyName = sep > 0 ? record.ListSticky.Substring(0, sep) : record.ListSticky;
-                cycleText = record.ListStickyConsecutiveMiss + "/" + 3;
+                cycleText = record.ListStickyConsecutiveMiss + "/" + SchemeListStick.ConsecutiveMissToReplace;
                 return;
             }
             stickyName = "-";

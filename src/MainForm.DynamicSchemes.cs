@@ -333,7 +333,7 @@ namespace LotteryMonitor
             if (GetDynamicListSchemeStickEnabled() && _listStickySchemeKind != null)
             {
                 string stuckName = SchemeArena.GetSchemeName(_listStickySchemeKind.Value);
-                runHead = "【粘住方案 " + stuckName + " ·连非10/10 " + _listStickyConsecutiveMiss + "/" + 3 + "】";
+                runHead = "【粘住方案 " + stuckName + " ·连非10/10 " + _listStickyConsecutiveMiss + "/" + SchemeListStick.ConsecutiveMissToReplace + "】";
             }
             else if (cycleCount <= 0 && string.IsNullOrEmpty(_dynamicSharedLastProcessedDraw))
             {

@@ -253,7 +253,7 @@ namespace LotteryMonitor
             else
                 _listStickyDynamicOrder = null;
 
-            int effPeriods = Math.Min(40, listCount);
+            int effPeriods = Math.Min(SchemeListStick.StickWindowDraws, listCount);
             AppendDynamicLog(
                 "列表粘住[" + reason + "] → 「" + pick.Name + "」" + SchemeListStick.FormatPickScore(pick)
                 + " (列表" + listCount + "期·评窗" + effPeriods + ")");
@@ -297,7 +297,7 @@ namespace LotteryMonitor
             if (!GetDynamicListSchemeStickEnabled())
                 return;
             var records = GetDrawListForSchemeStick();
-            if (records == null || records.Count < 6)
+            if (records == null || records.Count < SchemeListStick.MinDrawListCount)
                 return;
             string lotteryCode = CurrentProfile()?.LotteryCode ?? "";
             var listCopy = records.ToList();
@@ -348,15 +348,15 @@ namespace LotteryMonitor
         {
             if (!GetDynamicListSchemeStickEnabled() || !_listStickySchemeKind.HasValue || _listStickyPickRunning)
                 return false;
-            if (_listStickyConsecutiveMiss < 3)
+            if (_listStickyConsecutiveMiss < SchemeListStick.ConsecutiveMissToReplace)
                 return false;
             var records = GetDrawListForSchemeStick();
-            if (records == null || records.Count < 6)
+            if (records == null || records.Count < SchemeListStick.MinDrawListCount)
                 return false;
             var bad = _listStickySchemeKind.Value;
             _listStickyConsecutiveMiss = 0;
             ScheduleListStickyPick(
-                "粘住后连" + 3 + "期非10/10",
+                "粘住后连" + SchemeListStick.ConsecutiveMissToReplace + "期非10/10",
                 bad);
             return true;
         }
@@ -368,7 +368,7 @@ namespace LotteryMonitor
                 || _listStickyPickRunning)
                 return;
             var list = GetDrawListForSchemeStick();
-            if (list == null || list.Count < 6)
+            if (list == null || list.Count < SchemeListStick.MinDrawListCount)
                 return;
             ScheduleListStickyPick("开奖列表就绪");
         }
@@ -378,7 +378,7 @@ namespace LotteryMonitor
             if (!GetDynamicListSchemeStickEnabled())
                 return "";
             int n = _listDisplayRecords?.Count ?? 0;
-            int effPeriods = Math.Min(40, n);
+            int effPeriods = Math.Min(SchemeListStick.StickWindowDraws, n);
             if (_listStickyPickRunning && !_listStickySchemeKind.HasValue)
                 return "列表方案评选中... (仅左侧列表" + n + "期·评窗" + effPeriods + ")";
             if (!_listStickySchemeKind.HasValue)
@@ -390,7 +390,7 @@ namespace LotteryMonitor
                 + " ·8+×" + _listStickyHit8PlusCount
                 + " (仅左侧列表" + n + "期·评窗" + effPeriods
                 + "·连非10/10"
-                + _listStickyConsecutiveMiss + "/" + 3 + "换)"
+                + _listStickyConsecutiveMiss + "/" + SchemeListStick.ConsecutiveMissToReplace + "换)"
                 + (_listStickyPickRunning ? " [评选中...]" : "");
         }
 
