@@ -9,9 +9,9 @@ namespace LotteryMonitor
         public string TierName = "";
         public string WindowLabel = "";
         public string LocalCodes = "";
-        public string[] TopSchemeNames = new string[3];
-        public string[] TopSchemeCodes = new string[3];
-        public int[] TopSchemeScores = new int[3];
+        public string[] TopSchemeNames = new string[SchemeArena.TopSchemeCount];
+        public string[] TopSchemeCodes = new string[SchemeArena.TopSchemeCount];
+        public int[] TopSchemeScores = new int[SchemeArena.TopSchemeCount];
         public string PerPositionBestName = "";
     }
 }

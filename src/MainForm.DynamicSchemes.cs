@@ -47,7 +47,7 @@ namespace LotteryMonitor
                 SchemeArena.SchemeDef stickyDef = SchemeArena.FindScheme(_listStickySchemeKind ?? SchemeArena.SchemeKind.DynamicCapture);
                 if (stickyDef.Kind == SchemeArena.SchemeKind.RecentTrack && row.SortedNumbersBox != null)
                 {
-                    List<int> unique = StatsAnalysis.CollectRecentTrackUniqueNumbers(records, pos, 8, lotteryCode);
+                    List<int> unique = StatsAnalysis.CollectRecentTrackUniqueNumbers(records, pos, SchemeArena.RecentUniqueCount, lotteryCode);
                     row.SortedNumbersBox.Text = string.Concat(unique.Select(FormatFunctionBallDigit));
                 }
                 else if (stickyDef.Kind != SchemeArena.SchemeKind.DynamicCapture)
@@ -98,7 +98,7 @@ namespace LotteryMonitor
             }
             if (def.Kind == SchemeArena.SchemeKind.RecentTrack && row.SortedNumbersBox != null)
             {
-                List<int> unique = StatsAnalysis.CollectRecentTrackUniqueNumbers(records, pos, 8, lotteryCode);
+                List<int> unique = StatsAnalysis.CollectRecentTrackUniqueNumbers(records, pos, SchemeArena.RecentUniqueCount, lotteryCode);
                 row.SortedNumbersBox.Text = string.Concat(unique.Select(FormatFunctionBallDigit));
             }
             else if (def.Kind != SchemeArena.SchemeKind.DynamicCapture)

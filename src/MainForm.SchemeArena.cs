@@ -62,7 +62,7 @@ namespace LotteryMonitor
                     SchemeArena.RankEntry[]? top = _arenaRankResult.PerPositionTop[position - 1];
                     if (top != null)
                     {
-                        for (int ti = 0; ti < 3 && ti < top.Length; ti++)
+                        for (int ti = 0; ti < SchemeArena.TopSchemeCount && ti < top.Length; ti++)
                         {
                             var re = top[ti];
                             if (re == null) continue;
@@ -619,9 +619,9 @@ namespace LotteryMonitor
                         pcCounts = SchemeArena.DefaultPositionCountIssues;
                     return StatsAnalysis.CalcPositionCountAggregateDisplay(records, pcCounts, position, lotteryCode);
                 case SchemeArena.SchemeKind.LinkedStreak:
-                    return StatsAnalysis.CalcLinkedStreakTierDisplay(slice, 3, lotteryCode);
+                    return StatsAnalysis.CalcLinkedStreakTierDisplay(slice, SchemeArena.LinkedStreakLen, lotteryCode);
                 case SchemeArena.SchemeKind.RecentTrack:
-                    return StatsAnalysis.CalcRecentTrackQueryGridDisplay(records, position, 8, lotteryCode);
+                    return StatsAnalysis.CalcRecentTrackQueryGridDisplay(records, position, SchemeArena.ShowCount, lotteryCode);
                 case SchemeArena.SchemeKind.NumberQuery:
                     if (records.Count == 0 || records[0]?.Numbers == null
                         || position < 1 || position > records[0].Numbers!.Count)

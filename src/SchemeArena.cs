@@ -79,16 +79,16 @@ namespace LotteryMonitor
 
         public static readonly SchemeDef[] AllSchemes =
         {
-            new SchemeDef(SchemeKind.PositionHot, "位置查询", 40),
-            new SchemeDef(SchemeKind.PositionMissing, "位置动态", 40),
+            new SchemeDef(SchemeKind.PositionHot, "位置查询", DefaultIssueCount),
+            new SchemeDef(SchemeKind.PositionMissing, "位置动态", DefaultIssueCount),
             new SchemeDef(SchemeKind.Baseline, "基线对照", 0),
-            new SchemeDef(SchemeKind.Hybrid, "自动切换", 40),
+            new SchemeDef(SchemeKind.Hybrid, "自动切换", DefaultIssueCount),
             new SchemeDef(SchemeKind.DynamicCapture, "动态捕捉", 0),
             new SchemeDef(SchemeKind.RecentTrack, "近期号码", 0),
             new SchemeDef(SchemeKind.PositionCount, "位置次数", 0),
             new SchemeDef(SchemeKind.SmartAiFull, "AI数据", 0),
-            new SchemeDef(SchemeKind.LinkedStreak, "连号查询", 40),
-            new SchemeDef(SchemeKind.NumberQuery, "号码模式", 40)
+            new SchemeDef(SchemeKind.LinkedStreak, "连号查询", DefaultIssueCount),
+            new SchemeDef(SchemeKind.NumberQuery, "号码模式", DefaultIssueCount)
         };
 
         public static readonly int[] DefaultPositionCountIssues = { 40, 80, 120 };
