@@ -20,7 +20,7 @@ namespace LotteryMonitor
                 if (!silent)
                 {
                     SetDynamicStatusText("请先填AI密钥", false);
-                    SetSmartAiKeyStatus("请先填密钥", Color.FromArgb(180, StatsNumberIssueBoxX, 0));
+                    SetSmartAiKeyStatus("请先填密钥", Color.FromArgb(180, 110, 0));
                 }
                 return;
             }
@@ -551,7 +551,7 @@ namespace LotteryMonitor
                     ? section.SplitAnchorY
                     : section.SecondGrid.Location.Y + section.SecondGrid.Height + 8;
             }
-            _statsScrollContentHeight = contentHeight + StatsLinkedStreakColWidth;
+            _statsScrollContentHeight = contentHeight + 12;
             _statsScroll.AutoScrollMinSize = new Size(934, _statsScrollContentHeight);
             BringFunctionQueryTabsToFront(section);
         }

@@ -20,7 +20,7 @@ namespace LotteryMonitor
             };
             var schemeDock = new Panel
             {
-                Location = new Point(10, SmartMonitorSchemeHeaderHeight), Size = new Size(222, 188),
+                Location = new Point(10, 22), Size = new Size(222, 188),
                 BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle,
             };
             schemeDock.Controls.Add(new Label
@@ -33,15 +33,14 @@ namespace LotteryMonitor
             section.DynamicSchemePoolLabel = new Label
             {
                 Text = BuildDynamicSchemePoolLabelText(), AutoSize = false,
-                Size = new Size(206, 158), Location = new Point(8, StatsSmartNumberBottomGap),
+                Size = new Size(206, 158), Location = new Point(8, 24),
                 ForeColor = Color.FromArgb(50, 60, 75),
                 Font = new Font(Font.FontFamily, StatsBetRecordListFontSize, FontStyle.Regular),
             };
             schemeDock.Controls.Add(section.DynamicSchemePoolLabel);
-            const int schemeDockW = 240;
             var schemeMapDock = new Panel
             {
-                Location = new Point(schemeDockW, SmartMonitorSchemeHeaderHeight),
+                Location = new Point(240, 22),
                 Size = new Size(262, 188),
                 BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle,
             };
@@ -71,7 +70,7 @@ namespace LotteryMonitor
             section.DynamicListSchemeStickBox = new CheckBox
             {
                 Text = "列表粘住(40期)", AutoSize = true, Checked = _appSettings.DynamicListSchemeStickEnabled,
-                Location = new Point(StatsBetRecordPanelExpandedHeight, 126),
+                Location = new Point(262, 126),
                 Font = new Font(Font.FontFamily, StatsBetRecordListFontSize, FontStyle.Regular),
                 ForeColor = Color.FromArgb(16, 100, 70),
             };
@@ -120,14 +119,14 @@ namespace LotteryMonitor
             schemeMapDock.Controls.Add(section.DynamicTierBoostBox);
             section.DynamicAiRankBtn = new Button
             {
-                Text = "AI微调8码", Size = new Size(96, 26), Location = new Point(510, SmartMonitorSchemeHeaderHeight),
+                Text = "AI微调8码", Size = new Size(96, 26), Location = new Point(510, 22),
                 Font = Font, ForeColor = Color.FromArgb(20, 90, 150),
             };
             section.DynamicAiRankBtn.Click += (s, e) => StartDynamicAiSchemeRank(false, false);
             section.DynamicStatusLabel = new Label
             {
                 Text = "推演完成", AutoSize = false, Size = new Size(96, 28),
-                Location = new Point(510, StatsSmartNumberBottomGap + 28),
+                Location = new Point(510, 52),
                 TextAlign = ContentAlignment.MiddleCenter,
                 Font = new Font(Font.FontFamily, 9f, FontStyle.Bold),
                 ForeColor = Color.FromArgb(16, 128, 88), BackColor = Color.FromArgb(232, 248, 238),
@@ -135,7 +134,7 @@ namespace LotteryMonitor
             };
             section.DynamicEvalPeriodCaptionLabel = new Label
             {
-                Text = "评选期N", AutoSize = false, Size = new Size(58, SmartMonitorSchemeHeaderHeight),
+                Text = "评选期N", AutoSize = false, Size = new Size(58, 22),
                 Location = new Point(510, 88), TextAlign = ContentAlignment.MiddleLeft,
                 Font = Font, ForeColor = Color.FromArgb(20, 90, 150),
             };
@@ -143,13 +142,13 @@ namespace LotteryMonitor
             {
                 Minimum = 1, Maximum = 120,
                 Value = Math.Max(1, Math.Min(120, _appSettings.DynamicSchemeEvalPeriods)),
-                Location = new Point(567, 86), Size = new Size(44, SmartMonitorSchemeHeaderHeight),
+                Location = new Point(567, 86), Size = new Size(44, 22),
                 Font = Font, BorderStyle = BorderStyle.FixedSingle,
             };
             section.DynamicEvalPeriodBox.ValueChanged += (s, e) => OnDynamicEvalPeriodChanged(section);
             section.DynamicRunPeriodCaptionLabel = new Label
             {
-                Text = "跑N期", AutoSize = false, Size = new Size(58, SmartMonitorSchemeHeaderHeight),
+                Text = "跑N期", AutoSize = false, Size = new Size(58, 22),
                 Location = new Point(510, 114), TextAlign = ContentAlignment.MiddleLeft,
                 Font = Font, ForeColor = Color.FromArgb(20, 90, 150),
             };
@@ -157,14 +156,14 @@ namespace LotteryMonitor
             {
                 Minimum = 1, Maximum = 120,
                 Value = Math.Max(1, Math.Min(120, _appSettings.DynamicSchemeRunPeriods)),
-                Location = new Point(567, 112), Size = new Size(44, SmartMonitorSchemeHeaderHeight),
+                Location = new Point(567, 112), Size = new Size(44, 22),
                 Font = Font, BorderStyle = BorderStyle.FixedSingle,
             };
             section.DynamicRunPeriodBox.ValueChanged += (s, e) => OnDynamicRunPeriodChanged(section);
             var feedbackTitle = new Label
             {
                 Text = "反馈与动态日志", AutoSize = false, Size = new Size(248, 18),
-                Location = new Point(614, SmartMonitorSchemeHeaderHeight), TextAlign = ContentAlignment.MiddleLeft,
+                Location = new Point(614, 22), TextAlign = ContentAlignment.MiddleLeft,
                 Font = new Font(Font.FontFamily, Font.Size, FontStyle.Bold),
                 ForeColor = Color.FromArgb(20, 90, 150),
             };
@@ -241,14 +240,14 @@ namespace LotteryMonitor
             section.BetRecordToggleBtn = new Button
             {
                 Text = "显示", Size = new Size(72, 26),
-                Location = new Point(768, StatsIssueBoxX), Font = Font,
+                Location = new Point(768, 104), Font = Font,
                 ForeColor = Color.FromArgb(120, 80, 20),
             };
             section.BetRecordToggleBtn.Click += (s, e) => ToggleBetRecordVisibility(section);
             section.DynamicReviewDetailLabel = new Label
             {
                 Text = "选中一行可查看映射与档位详情", AutoSize = false,
-                Size = new Size(848, StatsPrefixBoxX),
+                Size = new Size(848, 32),
                 Location = new Point(10, 144),
                 ForeColor = Color.FromArgb(80, 90, 105),
                 Font = new Font(Font.FontFamily, StatsBetRecordListFontSize, FontStyle.Regular),
@@ -294,7 +293,7 @@ namespace LotteryMonitor
                 ImageSize = new Size(1, 18),
             };
             section.BetRecordListView.Columns.Add("期号", 76);
-            section.BetRecordListView.Columns.Add("名次", StatsFuncNumbersLabelWidth);
+            section.BetRecordListView.Columns.Add("名次", 36);
             section.BetRecordListView.Columns.Add("号码", 96);
             section.BetRecordListView.Columns.Add("中心", 40);
             section.BetRecordListView.Columns.Add("开出", 40);
