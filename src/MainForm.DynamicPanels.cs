@@ -10,11 +10,10 @@ namespace LotteryMonitor
         private void CreateDynamicRulePanel(StatsSectionUi section, int y)
         {
             EnsureDynamicNumberSettings();
-            const int panelW = 868;
             var gb = new GroupBox
             {
                 Text = "规则控制区", Location = new Point(4, y),
-                Size = new Size(panelW, StatsDynamicRulePanelHeight),
+                Size = new Size(StatsDynamicRulePanelWidth, StatsDynamicRulePanelHeight),
                 BackColor = Color.FromArgb(250, 252, 255), ForeColor = Color.FromArgb(20, 90, 150),
                 Font = new Font(Font.FontFamily, Font.Size, FontStyle.Bold), Visible = false,
             };
