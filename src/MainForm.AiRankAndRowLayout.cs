@@ -342,7 +342,7 @@ namespace LotteryMonitor
             {
                 if (row.Mode == StatsRowMode.Number)
                 {
-                    SyncStatsRowControlPanelLayout(row, linked ? topRowHeight : 42);
+                    SyncStatsRowControlPanelLayout(row, linked ? topRowHeight : StatsRowHeight);
                 }
             }
             foreach (StatsRowUi row in section.Rows)
@@ -423,8 +423,8 @@ namespace LotteryMonitor
             }
             int boxInnerHeight = bottomVisibleRows * rowHeight + 2;
             const int boxHeaderReserveHeight = 21;
-            box.Location = new Point(StatsQueryConditionsLeft, gridTopY - 20);
-            box.Size = new Size(StatsQueryConditionsWidth, 20 + boxInnerHeight + 6);
+            box.Location = new Point(StatsQueryConditionsLeft, gridTopY - StatsFunctionQueryGroupCaptionHeight);
+            box.Size = new Size(StatsQueryConditionsWidth, StatsFunctionQueryGroupCaptionHeight + boxInnerHeight + StatsFunctionQueryGroupPadBottom);
             box.ForeColor = Color.FromArgb(0, 70, 160);
 
             int visibleIndex = 0;
@@ -466,9 +466,9 @@ namespace LotteryMonitor
             {
                 return;
             }
-            if (rowHeight < 42)
+            if (rowHeight < StatsRowHeight)
             {
-                rowHeight = 42;
+                rowHeight = StatsRowHeight;
             }
             row.ControlPanel.Height = rowHeight;
             int pad = Math.Max(4, (rowHeight - 20) / 2);
@@ -561,14 +561,14 @@ namespace LotteryMonitor
             if (section != null && section.FunctionQueryCombo != null
                 && IsLinkedNumberQueryComboIndex(section.FunctionQueryCombo.SelectedIndex))
             {
-                return 42;
+                return StatsRowHeight;
             }
 
             if (_positionSection != null && _positionSection.SecondGrid != null && _positionSection.SecondGrid.Rows.Count > 0)
             {
                 return _positionSection.SecondGrid.Rows[0].Height;
             }
-            return 42;
+            return StatsRowHeight;
         }
 
         private int GetStatsTopGridRowHeight(StatsSectionUi section)
@@ -576,9 +576,9 @@ namespace LotteryMonitor
             if (section != null && section.FunctionQueryCombo != null
                 && IsLinkedNumberQueryComboIndex(section.FunctionQueryCombo.SelectedIndex))
             {
-                return 78;
+                return StatsLinkedRowHeight;
             }
-            return 42;
+            return StatsRowHeight;
         }
 
         private void SyncNumberQueryTopRowLayout(StatsSectionUi section)
@@ -803,7 +803,7 @@ namespace LotteryMonitor
             for (int i = 0; i < StatsNumberQueryTopRowCount; i++)
             {
                 int issue = i < defaultIssues.Length ? defaultIssues[i] : defaultIssues[defaultIssues.Length - 1];
-                int labelY = anchorY + 1 + i * 42;
+                int labelY = anchorY + 1 + i * StatsRowHeight;
                 StatsRowUi row = CreateStatsRowControls(
                     numberSection, StatsRowMode.Number, labelY, issue, i + 1, i);
                 row.Grid = numberSection.Grid;
