@@ -139,8 +139,8 @@ namespace LotteryMonitor
             };
             section.DynamicEvalPeriodBox = new NumericUpDown
             {
-                Minimum = 1, Maximum = 120,
-                Value = Math.Max(1, Math.Min(120, _appSettings.DynamicSchemeEvalPeriods)),
+                Minimum = AppSettings.DynamicSchemeEvalPeriodsMin, Maximum = AppSettings.DynamicSchemeEvalPeriodsMax,
+                Value = Math.Max(AppSettings.DynamicSchemeEvalPeriodsMin, Math.Min(AppSettings.DynamicSchemeEvalPeriodsMax, _appSettings.DynamicSchemeEvalPeriods)),
                 Location = new Point(567, 86), Size = new Size(44, 22),
                 Font = Font, BorderStyle = BorderStyle.FixedSingle,
             };
@@ -153,8 +153,8 @@ namespace LotteryMonitor
             };
             section.DynamicRunPeriodBox = new NumericUpDown
             {
-                Minimum = 1, Maximum = 120,
-                Value = Math.Max(1, Math.Min(120, _appSettings.DynamicSchemeRunPeriods)),
+                Minimum = AppSettings.DynamicSchemeRunPeriodsMin, Maximum = AppSettings.DynamicSchemeRunPeriodsMax,
+                Value = Math.Max(AppSettings.DynamicSchemeRunPeriodsMin, Math.Min(AppSettings.DynamicSchemeRunPeriodsMax, _appSettings.DynamicSchemeRunPeriods)),
                 Location = new Point(567, 112), Size = new Size(44, 22),
                 Font = Font, BorderStyle = BorderStyle.FixedSingle,
             };

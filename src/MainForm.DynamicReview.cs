@@ -265,14 +265,14 @@ namespace LotteryMonitor
                 _appSettings.DynamicBefore = AppSettings.CreateDefaultDynamicBefore();
             if (_appSettings.DynamicAfter == null || _appSettings.DynamicAfter.Length != 8)
                 _appSettings.DynamicAfter = AppSettings.CreateDefaultDynamicAfter();
-            if (_appSettings.DynamicSchemeEvalPeriods < 1)
-                _appSettings.DynamicSchemeEvalPeriods = 1;
-            if (_appSettings.DynamicSchemeEvalPeriods > 120)
-                _appSettings.DynamicSchemeEvalPeriods = 120;
-            if (_appSettings.DynamicSchemeRunPeriods < 1)
-                _appSettings.DynamicSchemeRunPeriods = 1;
-            if (_appSettings.DynamicSchemeRunPeriods > 120)
-                _appSettings.DynamicSchemeRunPeriods = 120;
+            if (_appSettings.DynamicSchemeEvalPeriods < AppSettings.DynamicSchemeEvalPeriodsMin)
+                _appSettings.DynamicSchemeEvalPeriods = AppSettings.DynamicSchemeEvalPeriodsMin;
+            if (_appSettings.DynamicSchemeEvalPeriods > AppSettings.DynamicSchemeEvalPeriodsMax)
+                _appSettings.DynamicSchemeEvalPeriods = AppSettings.DynamicSchemeEvalPeriodsMax;
+            if (_appSettings.DynamicSchemeRunPeriods < AppSettings.DynamicSchemeRunPeriodsMin)
+                _appSettings.DynamicSchemeRunPeriods = AppSettings.DynamicSchemeRunPeriodsMin;
+            if (_appSettings.DynamicSchemeRunPeriods > AppSettings.DynamicSchemeRunPeriodsMax)
+                _appSettings.DynamicSchemeRunPeriods = AppSettings.DynamicSchemeRunPeriodsMax;
             int[] defB = AppSettings.CreateDefaultDynamicBefore();
             int[] defA = AppSettings.CreateDefaultDynamicAfter();
             for (int i = 0; i < 8; i++)
@@ -315,13 +315,13 @@ namespace LotteryMonitor
                 section.DynamicListSchemeStickBox.Checked = _appSettings.DynamicListSchemeStickEnabled;
             if (section.DynamicEvalPeriodBox != null)
             {
-                decimal v = Math.Max(1, Math.Min(120, _appSettings.DynamicSchemeEvalPeriods));
+                decimal v = Math.Max(AppSettings.DynamicSchemeEvalPeriodsMin, Math.Min(AppSettings.DynamicSchemeEvalPeriodsMax, _appSettings.DynamicSchemeEvalPeriods));
                 if (section.DynamicEvalPeriodBox.Value != v)
                     section.DynamicEvalPeriodBox.Value = v;
             }
             if (section.DynamicRunPeriodBox != null)
             {
-                decimal v = Math.Max(1, Math.Min(120, _appSettings.DynamicSchemeRunPeriods));
+                decimal v = Math.Max(AppSettings.DynamicSchemeRunPeriodsMin, Math.Min(AppSettings.DynamicSchemeRunPeriodsMax, _appSettings.DynamicSchemeRunPeriods));
                 if (section.DynamicRunPeriodBox.Value != v)
                     section.DynamicRunPeriodBox.Value = v;
             }
