@@ -33,7 +33,7 @@ namespace LotteryMonitor
                     string dir = Path.GetDirectoryName(_path);
                     if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                     File.AppendAllText(_path, record.ToJsonLine() + Environment.NewLine, Encoding.UTF8);
-                    DataLogRetention.TrimJsonlByAge(_path, 7);
+                    DataLogRetention.TrimJsonlByAge(_path, DataLogRetention.RetentionDays);
                     TrimIfNeeded();
                 }
                 catch
@@ -62,7 +62,7 @@ namespace LotteryMonitor
             catch { }
         }
 
-        public List<DynamicDecisionRecord> LoadRecent(string lotteryCode, string profileName = null, int maxRecords = 200, int retentionDays = 7)
+        public List<DynamicDecisionRecord> LoadRecent(string lotteryCode, string profileName = null, int maxRecords = 200, int retentionDays = DataLogRetention.RetentionDays)
         {
             var result = new List<DynamicDecisionRecord>();
             lock (_lock)

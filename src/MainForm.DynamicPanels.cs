@@ -476,7 +476,7 @@ namespace LotteryMonitor
 
             var profile = CurrentProfile();
             var lotteryCode = profile?.LotteryCode ?? "";
-            var records = _dynamicDecisionHistory.LoadRecent(lotteryCode, profile?.Name, 120, 7);
+            var records = _dynamicDecisionHistory.LoadRecent(lotteryCode, profile?.Name, 120, DataLogRetention.RetentionDays);
             if (sec.DynamicReviewSummaryLabel != null)
             {
                 sec.DynamicReviewSummaryLabel.Text = BuildDynamicReviewSummaryText(records);

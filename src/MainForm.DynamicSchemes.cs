@@ -486,7 +486,7 @@ namespace LotteryMonitor
                     Directory.CreateDirectory(folder);
                 }
                 File.AppendAllText(_dynamicRuntimeLogPath, line + Environment.NewLine, System.Text.Encoding.UTF8);
-                DataLogRetention.TrimTextLogByAge(_dynamicRuntimeLogPath, 7);
+                DataLogRetention.TrimTextLogByAge(_dynamicRuntimeLogPath, DataLogRetention.RetentionDays);
                 TrimDynamicRuntimeLogFileIfNeeded();
             }
             catch
