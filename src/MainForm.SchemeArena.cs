@@ -115,7 +115,7 @@ namespace LotteryMonitor
             int position = ResolveDynamicRowPosition(row, lotteryCode);
             if (position < 1)
                 return false;
-            if (!_dynamicAiPositionCodes.TryGetValue(position, out string? globalA) || globalA.Length != 8)
+            if (!_dynamicAiPositionCodes.TryGetValue(position, out string? aiCodes) || aiCodes.Length != 8)
                 return false;
             EnsureDynamicSharedSchemeOrder();
             int[]? beforeArr = GetDynamicBeforeSettings();
@@ -127,8 +127,8 @@ namespace LotteryMonitor
                 afterArr,
                 out int before,
                 out _);
-            int displayIdx = ResolveDynamicCenterDigitIndex(globalA, before, row.DynamicLastCenter);
-            SetHiddenNumbersPlainText(row, globalA, displayIdx, true, false);
+            int displayIdx = ResolveDynamicCenterDigitIndex(aiCodes, before, row.DynamicLastCenter);
+            SetHiddenNumbersPlainText(row, aiCodes, displayIdx, true, false);
             if (row.HideCountBox != null && row.HideCountBox.ReadOnly)
                 row.HideCountBox.Text = "8";
             return true;
@@ -264,12 +264,12 @@ namespace LotteryMonitor
                 ApplySharedSchemeStateToAllRows();
             }
 
-            int[]? beforeArrUicp = GetDynamicBeforeSettings();
-            int[]? afterArrUicp = GetDynamicAfterSettings();
+            int[]? beforeArr = GetDynamicBeforeSettings();
+            int[]? afterArr = GetDynamicAfterSettings();
             UpdateDynamicSchemeMapLabel(
                 _dynamicSharedSchemeOrder,
-                beforeArrUicp,
-                afterArrUicp,
+                beforeArr,
+                afterArr,
                 _dynamicSharedHitCounts,
                 _dynamicSharedCycleCount);
             SaveDynamicRuntimeState();
@@ -426,8 +426,8 @@ namespace LotteryMonitor
             }
 
             var ctx = BuildArenaContext(_listStickyDynamicOrder);
-            var code8 = SchemeArena.PredictEightBalls(records, position, centerBall, lotteryCode, kind, ctx, missStreak);
-            codes = SchemeArena.FormatEightCodeString(code8);
+            var balls = SchemeArena.PredictEightBalls(records, position, centerBall, lotteryCode, kind, ctx, missStreak);
+            codes = SchemeArena.FormatEightCodeString(balls);
             return codes.Length == 8;
         }
 
@@ -509,11 +509,11 @@ namespace LotteryMonitor
             string lotteryCode,
             List<DrawRecord>? records)
         {
-            string text8 = ExtractEightDigitCode(row?.DynamicDisplayedEightCodes);
-            if (string.IsNullOrEmpty(text8))
-                text8 = ExtractEightDigitCode(row?.HiddenNumbersBox?.Text);
-            if (text8.Length == 8)
-                return text8;
+            string displayedCodes = ExtractEightDigitCode(row?.DynamicDisplayedEightCodes);
+            if (string.IsNullOrEmpty(displayedCodes))
+                displayedCodes = ExtractEightDigitCode(row?.HiddenNumbersBox?.Text);
+            if (displayedCodes.Length == 8)
+                return displayedCodes;
             return GetArenaOrLocalCodesForPosition(
                 position, centerBall, missStreak, schemeOrder,
                 beforeArr, afterArr, lotteryCode, records);

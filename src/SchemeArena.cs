@@ -348,15 +348,15 @@ namespace LotteryMonitor
                 StatsAnalysis.CollectRecentTrackUniqueNumbers(records, position, RecentUniqueCount, lotteryCode));
             int minB = StatsAnalysis.MinBallNumber(lotteryCode);
             int maxB = StatsAnalysis.MaxBallNumber(lotteryCode);
-            var done = new List<int>();
+            var untracked = new List<int>();
             for (int b = minB; b <= maxB; b++)
             {
                 if (!track.Contains(b))
-                    done.Add(b);
+                    untracked.Add(b);
             }
 
-            if (done.Count >= ShowCount)
-                return done.GetRange(0, ShowCount);
+            if (untracked.Count >= ShowCount)
+                return untracked.GetRange(0, ShowCount);
 
             // 不足 8 个时改用近期号码查询网格取号。
             return TakeTopFromDisplay(StatsAnalysis.CalcRecentTrackQueryGridDisplay(records, position, ShowCount, lotteryCode), ShowCount, lotteryCode);
@@ -369,14 +369,14 @@ namespace LotteryMonitor
                 return new List<int>();
             int[] before = ctx.BeforeArr ?? AppSettings.CreateDefaultDynamicBefore();
             int[] after = ctx.AfterArr ?? AppSettings.CreateDefaultDynamicAfter();
-            StatsAnalysis.GetDynamicNumberWindowByOrder(missStreak, ctx.DynamicSchemeOrder, before, after, out int b8, out int a8);
-            int[] seq = StatsAnalysis.CalcNumberDynamicSequence(centerBall, b8, a8, true, lotteryCode);
-            var done = new List<int>();
+            StatsAnalysis.GetDynamicNumberWindowByOrder(missStreak, ctx.DynamicSchemeOrder, before, after, out int windowBefore, out int windowAfter);
+            int[] seq = StatsAnalysis.CalcNumberDynamicSequence(centerBall, windowBefore, windowAfter, true, lotteryCode);
+            var balls = new List<int>();
             for (int j = 0; j < seq.Length; j++)
-                if (seq[j] > 0) done.Add(seq[j]);
-            int need = b8 + 1 + a8;
-            int s = Math.Max(0, done.Count - need);
-            return done.GetRange(s, Math.Min(need, done.Count - s));
+                if (seq[j] > 0) balls.Add(seq[j]);
+            int need = windowBefore + 1 + windowAfter;
+            int start = Math.Max(0, balls.Count - need);
+            return balls.GetRange(start, Math.Min(need, balls.Count - start));
         }
 
         private static List<int> TakeTopFromDisplay(string[] display, int count, string lotteryCode)
