@@ -599,8 +599,8 @@ namespace LotteryMonitor
             {
                 AppendDynamicLog(stickBrief);
             }
-            string label2 = isFirstRank ? "首次本地递进链评选(加权+分档)" : ("满" + GetDynamicSchemeRunPeriods().ToString() + "期本地递进链评选(加权+分档)");
-            AppendDynamicLog(label2 + " → " + FormatDynamicSchemeOrderBrief(_dynamicSharedSchemeOrder, beforeArr, afterArr, _dynamicSharedHitCounts, lotteryCode));
+            string rankLabel = isFirstRank ? "首次本地递进链评选(加权+分档)" : ("满" + GetDynamicSchemeRunPeriods().ToString() + "期本地递进链评选(加权+分档)");
+            AppendDynamicLog(rankLabel + " → " + FormatDynamicSchemeOrderBrief(_dynamicSharedSchemeOrder, beforeArr, afterArr, _dynamicSharedHitCounts, lotteryCode));
             List<DrawRecord> arenaRecords = stickyApplied && contextRecords.Count >= 2
                 ? contextRecords
                 : records;

@@ -141,10 +141,10 @@ namespace LotteryMonitor
                 if (r.CycleReset) resetCount++;
                 if (r.AiEnabled) { aiHit += r.HitCount; aiCount++; }
                 else { plainHit += r.HitCount; plainCount++; }
-                string ag = string.IsNullOrWhiteSpace(r.ArenaGlobal) ? "未知" : r.ArenaGlobal;
-                if (!arenaStats.TryGetValue(ag, out var ast)) { ast = arenaStats[ag] = new[] { 0, 0 }; }
-                ast[0] += r.HitCount;
-                ast[1]++;
+                string arenaName = string.IsNullOrWhiteSpace(r.ArenaGlobal) ? "未知" : r.ArenaGlobal;
+                if (!arenaStats.TryGetValue(arenaName, out var hitsAndDraws)) { hitsAndDraws = arenaStats[arenaName] = new[] { 0, 0 }; }
+                hitsAndDraws[0] += r.HitCount;
+                hitsAndDraws[1]++;
             }
 
             double avg = (double)sumHit / n;

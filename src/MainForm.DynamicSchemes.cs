@@ -654,12 +654,12 @@ namespace LotteryMonitor
                 for (int t = 0; t < 3; t++)
                 {
                     int idx = _dynamicSharedSchemeOrder[t];
-                    string line2 = tierNames[t] + "←" + StatsAnalysis.FormatDynamicSchemeWindow(idx, before, after);
+                    string tierLine = tierNames[t] + "←" + StatsAnalysis.FormatDynamicSchemeWindow(idx, before, after);
                     if (_dynamicSharedHitCounts != null && idx >= 0 && idx < _dynamicSharedHitCounts.Length)
                     {
-                        line2 += maxScore > 0 ? "(分" + _dynamicSharedHitCounts[idx] + "/" + maxScore + ")" : "(分" + _dynamicSharedHitCounts[idx] + ")";
+                        tierLine += maxScore > 0 ? "(分" + _dynamicSharedHitCounts[idx] + "/" + maxScore + ")" : "(分" + _dynamicSharedHitCounts[idx] + ")";
                     }
-                    sb.AppendLine(line2);
+                    sb.AppendLine(tierLine);
                 }
             }
             int cycleLeft = GetDynamicSchemeCycleLeft(_dynamicSharedCycleCount);
