@@ -367,8 +367,8 @@ namespace LotteryMonitor
                 return;
             }
 
-            var hidden = section.BetRecordShown && _betRecordUnlocked;
-            section.BetRecordToggleBtn.Text = hidden ? "隐藏" : "显示";
+            var shown = section.BetRecordShown && _betRecordUnlocked;
+            section.BetRecordToggleBtn.Text = shown ? "隐藏" : "显示";
             section.BetRecordToggleBtn.Visible = section.DynamicReviewPanel != null
                 && section.DynamicReviewPanel.Visible;
         }
@@ -498,13 +498,13 @@ namespace LotteryMonitor
 
                         var item = new ListViewItem(record.DrawNumber ?? "");
                         item.SubItems.Add($"{record.HitCount}/{Math.Max(1, record.TrackCount)}");
-                        string chain;
-                        string stickLabel;
-                        FormatDynamicReviewStickyColumns(record, out chain, out stickLabel);
-                        item.SubItems.Add(chain);
+                        string cycleText;
+                        string stickyName;
+                        FormatDynamicReviewStickyColumns(record, out cycleText, out stickyName);
+                        item.SubItems.Add(cycleText);
                         item.SubItems.Add(FormatDynamicReviewSchemeOrder(record.SchemeOrder));
                         item.SubItems.Add(string.IsNullOrWhiteSpace(record.ArenaGlobal) ? "-" : record.ArenaGlobal);
-                        item.SubItems.Add(stickLabel);
+                        item.SubItems.Add(stickyName);
                         item.SubItems.Add(record.AiEnabled ? "开" : "关");
                         var tierChanges = record.TierChanges ?? "";
                         item.SubItems.Add(tierChanges.Length > 48
