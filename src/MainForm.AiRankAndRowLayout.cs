@@ -1,11 +1,9 @@
-#region
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-#endregion
 
 namespace LotteryMonitor
 {

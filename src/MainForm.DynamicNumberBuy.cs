@@ -557,8 +557,7 @@ namespace LotteryMonitor
                 && !_listStickyPickRunning)
             {
                 string label = isFirstRank ? "首次列表评选" : "循环重置列表评选";
-                System.Nullable<SchemeArena.SchemeKind> nullKind = null;
-                ScheduleListStickyPick(label, nullKind);
+                ScheduleListStickyPick(label, null);
 
             }
 
