@@ -488,7 +488,7 @@ namespace LotteryMonitor
                 ArenaMaxScore = arenaMax,
                 AiEnabled = ShouldRunDynamicAiPredictions(),
                 ListSticky = GetDynamicListSchemeStickEnabled() && _listStickySchemeKind.HasValue
-                    ? SchemeArena.GetSchemeName(_listStickySchemeKind.Value) + " ·连非10/10 " + _listStickyConsecutiveMiss.ToString() + "/" + 3.ToString()
+                    ? SchemeArena.GetSchemeName(_listStickySchemeKind.Value) + " ·连非10/10 " + _listStickyConsecutiveMiss.ToString() + "/" + SchemeListStick.ConsecutiveMissToReplace.ToString()
                     : "",
                 ListStickyConsecutiveMiss = _listStickyConsecutiveMiss,
                 TierChanges = _dynamicLastTierChangesForLog ?? ""
@@ -551,14 +551,13 @@ namespace LotteryMonitor
             List<DrawRecord> contextRecords = GetDrawListForSchemeStick();
             bool stickyApplied = GetDynamicListSchemeStickEnabled()
                 && contextRecords != null
-                && contextRecords.Count >= 6;
+                && contextRecords.Count >= SchemeListStick.MinDrawListCount;
             if (stickyApplied
                 && !_listStickySchemeKind.HasValue
                 && !_listStickyPickRunning)
             {
                 string label = isFirstRank ? "首次列表评选" : "循环重置列表评选";
-                System.Nullable<SchemeArena.SchemeKind> nullKind = null;
-                ScheduleListStickyPick(label, nullKind);
+                ScheduleListStickyPick(label, null);
 
             }
 
@@ -599,8 +598,8 @@ namespace LotteryMonitor
             {
                 AppendDynamicLog(stickBrief);
             }
-            string label2 = isFirstRank ? "首次本地递进链评选(加权+分档)" : ("满" + GetDynamicSchemeRunPeriods().ToString() + "期本地递进链评选(加权+分档)");
-            AppendDynamicLog(label2 + " → " + FormatDynamicSchemeOrderBrief(_dynamicSharedSchemeOrder, beforeArr, afterArr, _dynamicSharedHitCounts, lotteryCode));
+            string rankLabel = isFirstRank ? "首次本地递进链评选(加权+分档)" : ("满" + GetDynamicSchemeRunPeriods().ToString() + "期本地递进链评选(加权+分档)");
+            AppendDynamicLog(rankLabel + " → " + FormatDynamicSchemeOrderBrief(_dynamicSharedSchemeOrder, beforeArr, afterArr, _dynamicSharedHitCounts, lotteryCode));
             List<DrawRecord> arenaRecords = stickyApplied && contextRecords.Count >= 2
                 ? contextRecords
                 : records;

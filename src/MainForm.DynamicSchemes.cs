@@ -47,7 +47,7 @@ namespace LotteryMonitor
                 SchemeArena.SchemeDef stickyDef = SchemeArena.FindScheme(_listStickySchemeKind ?? SchemeArena.SchemeKind.DynamicCapture);
                 if (stickyDef.Kind == SchemeArena.SchemeKind.RecentTrack && row.SortedNumbersBox != null)
                 {
-                    List<int> unique = StatsAnalysis.CollectRecentTrackUniqueNumbers(records, pos, 8, lotteryCode);
+                    List<int> unique = StatsAnalysis.CollectRecentTrackUniqueNumbers(records, pos, SchemeArena.RecentUniqueCount, lotteryCode);
                     row.SortedNumbersBox.Text = string.Concat(unique.Select(FormatFunctionBallDigit));
                 }
                 else if (stickyDef.Kind != SchemeArena.SchemeKind.DynamicCapture)
@@ -98,7 +98,7 @@ namespace LotteryMonitor
             }
             if (def.Kind == SchemeArena.SchemeKind.RecentTrack && row.SortedNumbersBox != null)
             {
-                List<int> unique = StatsAnalysis.CollectRecentTrackUniqueNumbers(records, pos, 8, lotteryCode);
+                List<int> unique = StatsAnalysis.CollectRecentTrackUniqueNumbers(records, pos, SchemeArena.RecentUniqueCount, lotteryCode);
                 row.SortedNumbersBox.Text = string.Concat(unique.Select(FormatFunctionBallDigit));
             }
             else if (def.Kind != SchemeArena.SchemeKind.DynamicCapture)
@@ -333,7 +333,7 @@ namespace LotteryMonitor
             if (GetDynamicListSchemeStickEnabled() && _listStickySchemeKind != null)
             {
                 string stuckName = SchemeArena.GetSchemeName(_listStickySchemeKind.Value);
-                runHead = "【粘住方案 " + stuckName + " ·连非10/10 " + _listStickyConsecutiveMiss + "/" + 3 + "】";
+                runHead = "【粘住方案 " + stuckName + " ·连非10/10 " + _listStickyConsecutiveMiss + "/" + SchemeListStick.ConsecutiveMissToReplace + "】";
             }
             else if (cycleCount <= 0 && string.IsNullOrEmpty(_dynamicSharedLastProcessedDraw))
             {
@@ -486,7 +486,7 @@ namespace LotteryMonitor
                     Directory.CreateDirectory(folder);
                 }
                 File.AppendAllText(_dynamicRuntimeLogPath, line + Environment.NewLine, System.Text.Encoding.UTF8);
-                DataLogRetention.TrimTextLogByAge(_dynamicRuntimeLogPath, 7);
+                DataLogRetention.TrimTextLogByAge(_dynamicRuntimeLogPath, DataLogRetention.RetentionDays);
                 TrimDynamicRuntimeLogFileIfNeeded();
             }
             catch
@@ -654,12 +654,12 @@ namespace LotteryMonitor
                 for (int t = 0; t < 3; t++)
                 {
                     int idx = _dynamicSharedSchemeOrder[t];
-                    string line2 = tierNames[t] + "←" + StatsAnalysis.FormatDynamicSchemeWindow(idx, before, after);
+                    string tierLine = tierNames[t] + "←" + StatsAnalysis.FormatDynamicSchemeWindow(idx, before, after);
                     if (_dynamicSharedHitCounts != null && idx >= 0 && idx < _dynamicSharedHitCounts.Length)
                     {
-                        line2 += maxScore > 0 ? "(分" + _dynamicSharedHitCounts[idx] + "/" + maxScore + ")" : "(分" + _dynamicSharedHitCounts[idx] + ")";
+                        tierLine += maxScore > 0 ? "(分" + _dynamicSharedHitCounts[idx] + "/" + maxScore + ")" : "(分" + _dynamicSharedHitCounts[idx] + ")";
                     }
-                    sb.AppendLine(line2);
+                    sb.AppendLine(tierLine);
                 }
             }
             int cycleLeft = GetDynamicSchemeCycleLeft(_dynamicSharedCycleCount);

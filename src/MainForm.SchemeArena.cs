@@ -62,7 +62,7 @@ namespace LotteryMonitor
                     SchemeArena.RankEntry[]? top = _arenaRankResult.PerPositionTop[position - 1];
                     if (top != null)
                     {
-                        for (int ti = 0; ti < 3 && ti < top.Length; ti++)
+                        for (int ti = 0; ti < SchemeArena.TopSchemeCount && ti < top.Length; ti++)
                         {
                             var re = top[ti];
                             if (re == null) continue;
@@ -115,7 +115,7 @@ namespace LotteryMonitor
             int position = ResolveDynamicRowPosition(row, lotteryCode);
             if (position < 1)
                 return false;
-            if (!_dynamicAiPositionCodes.TryGetValue(position, out string? globalA) || globalA.Length != 8)
+            if (!_dynamicAiPositionCodes.TryGetValue(position, out string? aiCodes) || aiCodes.Length != 8)
                 return false;
             EnsureDynamicSharedSchemeOrder();
             int[]? beforeArr = GetDynamicBeforeSettings();
@@ -127,8 +127,8 @@ namespace LotteryMonitor
                 afterArr,
                 out int before,
                 out _);
-            int displayIdx = ResolveDynamicCenterDigitIndex(globalA, before, row.DynamicLastCenter);
-            SetHiddenNumbersPlainText(row, globalA, displayIdx, true, false);
+            int displayIdx = ResolveDynamicCenterDigitIndex(aiCodes, before, row.DynamicLastCenter);
+            SetHiddenNumbersPlainText(row, aiCodes, displayIdx, true, false);
             if (row.HideCountBox != null && row.HideCountBox.ReadOnly)
                 row.HideCountBox.Text = "8";
             return true;
@@ -253,7 +253,7 @@ namespace LotteryMonitor
             else
                 _listStickyDynamicOrder = null;
 
-            int effPeriods = Math.Min(40, listCount);
+            int effPeriods = Math.Min(SchemeListStick.StickWindowDraws, listCount);
             AppendDynamicLog(
                 "列表粘住[" + reason + "] → 「" + pick.Name + "」" + SchemeListStick.FormatPickScore(pick)
                 + " (列表" + listCount + "期·评窗" + effPeriods + ")");
@@ -264,12 +264,12 @@ namespace LotteryMonitor
                 ApplySharedSchemeStateToAllRows();
             }
 
-            int[]? beforeArrUicp = GetDynamicBeforeSettings();
-            int[]? afterArrUicp = GetDynamicAfterSettings();
+            int[]? beforeArr = GetDynamicBeforeSettings();
+            int[]? afterArr = GetDynamicAfterSettings();
             UpdateDynamicSchemeMapLabel(
                 _dynamicSharedSchemeOrder,
-                beforeArrUicp,
-                afterArrUicp,
+                beforeArr,
+                afterArr,
                 _dynamicSharedHitCounts,
                 _dynamicSharedCycleCount);
             SaveDynamicRuntimeState();
@@ -297,7 +297,7 @@ namespace LotteryMonitor
             if (!GetDynamicListSchemeStickEnabled())
                 return;
             var records = GetDrawListForSchemeStick();
-            if (records == null || records.Count < 6)
+            if (records == null || records.Count < SchemeListStick.MinDrawListCount)
                 return;
             string lotteryCode = CurrentProfile()?.LotteryCode ?? "";
             var listCopy = records.ToList();
@@ -348,15 +348,15 @@ namespace LotteryMonitor
         {
             if (!GetDynamicListSchemeStickEnabled() || !_listStickySchemeKind.HasValue || _listStickyPickRunning)
                 return false;
-            if (_listStickyConsecutiveMiss < 3)
+            if (_listStickyConsecutiveMiss < SchemeListStick.ConsecutiveMissToReplace)
                 return false;
             var records = GetDrawListForSchemeStick();
-            if (records == null || records.Count < 6)
+            if (records == null || records.Count < SchemeListStick.MinDrawListCount)
                 return false;
             var bad = _listStickySchemeKind.Value;
             _listStickyConsecutiveMiss = 0;
             ScheduleListStickyPick(
-                "粘住后连" + 3 + "期非10/10",
+                "粘住后连" + SchemeListStick.ConsecutiveMissToReplace + "期非10/10",
                 bad);
             return true;
         }
@@ -368,7 +368,7 @@ namespace LotteryMonitor
                 || _listStickyPickRunning)
                 return;
             var list = GetDrawListForSchemeStick();
-            if (list == null || list.Count < 6)
+            if (list == null || list.Count < SchemeListStick.MinDrawListCount)
                 return;
             ScheduleListStickyPick("开奖列表就绪");
         }
@@ -378,7 +378,7 @@ namespace LotteryMonitor
             if (!GetDynamicListSchemeStickEnabled())
                 return "";
             int n = _listDisplayRecords?.Count ?? 0;
-            int effPeriods = Math.Min(40, n);
+            int effPeriods = Math.Min(SchemeListStick.StickWindowDraws, n);
             if (_listStickyPickRunning && !_listStickySchemeKind.HasValue)
                 return "列表方案评选中... (仅左侧列表" + n + "期·评窗" + effPeriods + ")";
             if (!_listStickySchemeKind.HasValue)
@@ -390,7 +390,7 @@ namespace LotteryMonitor
                 + " ·8+×" + _listStickyHit8PlusCount
                 + " (仅左侧列表" + n + "期·评窗" + effPeriods
                 + "·连非10/10"
-                + _listStickyConsecutiveMiss + "/" + 3 + "换)"
+                + _listStickyConsecutiveMiss + "/" + SchemeListStick.ConsecutiveMissToReplace + "换)"
                 + (_listStickyPickRunning ? " [评选中...]" : "");
         }
 
@@ -426,8 +426,8 @@ namespace LotteryMonitor
             }
 
             var ctx = BuildArenaContext(_listStickyDynamicOrder);
-            var code8 = SchemeArena.PredictEightBalls(records, position, centerBall, lotteryCode, kind, ctx, missStreak);
-            codes = SchemeArena.FormatEightCodeString(code8);
+            var balls = SchemeArena.PredictEightBalls(records, position, centerBall, lotteryCode, kind, ctx, missStreak);
+            codes = SchemeArena.FormatEightCodeString(balls);
             return codes.Length == 8;
         }
 
@@ -509,11 +509,11 @@ namespace LotteryMonitor
             string lotteryCode,
             List<DrawRecord>? records)
         {
-            string text8 = ExtractEightDigitCode(row?.DynamicDisplayedEightCodes);
-            if (string.IsNullOrEmpty(text8))
-                text8 = ExtractEightDigitCode(row?.HiddenNumbersBox?.Text);
-            if (text8.Length == 8)
-                return text8;
+            string displayedCodes = ExtractEightDigitCode(row?.DynamicDisplayedEightCodes);
+            if (string.IsNullOrEmpty(displayedCodes))
+                displayedCodes = ExtractEightDigitCode(row?.HiddenNumbersBox?.Text);
+            if (displayedCodes.Length == 8)
+                return displayedCodes;
             return GetArenaOrLocalCodesForPosition(
                 position, centerBall, missStreak, schemeOrder,
                 beforeArr, afterArr, lotteryCode, records);
@@ -619,9 +619,9 @@ namespace LotteryMonitor
                         pcCounts = SchemeArena.DefaultPositionCountIssues;
                     return StatsAnalysis.CalcPositionCountAggregateDisplay(records, pcCounts, position, lotteryCode);
                 case SchemeArena.SchemeKind.LinkedStreak:
-                    return StatsAnalysis.CalcLinkedStreakTierDisplay(slice, 3, lotteryCode);
+                    return StatsAnalysis.CalcLinkedStreakTierDisplay(slice, SchemeArena.LinkedStreakLen, lotteryCode);
                 case SchemeArena.SchemeKind.RecentTrack:
-                    return StatsAnalysis.CalcRecentTrackQueryGridDisplay(records, position, 8, lotteryCode);
+                    return StatsAnalysis.CalcRecentTrackQueryGridDisplay(records, position, SchemeArena.ShowCount, lotteryCode);
                 case SchemeArena.SchemeKind.NumberQuery:
                     if (records.Count == 0 || records[0]?.Numbers == null
                         || position < 1 || position > records[0].Numbers!.Count)

@@ -79,16 +79,16 @@ namespace LotteryMonitor
 
         public static readonly SchemeDef[] AllSchemes =
         {
-            new SchemeDef(SchemeKind.PositionHot, "位置查询", 40),
-            new SchemeDef(SchemeKind.PositionMissing, "位置动态", 40),
+            new SchemeDef(SchemeKind.PositionHot, "位置查询", DefaultIssueCount),
+            new SchemeDef(SchemeKind.PositionMissing, "位置动态", DefaultIssueCount),
             new SchemeDef(SchemeKind.Baseline, "基线对照", 0),
-            new SchemeDef(SchemeKind.Hybrid, "自动切换", 40),
+            new SchemeDef(SchemeKind.Hybrid, "自动切换", DefaultIssueCount),
             new SchemeDef(SchemeKind.DynamicCapture, "动态捕捉", 0),
             new SchemeDef(SchemeKind.RecentTrack, "近期号码", 0),
             new SchemeDef(SchemeKind.PositionCount, "位置次数", 0),
             new SchemeDef(SchemeKind.SmartAiFull, "AI数据", 0),
-            new SchemeDef(SchemeKind.LinkedStreak, "连号查询", 40),
-            new SchemeDef(SchemeKind.NumberQuery, "号码模式", 40)
+            new SchemeDef(SchemeKind.LinkedStreak, "连号查询", DefaultIssueCount),
+            new SchemeDef(SchemeKind.NumberQuery, "号码模式", DefaultIssueCount)
         };
 
         public static readonly int[] DefaultPositionCountIssues = { 40, 80, 120 };
@@ -348,15 +348,15 @@ namespace LotteryMonitor
                 StatsAnalysis.CollectRecentTrackUniqueNumbers(records, position, RecentUniqueCount, lotteryCode));
             int minB = StatsAnalysis.MinBallNumber(lotteryCode);
             int maxB = StatsAnalysis.MaxBallNumber(lotteryCode);
-            var done = new List<int>();
+            var untracked = new List<int>();
             for (int b = minB; b <= maxB; b++)
             {
                 if (!track.Contains(b))
-                    done.Add(b);
+                    untracked.Add(b);
             }
 
-            if (done.Count >= ShowCount)
-                return done.GetRange(0, ShowCount);
+            if (untracked.Count >= ShowCount)
+                return untracked.GetRange(0, ShowCount);
 
             // 不足 8 个时改用近期号码查询网格取号。
             return TakeTopFromDisplay(StatsAnalysis.CalcRecentTrackQueryGridDisplay(records, position, ShowCount, lotteryCode), ShowCount, lotteryCode);
@@ -369,14 +369,14 @@ namespace LotteryMonitor
                 return new List<int>();
             int[] before = ctx.BeforeArr ?? AppSettings.CreateDefaultDynamicBefore();
             int[] after = ctx.AfterArr ?? AppSettings.CreateDefaultDynamicAfter();
-            StatsAnalysis.GetDynamicNumberWindowByOrder(missStreak, ctx.DynamicSchemeOrder, before, after, out int b8, out int a8);
-            int[] seq = StatsAnalysis.CalcNumberDynamicSequence(centerBall, b8, a8, true, lotteryCode);
-            var done = new List<int>();
+            StatsAnalysis.GetDynamicNumberWindowByOrder(missStreak, ctx.DynamicSchemeOrder, before, after, out int windowBefore, out int windowAfter);
+            int[] seq = StatsAnalysis.CalcNumberDynamicSequence(centerBall, windowBefore, windowAfter, true, lotteryCode);
+            var balls = new List<int>();
             for (int j = 0; j < seq.Length; j++)
-                if (seq[j] > 0) done.Add(seq[j]);
-            int need = b8 + 1 + a8;
-            int s = Math.Max(0, done.Count - need);
-            return done.GetRange(s, Math.Min(need, done.Count - s));
+                if (seq[j] > 0) balls.Add(seq[j]);
+            int need = windowBefore + 1 + windowAfter;
+            int start = Math.Max(0, balls.Count - need);
+            return balls.GetRange(start, Math.Min(need, balls.Count - start));
         }
 
         private static List<int> TakeTopFromDisplay(string[] display, int count, string lotteryCode)
