@@ -269,7 +269,7 @@ namespace LotteryMonitor
                 {
                     schemeList = new ListBox
                     {
-                        Location = new Point(StatsLinkedStreakColWidth, StatsLinkedStreakColWidth),
+                        Location = new Point(12, 12),
                         Size = new Size(clientBTitle ? 120 : listWidth, viewH),
                         BorderStyle = BorderStyle.FixedSingle,
                         Font = new Font(this.Font.FontFamily, 9.5f, FontStyle.Regular),
@@ -280,12 +280,12 @@ namespace LotteryMonitor
                     schemeList.Items.AddRange(schemeNames);
                     schemeList.SelectedIndex = selectedIndex;
                 }
-                int panelLeft = singleScheme ? StatsLinkedStreakColWidth : (StatsLinkedStreakColWidth + (clientBTitle ? 120 : listWidth) + 4);
-                int panelW = dlgW - panelLeft - StatsLinkedStreakColWidth;
-                int bodyW = panelW - StatsPrefixBoxX;
+                int panelLeft = singleScheme ? 12 : (12 + (clientBTitle ? 120 : listWidth) + 4);
+                int panelW = dlgW - panelLeft - 12;
+                int bodyW = panelW - 32;
                 var rulesPanel = new Panel
                 {
-                    Location = new Point(panelLeft, StatsLinkedStreakColWidth),
+                    Location = new Point(panelLeft, 12),
                     Size = new Size(panelW, viewH),
                     BackColor = Color.White,
                     BorderStyle = BorderStyle.FixedSingle
@@ -293,7 +293,7 @@ namespace LotteryMonitor
 
                 var titleLabel = new Label
                 {
-                    Location = new Point(16, StatsLinkedStreakColWidth),
+                    Location = new Point(16, 12),
                     Size = new Size(bodyW, 28),
                     Font = new Font(this.Font.FontFamily, 12f, FontStyle.Bold),
                     ForeColor = Color.FromArgb(30, 40, 55),
@@ -336,7 +336,7 @@ namespace LotteryMonitor
                 {
                     Text = "关闭",
                     DialogResult = DialogResult.OK,
-                    Location = new Point(dlgW - StatsNumberIssueLabelX, StatsLinkedStreakColWidth + viewH + 10),
+                    Location = new Point(dlgW - 92, 12 + viewH + 10),
                     Size = new Size(80, 28)
                 };
                 if (schemeList != null) dlg.Controls.Add(schemeList);
@@ -352,7 +352,7 @@ namespace LotteryMonitor
             SyncOutputQueryTabBindings();
 
             var work = Screen.PrimaryScreen.WorkingArea;
-            const int gap = StatsLinkedStreakColWidth;
+            const int gap = 12;
             int totalW = 990 + gap * 2;
             int totalH = 450;
             int baseLeft = work.Left + Math.Max(0, (work.Width - totalW) / 2);
@@ -376,7 +376,7 @@ namespace LotteryMonitor
                 f.ShowInTaskbar = true;
                 int tab = _outputQueryTabBindings[i];
                 f.SetTabTitle(tab >= 0 && tab < StatsFunctionQueryTabNames.Length ? StatsFunctionQueryTabNames[tab] : "");
-                f.Location = new Point(baseLeft + i * (StatsFuncCountLabelX + gap), baseTop);
+                f.Location = new Point(baseLeft + i * (330 + gap), baseTop);
 
                 if (!f.Visible)
                     f.Show();

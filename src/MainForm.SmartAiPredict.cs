@@ -579,7 +579,7 @@ namespace LotteryMonitor
         private static string MaskSmartAiApiKey(string apiKey)
         {
             string key = (apiKey ?? "").Trim();
-            if (key.Length <= StatsLinkedStreakColWidth)
+            if (key.Length <= 12)
                 return key;
             return key.Substring(0, 8) + "…" + key.Substring(key.Length - 4);
         }

@@ -605,7 +605,7 @@ public sealed partial class MainForm : Form
         int size = 18;
         if (count * size + (count - 1) * spacing > available)
         {
-            size = Math.Max(StatsLinkedStreakColWidth, (available - (count - 1) * spacing) / count);
+            size = Math.Max(12, (available - (count - 1) * spacing) / count);
         }
 
         int x = bounds.X + 2;
@@ -683,7 +683,7 @@ public sealed partial class MainForm : Form
 
     private static int ListTrackColumnMinWidth()
     {
-        return MainForm.StatsCtrlPanelWidth;
+        return 200;
     }
 
     private static int GetNumberQueryVisibleTopRowCount(StatsSectionUi section)
@@ -722,7 +722,7 @@ public sealed partial class MainForm : Form
 
             y = AddStatsSectionPositionSplit(y, _positionSection);
 
-            _statsScrollContentHeight = y + MainForm.StatsLinkedStreakColWidth;
+            _statsScrollContentHeight = y + 12;
             _statsScroll.AutoScrollMinSize = new Size(934, _statsScrollContentHeight);
 
             if (_positionSection.FunctionQueryComboPanel != null)

@@ -239,7 +239,7 @@ namespace LotteryMonitor
                     var label = new Label
                     {
                         AutoSize = true,
-                        Margin = new Padding(0, 1, i < segments.Count - 1 ? StatsLinkedStreakColWidth : 0, 0),
+                        Margin = new Padding(0, 1, i < segments.Count - 1 ? 12 : 0, 0),
                         Padding = new Padding(0),
                         Text = seg.Value,
                         ForeColor = color,
@@ -616,7 +616,7 @@ namespace LotteryMonitor
                 10,
                 11,
                 12,
-                DynamicCaptureTabIndex,
+                13,
                 14,
                 15,
                 17

@@ -24,7 +24,7 @@ namespace LotteryMonitor
                 Text = "绑定窗口：尚未绑定",
                 AutoSize = false,
                 Size = new Size(360, 22),
-                Location = new Point(StatsLinkedStreakColWidth, 22),
+                Location = new Point(12, 22),
                 TextAlign = ContentAlignment.MiddleLeft,
                 Font = Font,
                 ForeColor = Color.FromArgb(50, 60, 75)
@@ -66,7 +66,7 @@ namespace LotteryMonitor
                 Text = "监控：运行中",
                 AutoSize = false,
                 Size = new Size(420, 22),
-                Location = new Point(StatsLinkedStreakColWidth, 48),
+                Location = new Point(12, 48),
                 TextAlign = ContentAlignment.MiddleLeft,
                 Font = new Font(Font.FontFamily, 9.5f, FontStyle.Bold),
                 ForeColor = Color.FromArgb(16, 128, 88)
@@ -241,7 +241,7 @@ namespace LotteryMonitor
             {
                 Text = "当前方案：",
                 AutoSize = false,
-                Size = new Size(StatsCtrlPanelWidth, SmartMonitorSchemeHeaderHeight),
+                Size = new Size(200, 22),
                 Location = new Point(616, 128),
                 TextAlign = ContentAlignment.MiddleRight,
                 ForeColor = Color.FromArgb(16, 110, 190),
@@ -251,7 +251,7 @@ namespace LotteryMonitor
             section.SmartNumberPositionSchemeStrip = new FlowLayoutPanel
             {
                 Location = new Point(0, 87),
-                Size = new Size(StatsSmartNumberPanelWidth - 24, StatsSmartNumberBottomGap),
+                Size = new Size(StatsSmartNumberPanelWidth - 24, 24),
                 WrapContents = false,
                 FlowDirection = FlowDirection.LeftToRight,
                 AutoScroll = false,
@@ -300,7 +300,7 @@ namespace LotteryMonitor
             {
                 Text = "切换",
                 AutoSize = false,
-                Size = new Size(StatsPrefixBoxX, 18),
+                Size = new Size(32, 18),
                 Location = new Point(0, 128),
                 TextAlign = ContentAlignment.MiddleLeft,
                 ForeColor = Color.FromArgb(60, 70, 85),
@@ -309,7 +309,7 @@ namespace LotteryMonitor
             section.SmartNumberIssueBox = new TextBox
             {
                 Location = new Point(32, 125),
-                Size = new Size(StatsFuncNumbersLabelWidth, 22),
+                Size = new Size(36, 22),
                 ReadOnly = false,
                 BackColor = Color.White,
                 BorderStyle = BorderStyle.FixedSingle,
@@ -352,7 +352,7 @@ namespace LotteryMonitor
             section.SmartNumberMissSwitchBox = new TextBox
             {
                 Location = new Point(58, 151),
-                Size = new Size(StatsFuncNumbersLabelWidth, 22),
+                Size = new Size(36, 22),
                 ReadOnly = false,
                 BackColor = Color.White,
                 BorderStyle = BorderStyle.FixedSingle,
@@ -434,7 +434,7 @@ namespace LotteryMonitor
             {
                 Text = "方案A",
                 Location = new Point(0, 0),
-                Size = new Size(StatsNumberMidBoxX, 28),
+                Size = new Size(62, 28),
                 FlatStyle = FlatStyle.Flat,
                 Cursor = Cursors.Hand,
                 TabStop = false,
@@ -448,7 +448,7 @@ namespace LotteryMonitor
             {
                 Text = "方案B",
                 Location = new Point(0, 34),
-                Size = new Size(StatsNumberMidBoxX, 28),
+                Size = new Size(62, 28),
                 FlatStyle = FlatStyle.Flat,
                 Cursor = Cursors.Hand,
                 TabStop = false,
