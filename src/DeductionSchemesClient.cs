@@ -15,7 +15,7 @@ namespace LotteryMonitor
 
         public static bool TryFetchRoundMiss3Counts(AppSettings settings, out int[] counts)
         {
-            counts = new int[18];
+            counts = new int[SmartNumberDeductionStats.TabCount];
             if (settings == null) return false;
             var apiBase = CloudApiClient.ResolveApiBase(settings, "");
             if (string.IsNullOrWhiteSpace(apiBase)) return false;

@@ -222,7 +222,7 @@ namespace LotteryMonitor
             if (UseClientBSchemeRules())
                 schemeNameList.Add("AI智能");
             else
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < StatsFunctionQueryTabCount; i++)
                     if (IsFunctionQueryTabVisible(i)) schemeNameList.Add(GetFunctionQueryTabDisplayName(i));
             if (schemeNameList.Count == 0) schemeNameList.Add(StatsFunctionQueryTabNames[DynamicCaptureTabIndex]);
             string[] schemeNames = schemeNameList.ToArray();
@@ -486,7 +486,7 @@ namespace LotteryMonitor
 
             EnsureOutputQueryWindowTabSettings();
             int selectedIndex = _appSettings.OutputQueryWindowTabs[windowIndex];
-            if (selectedIndex < 0 || selectedIndex >= 16
+            if (selectedIndex < 0 || selectedIndex >= StatsFunctionQueryTabCount
                 || !IsFunctionQueryTabVisible(selectedIndex))
                 selectedIndex = GetFirstVisibleFunctionQueryTabIndex();
 
@@ -509,9 +509,9 @@ namespace LotteryMonitor
                     Size = new Size(388, 160)
                 };
 
-                var tabChecks = new RadioButton[16];
+                var tabChecks = new RadioButton[StatsFunctionQueryTabCount];
                 int visibleCount = 0;
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < StatsFunctionQueryTabCount; i++)
                 {
                     if (!IsFunctionQueryTabVisible(i)) continue;
                     int tabIndex = i;
@@ -550,7 +550,7 @@ namespace LotteryMonitor
                     return;
 
                 int newTab = selectedIndex;
-                for (int i = 0; i < 16; i++)
+                for (int i = 0; i < StatsFunctionQueryTabCount; i++)
                 {
                     if (tabChecks[i] != null && tabChecks[i].Checked)
                     {

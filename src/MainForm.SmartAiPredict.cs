@@ -42,7 +42,7 @@ namespace LotteryMonitor
         {
             // 动态户查询模式强制并发 5。
             if (IsDynamicCaptureOnlyUi())
-                return 5;
+                return AiCaptureParallelWorkers;
 
             string provider = GetSmartAiProvider();
             if (provider == "zhipu")
@@ -50,7 +50,7 @@ namespace LotteryMonitor
             if (provider == "doubao" || provider == "siliconflow")
                 return 4;
 
-            return 10;
+            return SmartAiMaxConcurrentRequests;
         }
 
         private void DrainSmartAiPredictQueue()

@@ -217,7 +217,7 @@ namespace LotteryMonitor
         {
             if (IsAiDataQueryComboIndex(GetFunctionQueryComboIndex()))
                 return GetAiDataHistoryIssueCount();
-            if (topNumber < 1 || topNumber > 3) return 40;
+            if (topNumber < 1 || topNumber > SmartAiTopSearchRowCount) return 40;
             return ResolveSmartAiIssueCountFromTopRow(topNumber - 1);
         }
 
@@ -230,7 +230,7 @@ namespace LotteryMonitor
             if (queryNumber < 1) return 40;
             if (IsSmartAiQueryComboIndex(GetFunctionQueryComboIndex()))
             {
-                int topScan = (queryNumber - 1) % 3;
+                int topScan = (queryNumber - 1) % SmartAiTopSearchRowCount;
                 return ResolveSmartAiIssueCountFromTopRow(topScan);
             }
             StatsRowUi topRow = FindSmartAiTopNumberRow(queryNumber - 1);
@@ -454,7 +454,7 @@ namespace LotteryMonitor
         {
             if (IsAiDataQueryComboIndex(GetFunctionQueryComboIndex()))
                 return GetAiDataHistoryIssueCount();
-            if (topPosition < 1 || topPosition > 3) return 40;
+            if (topPosition < 1 || topPosition > SmartAiTopSearchRowCount) return 40;
             return ResolveSmartAiIssueCountFromTopRow(topPosition - 1);
         }
 
@@ -467,7 +467,7 @@ namespace LotteryMonitor
             if (position < 1) return 40;
             if (IsSmartAiQueryComboIndex(GetFunctionQueryComboIndex()))
             {
-                int topScan = (position - 1) % 3;
+                int topScan = (position - 1) % SmartAiTopSearchRowCount;
                 return ResolveSmartAiIssueCountFromTopRow(topScan);
             }
             int queryCount = GetPositionQueryIssueCount(position, 0, 9);

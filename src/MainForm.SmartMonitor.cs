@@ -697,7 +697,7 @@ public sealed partial class MainForm : Form
             && (IsDynamicNumberQueryComboIndex(section.FunctionQueryCombo.SelectedIndex)
                 || IsSmartNumberQueryComboIndex(section.FunctionQueryCombo.SelectedIndex)))
             return 0;
-        return 3;
+        return StatsNumberQueryDefaultVisibleRowCount;
     }
 
     private void BuildAdvancedStatsUi()

@@ -23,7 +23,7 @@ namespace LotteryMonitor
             int best = 0;
             int bestScore = int.MinValue;
             var ctx = BuildSmartNumberArenaContext();
-            for (int i = 0; i < 18; i++)
+            for (int i = 0; i < SmartNumberDeductionTabCount; i++)
             {
                 if (i == excludeSchemeIndex)
                 {
@@ -69,7 +69,7 @@ namespace LotteryMonitor
             if (bestScore == int.MinValue)
             {
                 return excludeSchemeIndex >= 0
-                    ? Math.Max(0, (excludeSchemeIndex + 1) % 18)
+                    ? Math.Max(0, (excludeSchemeIndex + 1) % SmartNumberDeductionTabCount)
                     : GetSmartNumberDeductionTabIndex();
             }
 
@@ -99,7 +99,7 @@ namespace LotteryMonitor
             }
 
             int scheme = _smartNumberPlanBState.ActiveSchemeIndexes[position - 1];
-            if (scheme < 0 || scheme >= 18)
+            if (scheme < 0 || scheme >= SmartNumberDeductionTabCount)
             {
                 return Math.Max(0, Math.Min(17, _smartNumberPlanBState.BaseSchemeIndex));
             }
@@ -345,12 +345,12 @@ namespace LotteryMonitor
 
         private static bool IsSmartNumberPoolTabIndex(int tabIndex)
         {
-            return tabIndex >= 10 && tabIndex < 18;
+            return tabIndex >= 10 && tabIndex < SmartNumberDeductionTabCount;
         }
 
         private void SelectSmartNumberDeductionTab(StatsSectionUi section, int tabIndex, bool userInitiated = true)
         {
-            if (tabIndex < 0 || tabIndex >= 18)
+            if (tabIndex < 0 || tabIndex >= SmartNumberDeductionTabCount)
             {
                 return;
             }
@@ -596,7 +596,7 @@ namespace LotteryMonitor
             int n = NormalizeSmartNumberCodeCount(codeCount);
             if (n >= 4)
             {
-                for (int i = 10; i < 18; i++)
+                for (int i = 10; i < SmartNumberDeductionTabCount; i++)
                 {
                     result.Add(i);
                 }
@@ -901,7 +901,7 @@ namespace LotteryMonitor
 
         private bool EnsureSmartNumberServerPrediction(int schemeIndex)
         {
-            if (_appSettings == null || schemeIndex < 0 || schemeIndex >= 18)
+            if (_appSettings == null || schemeIndex < 0 || schemeIndex >= SmartNumberDeductionTabCount)
             {
                 return false;
             }
@@ -920,7 +920,7 @@ namespace LotteryMonitor
 
         private void QueueSmartNumberServerPrediction(int schemeIndex)
         {
-            if (_appSettings == null || schemeIndex < 0 || schemeIndex >= 18)
+            if (_appSettings == null || schemeIndex < 0 || schemeIndex >= SmartNumberDeductionTabCount)
             {
                 return;
             }

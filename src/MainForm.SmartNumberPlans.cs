@@ -373,8 +373,8 @@ namespace LotteryMonitor
                 Font = new Font(Font.FontFamily, StatsBetRecordListFontSize, FontStyle.Regular)
             };
             section.SmartNumberSchemeTabStrip = tabStrip;
-            section.SmartNumberSchemeTabHeaders = new Button[18];
-            for (int ti = 0; ti < 18; ti++)
+            section.SmartNumberSchemeTabHeaders = new Button[SmartNumberDeductionTabCount];
+            for (int ti = 0; ti < SmartNumberDeductionTabCount; ti++)
             {
                 int tabIndex = ti;
                 var tabBtn = new Button

@@ -30,7 +30,7 @@ namespace LotteryMonitor
                 int[] counts;
                 if (!DeductionSchemesClient.TryFetchRoundMiss3Counts(settings, out counts))
                 {
-                    counts = new int[18];
+                    counts = new int[SmartNumberDeductionTabCount];
                 }
 
                 if (fetchGen != _smartNumberDeductionStatsFetchGen)

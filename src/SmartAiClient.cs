@@ -1600,7 +1600,7 @@ namespace LotteryMonitor
             return "API返回错误";
         }
 
-        static string CallChatCompletion(string apiKey, string provider, string model, string userPrompt, int maxTokens, bool jsonMode, bool disableThinking, double temperature = 0.1, int maxAttempts = 2, int timeoutMs = 28000)
+        static string CallChatCompletion(string apiKey, string provider, string model, string userPrompt, int maxTokens, bool jsonMode, bool disableThinking, double temperature = 0.1, int maxAttempts = MaxRetryAttempts, int timeoutMs = 28000)
         {
             WebException lastEx = null;
             string apiUrl = ResolveApiUrl(provider);
