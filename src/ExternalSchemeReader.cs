@@ -486,16 +486,16 @@ namespace LotteryMonitor
 
             for (int row = Math.Max(0, count - 200); row < count; row++)
             {
-                string col0 = GetListViewText(listView, row, 0);
-                string col1 = GetListViewText(listView, row, 1);
-                string col2 = GetListViewText(listView, row, 2);
-                string col3 = GetListViewText(listView, row, 3);
-                string col4 = GetListViewText(listView, row, 4);
-                string col5 = GetListViewText(listView, row, 5);
-                string col8 = GetListViewText(listView, row, 8);
-                string col9 = GetListViewText(listView, row, 9);
+                string leadingText = GetListViewText(listView, row, 0);
+                string issueOrRankText = GetListViewText(listView, row, 1);
+                string rankText = GetListViewText(listView, row, 2);
+                string numbersText = GetListViewText(listView, row, 3);
+                string altNumbersText = GetListViewText(listView, row, 4);
+                string drawResultText = GetListViewText(listView, row, 5);
+                string statusText = GetListViewText(listView, row, 8);
+                string roundText = GetListViewText(listView, row, 9);
 
-                ExternalSchemeRow parsed = ParseRow(col0, col1, col2, col3, col4, col5, col8, col9);
+                ExternalSchemeRow parsed = ParseRow(leadingText, issueOrRankText, rankText, numbersText, altNumbersText, drawResultText, statusText, roundText);
                 if (parsed != null)
                 {
                     rows.Add(parsed);
@@ -504,17 +504,17 @@ namespace LotteryMonitor
             return rows.Count > 0;
         }
 
-        private static ExternalSchemeRow ParseRow(string col0, string col1, string col2, string col3, string col4, string col5, string col8, string col9)
+        private static ExternalSchemeRow ParseRow(string leadingText, string issueOrRankText, string rankText, string numbersText, string altNumbersText, string drawResultText, string statusText, string roundText)
         {
-            int rank = ParseInt(col2);
-            string issue = col1;
-            string numbers = col3;
-            int round = ParseInt(col9);
+            int rank = ParseInt(rankText);
+            string issue = issueOrRankText;
+            string numbers = numbersText;
+            int round = ParseInt(roundText);
 
             if (rank < 1 || rank > 10)
             {
-                rank = ParseInt(col1);
-                issue = col0;
+                rank = ParseInt(issueOrRankText);
+                issue = leadingText;
             }
 
             if (rank < 1 || rank > 10)
@@ -524,7 +524,7 @@ namespace LotteryMonitor
 
             if (string.IsNullOrWhiteSpace(numbers))
             {
-                numbers = col4;
+                numbers = altNumbersText;
             }
             if (round <= 0)
             {
@@ -536,8 +536,8 @@ namespace LotteryMonitor
                 Rank = rank,
                 Issue = issue ?? "",
                 Numbers = numbers ?? "",
-                DrawResult = col5 ?? "",
-                Status = col8 ?? "",
+                DrawResult = drawResultText ?? "",
+                Status = statusText ?? "",
                 Round = round
             };
         }
