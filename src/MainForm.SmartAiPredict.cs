@@ -80,9 +80,9 @@ namespace LotteryMonitor
             // AI Capture Only：单位置必须只靠当前 AI 响应，不能用本地统计降级冒充“AI结果”。
             bool captureOnlyNoLocalFallback = IsDynamicCaptureOnlyUi();
 
-            foreach (List<SmartAiBatchRequest> tpl in tasks)
+            foreach (List<SmartAiBatchRequest> task in tasks)
             {
-                if (tpl == null || tpl.Count == 0)
+                if (task == null || task.Count == 0)
                 {
                     lock (_smartAiQueueLock)
                     {
@@ -91,7 +91,7 @@ namespace LotteryMonitor
                     continue;
                 }
 
-                SmartAiBatchRequest request = tpl[0];
+                SmartAiBatchRequest request = task[0];
                 ThreadPool.QueueUserWorkItem(delegate
                 {
                     SmartAiPredictResult result;

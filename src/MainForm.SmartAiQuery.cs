@@ -230,8 +230,8 @@ namespace LotteryMonitor
             if (queryNumber < 1) return 40;
             if (IsSmartAiQueryComboIndex(GetFunctionQueryComboIndex()))
             {
-                int topScan = (queryNumber - 1) % SmartAiTopSearchRowCount;
-                return ResolveSmartAiIssueCountFromTopRow(topScan);
+                int topRowIndex = (queryNumber - 1) % SmartAiTopSearchRowCount;
+                return ResolveSmartAiIssueCountFromTopRow(topRowIndex);
             }
             StatsRowUi topRow = FindSmartAiTopNumberRow(queryNumber - 1);
             if (topRow != null) return ResolveStatsRowIssueCount(topRow, 9);
@@ -467,8 +467,8 @@ namespace LotteryMonitor
             if (position < 1) return 40;
             if (IsSmartAiQueryComboIndex(GetFunctionQueryComboIndex()))
             {
-                int topScan = (position - 1) % SmartAiTopSearchRowCount;
-                return ResolveSmartAiIssueCountFromTopRow(topScan);
+                int topRowIndex = (position - 1) % SmartAiTopSearchRowCount;
+                return ResolveSmartAiIssueCountFromTopRow(topRowIndex);
             }
             int queryCount = GetPositionQueryIssueCount(position, 0, 9);
             if (queryCount > 0) return queryCount;
@@ -502,10 +502,10 @@ namespace LotteryMonitor
             if (maxPos > 10) maxPos = 10;
             for (int pos = 1; pos <= maxPos; pos++)
             {
-                int h = IsDynamicCaptureOnlyUi() ? GetAiCapturePeriodCount() : ResolveSmartAiIssueCountForPosition(pos);
-                string k = BuildSmartAiCacheKey(pos, h, GetStatsQueryRecords());
-                if (!_smartAiCache.ContainsKey(k) && !_smartAiInflight.Contains(k))
-                    list.Add(new SmartAiBatchRequest { Position = pos, IssueCount = h, CacheKey = k });
+                int issueCount = IsDynamicCaptureOnlyUi() ? GetAiCapturePeriodCount() : ResolveSmartAiIssueCountForPosition(pos);
+                string cacheKey = BuildSmartAiCacheKey(pos, issueCount, GetStatsQueryRecords());
+                if (!_smartAiCache.ContainsKey(cacheKey) && !_smartAiInflight.Contains(cacheKey))
+                    list.Add(new SmartAiBatchRequest { Position = pos, IssueCount = issueCount, CacheKey = cacheKey });
             }
             return list;
         }

@@ -180,9 +180,9 @@ public sealed partial class MainForm : Form
             }
             else
             {
-                string ei = ExternalSchemeReader.GetLatestIssue(rows);
-                if (!string.IsNullOrWhiteSpace(ei))
-                    showIssue = ei;
+                string externalIssue = ExternalSchemeReader.GetLatestIssue(rows);
+                if (!string.IsNullOrWhiteSpace(externalIssue))
+                    showIssue = externalIssue;
             }
 
             if (issueBox != null)
@@ -232,8 +232,8 @@ public sealed partial class MainForm : Form
         StatsAnalysis.GetDynamicNumberWindowByOrder(tierIndex, schemeOrder, beforeArr, afterArr,
             out int before, out int after);
         int[] full = StatsAnalysis.CalcNumberDynamicSequence(centerBall, before, after, loop: true, lotteryCode);
-        int stamped = before + 1 + after;
-        int startIndex = Math.Max(0, 10 - stamped);
+        int windowLength = before + 1 + after;
+        int startIndex = Math.Max(0, 10 - windowLength);
         var sb = new StringBuilder();
         for (int i = startIndex; i < 10; i++)
         {
@@ -616,11 +616,11 @@ public sealed partial class MainForm : Form
         for (int i = 0; i < count; i++)
         {
             ProfileConfig p = CurrentProfile();
-            string qc = p != null ? p.LotteryCode : "";
-            int num = StatsAnalysis.ParseRecordBallNumber(nums[i], qc);
+            string lotteryCode = p != null ? p.LotteryCode : "";
+            int num = StatsAnalysis.ParseRecordBallNumber(nums[i], lotteryCode);
             if (num < 0) continue;
-            bool hl = IsQueryListBallHighlighted(e.Item.Index, i, num, qc);
-            DrawColoredBall(e.Graphics, new Rectangle(x, y, size, size), num, _listBallFont, hl);
+            bool highlighted = IsQueryListBallHighlighted(e.Item.Index, i, num, lotteryCode);
+            DrawColoredBall(e.Graphics, new Rectangle(x, y, size, size), num, _listBallFont, highlighted);
             x += size + spacing;
         }
         e.Graphics.SmoothingMode = oldMode;

@@ -592,8 +592,8 @@ namespace LotteryMonitor
             }
 
             List<DrawRecord> records = GetStatsQueryRecords();
-            int poolNumber = GetAiCapturePeriodCount();
-            string firstToken = records != null && records.Count > 0
+            int periodCount = GetAiCapturePeriodCount();
+            string latestDraw = records != null && records.Count > 0
                 ? (records[0].DrawNumber ?? "")
                 : "";
             if (_smartAiCache.Count == 0)
@@ -601,7 +601,7 @@ namespace LotteryMonitor
                 return false;
             }
 
-            string primaryKey = BuildSmartAiCacheKey(position, poolNumber, records);
+            string primaryKey = BuildSmartAiCacheKey(position, periodCount, records);
             SmartAiPredictResult result;
             if (!_smartAiCache.TryGetValue(primaryKey, out result)
                 || result == null || !result.Ok || result.LocalFallback)
@@ -620,8 +620,8 @@ namespace LotteryMonitor
                     if (parts.Length >= 5
                         && int.TryParse(parts[2], out pos)
                         && pos == position
-                        && (string.IsNullOrEmpty(firstToken)
-                            || string.Equals(parts[4], firstToken, StringComparison.Ordinal)))
+                        && (string.IsNullOrEmpty(latestDraw)
+                            || string.Equals(parts[4], latestDraw, StringComparison.Ordinal)))
                     {
                         result = kv.Value;
                         break;

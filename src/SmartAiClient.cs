@@ -1360,11 +1360,11 @@ namespace LotteryMonitor
             {
                 SmartAiBatchRequest req = requests[i];
                 int count = Math.Max(1, req.IssueCount);
-                string advisors = BuildCompactHistory(records, req.Position, count, lotteryCode, 20);
+                string history = BuildCompactHistory(records, req.Position, count, lotteryCode, 20);
                 sb.Append("T").Append(i + 1)
                     .Append(": p=").Append(req.Position)
                     .Append(" n=").Append(count)
-                    .Append(" 历史=").Append(advisors)
+                    .Append(" 历史=").Append(history)
                     .AppendLine();
             }
             sb.AppendLine();
