@@ -9,7 +9,6 @@ using System.Windows.Forms;
 
 using System.Drawing.Drawing2D;
 using System.Windows.Automation;
-using UiTask = System.Threading.Tasks.Task;
 
 namespace LotteryMonitor
 {

@@ -164,7 +164,6 @@ public sealed partial class MainForm : Form
             TextBox issueBox = _positionSection.SmartMonitorSchemeIssueBoxes[tier];
             DataGridView grid = _positionSection.SmartMonitorSchemeGrids[tier];
             List<ExternalSchemeRow> rows = null;
-            string extIssue = "";
             bool readOk = enabled
                 && boundOk
                 && ExternalSchemeReader.TryReadSchemeRows(_boundExternalWindowHandle, rank, out rows, out string schemeErr);

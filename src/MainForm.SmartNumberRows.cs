@@ -6,10 +6,6 @@ using System.Linq;
 
 using System.Threading;
 using System.Windows.Forms;
-using LotteryMonitor;
-
-using SystemProcess = System.Diagnostics.Process;
-using WinFormsApplication = System.Windows.Forms.Application;
 
 namespace LotteryMonitor
 {

@@ -85,7 +85,7 @@ namespace LotteryMonitor
             {
                 return ProviderZhipu;
             }
-            if (p == ProviderSiliconFlow || p == "硅基" || p == "硅基流动" || p == "silicon" || p == ProviderSiliconFlow)
+            if (p == ProviderSiliconFlow || p == "硅基" || p == "硅基流动" || p == "silicon")
             {
                 return ProviderSiliconFlow;
             }
@@ -1676,8 +1676,7 @@ namespace LotteryMonitor
             if (jsonMode) body.Append("只输出合法JSON。");
             body.Append("\"},{\"role\":\"user\",\"content\":").Append(JsonHelper.Quote(userPrompt)).Append("}]}");
 
-            string json = body.ToString();
-            byte[] data = Encoding.UTF8.GetBytes(json);
+            byte[] data = Encoding.UTF8.GetBytes(body.ToString());
 
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(apiUrl);
             req.Method = "POST";
