@@ -42,7 +42,7 @@ namespace LotteryMonitor
         {
             // 动态户查询模式强制并发 5。
             if (IsDynamicCaptureOnlyUi())
-                return 5;
+                return AiCaptureParallelWorkers;
 
             string provider = GetSmartAiProvider();
             if (provider == "zhipu")
@@ -50,7 +50,7 @@ namespace LotteryMonitor
             if (provider == "doubao" || provider == "siliconflow")
                 return 4;
 
-            return 10;
+            return SmartAiMaxConcurrentRequests;
         }
 
         private void DrainSmartAiPredictQueue()
@@ -80,9 +80,9 @@ namespace LotteryMonitor
             // AI Capture Only：单位置必须只靠当前 AI 响应，不能用本地统计降级冒充“AI结果”。
             bool captureOnlyNoLocalFallback = IsDynamicCaptureOnlyUi();
 
-            foreach (List<SmartAiBatchRequest> tpl in tasks)
+            foreach (List<SmartAiBatchRequest> task in tasks)
             {
-                if (tpl == null || tpl.Count == 0)
+                if (task == null || task.Count == 0)
                 {
                     lock (_smartAiQueueLock)
                     {
@@ -91,7 +91,7 @@ namespace LotteryMonitor
                     continue;
                 }
 
-                SmartAiBatchRequest request = tpl[0];
+                SmartAiBatchRequest request = task[0];
                 ThreadPool.QueueUserWorkItem(delegate
                 {
                     SmartAiPredictResult result;
@@ -579,7 +579,7 @@ namespace LotteryMonitor
         private static string MaskSmartAiApiKey(string apiKey)
         {
             string key = (apiKey ?? "").Trim();
-            if (key.Length <= StatsLinkedStreakColWidth)
+            if (key.Length <= 12)
                 return key;
             return key.Substring(0, 8) + "…" + key.Substring(key.Length - 4);
         }

@@ -164,7 +164,6 @@ public sealed partial class MainForm : Form
             TextBox issueBox = _positionSection.SmartMonitorSchemeIssueBoxes[tier];
             DataGridView grid = _positionSection.SmartMonitorSchemeGrids[tier];
             List<ExternalSchemeRow> rows = null;
-            string extIssue = "";
             bool readOk = enabled
                 && boundOk
                 && ExternalSchemeReader.TryReadSchemeRows(_boundExternalWindowHandle, rank, out rows, out string schemeErr);
@@ -180,9 +179,9 @@ public sealed partial class MainForm : Form
             }
             else
             {
-                string ei = ExternalSchemeReader.GetLatestIssue(rows);
-                if (!string.IsNullOrWhiteSpace(ei))
-                    showIssue = ei;
+                string externalIssue = ExternalSchemeReader.GetLatestIssue(rows);
+                if (!string.IsNullOrWhiteSpace(externalIssue))
+                    showIssue = externalIssue;
             }
 
             if (issueBox != null)
@@ -232,8 +231,8 @@ public sealed partial class MainForm : Form
         StatsAnalysis.GetDynamicNumberWindowByOrder(tierIndex, schemeOrder, beforeArr, afterArr,
             out int before, out int after);
         int[] full = StatsAnalysis.CalcNumberDynamicSequence(centerBall, before, after, loop: true, lotteryCode);
-        int stamped = before + 1 + after;
-        int startIndex = Math.Max(0, 10 - stamped);
+        int windowLength = before + 1 + after;
+        int startIndex = Math.Max(0, 10 - windowLength);
         var sb = new StringBuilder();
         for (int i = startIndex; i < 10; i++)
         {
@@ -605,7 +604,7 @@ public sealed partial class MainForm : Form
         int size = 18;
         if (count * size + (count - 1) * spacing > available)
         {
-            size = Math.Max(StatsLinkedStreakColWidth, (available - (count - 1) * spacing) / count);
+            size = Math.Max(12, (available - (count - 1) * spacing) / count);
         }
 
         int x = bounds.X + 2;
@@ -616,11 +615,11 @@ public sealed partial class MainForm : Form
         for (int i = 0; i < count; i++)
         {
             ProfileConfig p = CurrentProfile();
-            string qc = p != null ? p.LotteryCode : "";
-            int num = StatsAnalysis.ParseRecordBallNumber(nums[i], qc);
+            string lotteryCode = p != null ? p.LotteryCode : "";
+            int num = StatsAnalysis.ParseRecordBallNumber(nums[i], lotteryCode);
             if (num < 0) continue;
-            bool hl = IsQueryListBallHighlighted(e.Item.Index, i, num, qc);
-            DrawColoredBall(e.Graphics, new Rectangle(x, y, size, size), num, _listBallFont, hl);
+            bool highlighted = IsQueryListBallHighlighted(e.Item.Index, i, num, lotteryCode);
+            DrawColoredBall(e.Graphics, new Rectangle(x, y, size, size), num, _listBallFont, highlighted);
             x += size + spacing;
         }
         e.Graphics.SmoothingMode = oldMode;
@@ -683,7 +682,7 @@ public sealed partial class MainForm : Form
 
     private static int ListTrackColumnMinWidth()
     {
-        return MainForm.StatsCtrlPanelWidth;
+        return 200;
     }
 
     private static int GetNumberQueryVisibleTopRowCount(StatsSectionUi section)
@@ -697,7 +696,7 @@ public sealed partial class MainForm : Form
             && (IsDynamicNumberQueryComboIndex(section.FunctionQueryCombo.SelectedIndex)
                 || IsSmartNumberQueryComboIndex(section.FunctionQueryCombo.SelectedIndex)))
             return 0;
-        return 3;
+        return StatsNumberQueryDefaultVisibleRowCount;
     }
 
     private void BuildAdvancedStatsUi()
@@ -722,7 +721,7 @@ public sealed partial class MainForm : Form
 
             y = AddStatsSectionPositionSplit(y, _positionSection);
 
-            _statsScrollContentHeight = y + MainForm.StatsLinkedStreakColWidth;
+            _statsScrollContentHeight = y + 12;
             _statsScroll.AutoScrollMinSize = new Size(934, _statsScrollContentHeight);
 
             if (_positionSection.FunctionQueryComboPanel != null)

@@ -6,10 +6,6 @@ using System.Linq;
 
 using System.Threading;
 using System.Windows.Forms;
-using LotteryMonitor;
-
-using SystemProcess = System.Diagnostics.Process;
-using WinFormsApplication = System.Windows.Forms.Application;
 
 namespace LotteryMonitor
 {
@@ -30,7 +26,7 @@ namespace LotteryMonitor
                 int[] counts;
                 if (!DeductionSchemesClient.TryFetchRoundMiss3Counts(settings, out counts))
                 {
-                    counts = new int[18];
+                    counts = new int[SmartNumberDeductionTabCount];
                 }
 
                 if (fetchGen != _smartNumberDeductionStatsFetchGen)
@@ -592,8 +588,8 @@ namespace LotteryMonitor
             }
 
             List<DrawRecord> records = GetStatsQueryRecords();
-            int poolNumber = GetAiCapturePeriodCount();
-            string firstToken = records != null && records.Count > 0
+            int periodCount = GetAiCapturePeriodCount();
+            string latestDraw = records != null && records.Count > 0
                 ? (records[0].DrawNumber ?? "")
                 : "";
             if (_smartAiCache.Count == 0)
@@ -601,7 +597,7 @@ namespace LotteryMonitor
                 return false;
             }
 
-            string primaryKey = BuildSmartAiCacheKey(position, poolNumber, records);
+            string primaryKey = BuildSmartAiCacheKey(position, periodCount, records);
             SmartAiPredictResult result;
             if (!_smartAiCache.TryGetValue(primaryKey, out result)
                 || result == null || !result.Ok || result.LocalFallback)
@@ -620,8 +616,8 @@ namespace LotteryMonitor
                     if (parts.Length >= 5
                         && int.TryParse(parts[2], out pos)
                         && pos == position
-                        && (string.IsNullOrEmpty(firstToken)
-                            || string.Equals(parts[4], firstToken, StringComparison.Ordinal)))
+                        && (string.IsNullOrEmpty(latestDraw)
+                            || string.Equals(parts[4], latestDraw, StringComparison.Ordinal)))
                     {
                         result = kv.Value;
                         break;

@@ -85,7 +85,7 @@ namespace LotteryMonitor
             {
                 return ProviderZhipu;
             }
-            if (p == ProviderSiliconFlow || p == "硅基" || p == "硅基流动" || p == "silicon" || p == ProviderSiliconFlow)
+            if (p == ProviderSiliconFlow || p == "硅基" || p == "硅基流动" || p == "silicon")
             {
                 return ProviderSiliconFlow;
             }
@@ -1360,11 +1360,11 @@ namespace LotteryMonitor
             {
                 SmartAiBatchRequest req = requests[i];
                 int count = Math.Max(1, req.IssueCount);
-                string advisors = BuildCompactHistory(records, req.Position, count, lotteryCode, 20);
+                string history = BuildCompactHistory(records, req.Position, count, lotteryCode, 20);
                 sb.Append("T").Append(i + 1)
                     .Append(": p=").Append(req.Position)
                     .Append(" n=").Append(count)
-                    .Append(" 历史=").Append(advisors)
+                    .Append(" 历史=").Append(history)
                     .AppendLine();
             }
             sb.AppendLine();
@@ -1600,7 +1600,7 @@ namespace LotteryMonitor
             return "API返回错误";
         }
 
-        static string CallChatCompletion(string apiKey, string provider, string model, string userPrompt, int maxTokens, bool jsonMode, bool disableThinking, double temperature = 0.1, int maxAttempts = 2, int timeoutMs = 28000)
+        static string CallChatCompletion(string apiKey, string provider, string model, string userPrompt, int maxTokens, bool jsonMode, bool disableThinking, double temperature = 0.1, int maxAttempts = MaxRetryAttempts, int timeoutMs = 28000)
         {
             WebException lastEx = null;
             string apiUrl = ResolveApiUrl(provider);
@@ -1676,8 +1676,7 @@ namespace LotteryMonitor
             if (jsonMode) body.Append("只输出合法JSON。");
             body.Append("\"},{\"role\":\"user\",\"content\":").Append(JsonHelper.Quote(userPrompt)).Append("}]}");
 
-            string json = body.ToString();
-            byte[] data = Encoding.UTF8.GetBytes(json);
+            byte[] data = Encoding.UTF8.GetBytes(body.ToString());
 
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(apiUrl);
             req.Method = "POST";
